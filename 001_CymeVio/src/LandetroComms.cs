@@ -1,0 +1,132 @@
+using System.Xml;
+using System;
+using System.IO;
+
+namespace CymeVio
+{
+    // this is the main ESEC .NET interface object
+    public class LandetroComms
+    {        
+        // an internal xml document that is used to 
+        // read configuration information from gficomms.xml
+        private XmlDocument                     m_xmlDoc;
+
+        // the ESEC .NET interface objects for each
+        // main ESEC configuration section -- one for Services
+        // one for Configurations (options) and one for
+        // SMS Templates.
+        private ILandetroCommsConfig                 _Configuration;
+        private ILandetroCommsServices               _Services;
+        private ILandetroCommsTemplates              _Templates;
+        private double m_lastRead;
+
+        // constructor function that cerates the internal xml 
+        // document to parse configuration, as well as
+        // initializes the various sections
+        public LandetroComms()
+        {
+            m_xmlDoc = new XmlDocument();
+            try
+            {
+                LoadXml();
+                _Configuration = new LandetroCommsConfig(m_xmlDoc);
+                _Services = new LandetroCommsServices(m_xmlDoc);
+                _Templates = new LandetroCommsTemplates(m_xmlDoc);             
+
+            }
+            catch (Exception ex)
+            {
+                LandetroLogging.LANDETROLog.LogError("Exception caught: " + ex.Message);
+            }
+        }
+
+        private void LoadXml()
+        {
+            try
+            {
+                m_xmlDoc.Load(Config.LandetroCommsXml);
+                m_lastRead = DateTime.Now.ToOADate();
+            }
+            catch (Exception ex)
+            {
+                LandetroLogging.LANDETROLog.LogError("Unable to load xml: " + ex.Message);
+            }
+        }
+        // Configuration is an instance of the general
+        // configuration interface (ILandetroCommsConfig) which
+        // is used to parse the xml into configuration wrappers
+        public ILandetroCommsConfig Configuration
+        {
+            get { return _Configuration; }
+        }
+
+        // Services is an instance of the configuration interface 
+        // (ILandetroCommsServices) that parses the services section of 
+        // the configuration file and returns the services
+        public ILandetroCommsServices Services
+        {
+            get { return _Services; }
+        }
+
+        // Templates is an instance of the configuration interface 
+        // (ILandetroCommsTemplates) that parses the Templates section of 
+        // the configuration file and returns the templates
+        public ILandetroCommsTemplates Templates
+        {
+            get { return _Templates; }
+        }
+
+        public void Reload()
+        {
+            try
+            {
+                FileInfo f = new FileInfo(Config.LandetroCommsXml);
+                if (m_lastRead < f.LastWriteTime.ToOADate())
+                {
+                    this.LoadXml();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                LandetroLogging.LANDETROLog.LogError("Error refreshing Xml: " + ex.Message);
+            }
+        }
+
+        // saves any updates to the xml file.
+        public long SaveUpdates()
+        {
+            try
+            {
+                m_xmlDoc.Save(Config.LandetroCommsXml);
+                return 0;
+            }
+            catch (System.Exception e)
+            {
+                LandetroLogging.LANDETROLog.LogError("Exception caught: " + e.Message);
+                return 0;
+            }        
+        }
+
+        // Allows to save the modified config file to an alternative location.
+        // This allows the adjustment of settings in a read-only directory.
+        public bool SaveToAlternativeLocation(string path)
+        {
+            try
+            {
+                m_xmlDoc.Save(path);
+                return true;
+            }
+            catch (System.Exception e)
+            {
+                LandetroLogging.LANDETROLog.LogError("Exception caught: " + e.Message);
+                return false;
+            }        
+        }
+
+        public string GetXMLPath()
+        {
+            return Config.LandetroCommsXml;
+        }
+
+    }
+}

@@ -1,0 +1,746 @@
+using System;
+using System.Xml;
+using GfiLogging;
+namespace CymeVio
+{
+	public class PendingAlerts
+	{
+		private XmlDocument m_xmlDoc;
+		private XmlNode m_currUser;
+		private XmlNode m_currEvent;
+		private XmlNodeList userNodes;
+		private XmlNodeList eventNodes;
+		private int userIndex;
+		private int eventIndex;
+		private static MutexClass mutex;
+		private bool havingMutex;
+		public long UsersCount
+		{
+			get
+			{
+				long result;
+				try
+				{
+					if (!this.havingMutex)
+					{
+						PendingAlerts.mutex.WaitOne();
+						this.havingMutex = true;
+					}
+					this.userNodes = this.m_xmlDoc.SelectNodes("ESECConfiguration/Users/User");
+					if (this.userNodes == null)
+					{
+						result = 0L;
+					}
+					else
+					{
+						result = (long)this.userNodes.Count;
+					}
+				}
+				catch (Exception ex)
+				{
+					GFILog.LogError("Error getting user count: " + ex.Message, new object[0]);
+					result = 0L;
+				}
+				finally
+				{
+					if (this.havingMutex)
+					{
+						PendingAlerts.mutex.ReleaseMutex();
+						this.havingMutex = false;
+					}
+				}
+				return result;
+			}
+		}
+		public long EventsCount
+		{
+			get
+			{
+				long result;
+				try
+				{
+					if (!this.havingMutex)
+					{
+						PendingAlerts.mutex.WaitOne();
+						this.havingMutex = true;
+					}
+					this.eventNodes = this.m_xmlDoc.SelectNodes("ESECConfiguration/Events/Event");
+					if (this.eventNodes == null)
+					{
+						result = 0L;
+					}
+					else
+					{
+						result = (long)this.eventNodes.Count;
+					}
+				}
+				catch (Exception ex)
+				{
+					GFILog.LogError("Error getting events count: " + ex.Message, new object[0]);
+					result = 0L;
+				}
+				finally
+				{
+					if (this.havingMutex)
+					{
+						PendingAlerts.mutex.ReleaseMutex();
+						this.havingMutex = false;
+					}
+				}
+				return result;
+			}
+		}
+		public void WaitOne()
+		{
+			PendingAlerts.mutex.WaitOne();
+			this.havingMutex = true;
+		}
+		public void ReleaseMutex()
+		{
+			PendingAlerts.mutex.ReleaseMutex();
+			this.havingMutex = false;
+		}
+		public PendingAlerts()
+		{
+			try
+			{
+				this.m_xmlDoc = new XmlDocument();
+				if (PendingAlerts.mutex == null)
+				{
+					PendingAlerts.mutex = new MutexClass("Global\\ESEC_CRMI_Alerts");
+				}
+				this.havingMutex = false;
+				PendingAlerts.mutex.WaitOne();
+				this.havingMutex = true;
+				this.m_xmlDoc.Load(Config.AlertsXml);
+				PendingAlerts.mutex.ReleaseMutex();
+				this.havingMutex = false;
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Internal error occurred: " + ex.Message, new object[0]);
+			}
+		}
+		private static string XPathLiteral(string value)
+		{
+			if (value == null)
+			{
+				value = "";
+			}
+			if (value.IndexOf('"') < 0)
+			{
+				return "\"" + value + "\"";
+			}
+			if (value.IndexOf('\'') < 0)
+			{
+				return "'" + value + "'";
+			}
+			return "concat(\"" + value.Replace("\"", "\",'\"',\"") + "\")";
+		}
+		public string GetFirstUserNode()
+		{
+			string result;
+			try
+			{
+				if (this.UsersCount < 1L)
+				{
+					result = "";
+				}
+				else
+				{
+					this.userIndex = 0;
+					this.m_currUser = this.userNodes[0];
+					result = this.userNodes[0].Attributes["name"].Value;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error getting  first user node: " + ex.Message, new object[0]);
+				result = "";
+			}
+			return result;
+		}
+		public string GetNextUserNode()
+		{
+			string result;
+			try
+			{
+				if (++this.userIndex >= this.UsersCount)
+				{
+					result = "";
+				}
+				else
+				{
+					this.m_currUser = this.userNodes[this.userIndex];
+					result = this.userNodes[this.userIndex].Attributes["name"].Value;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error getting the next user node: " + ex.Message, new object[0]);
+				result = "";
+			}
+			return result;
+		}
+		public int GoToUserNode(string username)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					this.m_currUser = xmlNode;
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Error getting user {0}: " + ex.Message, new object[]
+				{
+					username
+				});
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int AddUser(string username)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (xmlNode != null)
+				{
+					GFILog.LogEntry(GFILogType.Warning, "User already exists!", new object[0]);
+					result = 0;
+				}
+				else
+				{
+					XmlElement xmlElement = this.m_xmlDoc.CreateElement("User");
+					XmlAttribute xmlAttribute = this.m_xmlDoc.CreateAttribute("name");
+					xmlAttribute.Value = username;
+					xmlElement.Attributes.Append(xmlAttribute);
+					this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users").AppendChild(xmlElement);
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error adding user {0}: " + ex.Message, new object[]
+				{
+					username
+				});
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int RemoveUser(string username)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					xmlNode.ParentNode.RemoveChild(xmlNode);
+					this.m_xmlDoc.Save(Config.AlertsXml);
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error removing user {0}: " + ex.Message, new object[]
+				{
+					username
+				});
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public string[] GetUserMessageIDs()
+		{
+			string[] result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				if (this.m_currUser == null)
+				{
+					result = null;
+				}
+				else
+				{
+					XmlNodeList xmlNodeList = this.m_currUser.SelectNodes("Message");
+					if (xmlNodeList.Count == 0)
+					{
+						result = null;
+					}
+					else
+					{
+						string[] array = new string[xmlNodeList.Count];
+						for (int i = 0; i < xmlNodeList.Count; i++)
+						{
+							if (xmlNodeList[i].Attributes["internalId"] != null)
+							{
+								array[i] = xmlNodeList[i].Attributes["internalId"].Value;
+							}
+							else
+							{
+								GFILog.LogEntry(GFILogType.Error, "Unable to find 'internalId' attribute for the current node!", new object[0]);
+								result = null;
+								return result;
+							}
+						}
+						result = array;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Error retieving message Ids for the current user: " + ex.Message, new object[0]);
+				result = null;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int AddMessage(string username, string messageId)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					XmlNode xmlNode2 = this.m_xmlDoc.SelectSingleNode(string.Concat(new string[]
+					{
+						"ESECConfiguration/Users/User[@name=",
+						PendingAlerts.XPathLiteral(username),
+						"]/Message[@internalId=",
+						PendingAlerts.XPathLiteral(messageId),
+						"]"
+					}));
+					if (xmlNode2 != null)
+					{
+						result = -2;
+					}
+					else
+					{
+						XmlElement xmlElement = this.m_xmlDoc.CreateElement("Message");
+						XmlAttribute xmlAttribute = this.m_xmlDoc.CreateAttribute("internalId");
+						xmlAttribute.Value = messageId;
+						xmlElement.Attributes.Append(xmlAttribute);
+						xmlNode.AppendChild(xmlElement);
+						result = 1;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error adding message to user: " + ex.Message, new object[0]);
+				result = -3;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int RemoveMessage(string username, string messageId)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					XmlNode xmlNode2 = this.m_xmlDoc.SelectSingleNode(string.Concat(new string[]
+					{
+						"ESECConfiguration/Users/User[@name=",
+						PendingAlerts.XPathLiteral(username),
+						"]/Message[@internalId=",
+						PendingAlerts.XPathLiteral(messageId),
+						"]"
+					}));
+					if (xmlNode2 == null)
+					{
+						result = -2;
+					}
+					else
+					{
+						xmlNode.RemoveChild(xmlNode2);
+						result = 1;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error removing message from user: " + ex.Message, new object[0]);
+				result = -3;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int GetFirstEventNode()
+		{
+			int result;
+			try
+			{
+				if (this.EventsCount < 1L)
+				{
+					result = -1;
+				}
+				else
+				{
+					this.eventIndex = 0;
+					this.m_currEvent = this.eventNodes[0];
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Unable to get the first event: " + ex.Message, new object[0]);
+				result = -1;
+			}
+			return result;
+		}
+		public int GetNextEventNode()
+		{
+			int result;
+			try
+			{
+				if (++this.eventIndex >= this.EventsCount)
+				{
+					result = -1;
+				}
+				else
+				{
+					this.m_currEvent = this.eventNodes[this.eventIndex];
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Unable to get the next event: " + ex.Message, new object[0]);
+				result = -1;
+			}
+			return result;
+		}
+		public int GoToEventNode(string internalId)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Events/Event[@internalId=" + PendingAlerts.XPathLiteral(internalId) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					this.m_currEvent = xmlNode;
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Error selecting event node {0}: " + ex.Message, new object[]
+				{
+					internalId
+				});
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int AddEvent(string internalId)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Events/Event[@internalId=" + PendingAlerts.XPathLiteral(internalId) + "]");
+				if (xmlNode != null)
+				{
+					GFILog.LogEntry(GFILogType.Warning, "Event already exists!", new object[0]);
+					result = 0;
+				}
+				else
+				{
+					XmlElement xmlElement = this.m_xmlDoc.CreateElement("Event");
+					XmlAttribute xmlAttribute = this.m_xmlDoc.CreateAttribute("internalId");
+					xmlAttribute.Value = internalId;
+					xmlElement.Attributes.Append(xmlAttribute);
+					this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Events").AppendChild(xmlElement);
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error adding new event: " + ex.Message, new object[0]);
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public string GetEventProperty(string attrName)
+		{
+			string result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				if (this.m_currEvent == null)
+				{
+					result = "";
+				}
+				else
+				{
+					XmlAttribute xmlAttribute = this.m_currEvent.Attributes[attrName];
+					if (xmlAttribute == null)
+					{
+						result = null;
+					}
+					else
+					{
+						result = xmlAttribute.Value;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogError("Error getting event property: " + ex.Message, new object[0]);
+				result = null;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int SetEventProperty(string attrName, string attrValue)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				if (this.m_currEvent == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					XmlAttribute xmlAttribute = this.m_currEvent.Attributes[attrName];
+					if (xmlAttribute == null)
+					{
+						xmlAttribute = this.m_xmlDoc.CreateAttribute(attrName);
+						this.m_currEvent.Attributes.Append(xmlAttribute);
+					}
+					xmlAttribute.Value = attrValue;
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error setting event property: " + ex.Message, new object[0]);
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int RemoveEvent(string internalId)
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Events/Event[@internalId=" + PendingAlerts.XPathLiteral(internalId) + "]");
+				if (xmlNode == null)
+				{
+					result = -1;
+				}
+				else
+				{
+					xmlNode.ParentNode.RemoveChild(xmlNode);
+					result = 1;
+				}
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error removing event {0}: " + ex.Message, new object[]
+				{
+					internalId
+				});
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+		public int Save()
+		{
+			int result;
+			try
+			{
+				if (!this.havingMutex)
+				{
+					PendingAlerts.mutex.WaitOne();
+					this.havingMutex = true;
+				}
+				this.m_xmlDoc.Save(Config.AlertsXml);
+				result = 1;
+			}
+			catch (Exception ex)
+			{
+				GFILog.LogEntry(GFILogType.Error, "Error saving xml: " + ex.Message, new object[0]);
+				result = -1;
+			}
+			finally
+			{
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
+			}
+			return result;
+		}
+	}
+}
