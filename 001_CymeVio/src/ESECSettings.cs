@@ -34,6 +34,75 @@ namespace CymeVio
     #endregion
 
     [Serializable]
+    public class ESECSettings_600 : ESECSettingsBase
+    {
+        private List<XMLFileInfo> m_xmlFiles;
+
+        public ESECSettings_600()
+        {
+            m_xmlFiles = new List<XMLFileInfo>();
+            Version = "6.0";
+        }
+        public List<XMLFileInfo> XmlFiles
+        {
+            get
+            {
+                return m_xmlFiles;
+            }
+            set
+            {
+                m_xmlFiles = value;
+            }
+        }
+    }
+
+    [Serializable]
+    public class ESECSettings_500 : ESECSettingsBase
+    {
+        private List<XMLFileInfo> m_xmlFiles;
+
+        public ESECSettings_500()
+        {
+            m_xmlFiles = new List<XMLFileInfo>();
+            Version = "5.0";
+        }
+        public List<XMLFileInfo> XmlFiles
+        {
+            get
+            {
+                return m_xmlFiles;
+            }
+            set
+            {
+                m_xmlFiles = value;
+            }
+        }
+    }
+
+    [Serializable]
+    public class ESECSettings_430 : ESECSettingsBase
+    {
+        private List<XMLFileInfo> m_xmlFiles;
+
+        public ESECSettings_430()
+        {
+            m_xmlFiles = new List<XMLFileInfo>();
+            Version = "4.3";
+        }
+        public List<XMLFileInfo> XmlFiles
+        {
+            get
+            {
+                return m_xmlFiles;
+            }
+            set
+            {
+                m_xmlFiles = value;
+            }
+        }
+    }
+
+    [Serializable]
     public class ESECSettings_420 : ESECSettingsBase
     {
         private List<XMLFileInfo> m_xmlFiles;
@@ -66,6 +135,29 @@ namespace CymeVio
         {
             m_xmlFiles = new List<XMLFileInfo>();
             Version = "4.1";
+        }
+        public List<XMLFileInfo> XmlFiles
+        {
+            get
+            {
+                return m_xmlFiles;
+            }
+            set
+            {
+                m_xmlFiles = value;
+            }
+        }
+    }
+
+    [Serializable]
+    public class ESECSettings_400 : ESECSettingsBase
+    {
+        private List<XMLFileInfo> m_xmlFiles;
+
+        public ESECSettings_400()
+        {
+            m_xmlFiles = new List<XMLFileInfo>();
+            Version = "4.0";
         }
         public List<XMLFileInfo> XmlFiles
         {

@@ -15,9 +15,9 @@ namespace CymeVio
         // main ESEC configuration section -- one for Services
         // one for Configurations (options) and one for
         // SMS Templates.
-        private ILandetroCommsConfig                 _Configuration;
-        private ILandetroCommsServices               _Services;
-        private ILandetroCommsTemplates              _Templates;
+        private IGfiCommsConfig                 _Configuration;
+        private IGfiCommsServices               _Services;
+        private IGfiCommsTemplates              _Templates;
         private double m_lastRead;
 
         // constructor function that cerates the internal xml 
@@ -53,25 +53,25 @@ namespace CymeVio
             }
         }
         // Configuration is an instance of the general
-        // configuration interface (ILandetroCommsConfig) which
+        // configuration interface (IGfiCommsConfig) which
         // is used to parse the xml into configuration wrappers
-        public ILandetroCommsConfig Configuration
+        public IGfiCommsConfig Configuration
         {
             get { return _Configuration; }
         }
 
         // Services is an instance of the configuration interface 
-        // (ILandetroCommsServices) that parses the services section of 
+        // (IGfiCommsServices) that parses the services section of 
         // the configuration file and returns the services
-        public ILandetroCommsServices Services
+        public IGfiCommsServices Services
         {
             get { return _Services; }
         }
 
         // Templates is an instance of the configuration interface 
-        // (ILandetroCommsTemplates) that parses the Templates section of 
+        // (IGfiCommsTemplates) that parses the Templates section of 
         // the configuration file and returns the templates
-        public ILandetroCommsTemplates Templates
+        public IGfiCommsTemplates Templates
         {
             get { return _Templates; }
         }

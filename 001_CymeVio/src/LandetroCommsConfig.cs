@@ -7,7 +7,7 @@ namespace CymeVio
     // this class is an interface object to convert the 
     // configuration section of the configuration files
     // into program strings
-	public class LandetroCommsConfig : ILandetroCommsConfig
+	public class LandetroCommsConfig : IGfiCommsConfig
 	{
         // xml doc object that is sent in from the main 
         // esec .NET interface object (LandetroComms).  this

@@ -6,7 +6,7 @@ namespace CymeVio
     // this class is an interface object to convert the 
     // service section of the configuration files
     // into program strings
-    public class LandetroCommsServices : ILandetroCommsServices
+    public class LandetroCommsServices : IGfiCommsServices
     {
         // xml doc object that is sent in from the main 
         // esec .NET interface object (LandetroComms).  this

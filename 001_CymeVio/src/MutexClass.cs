@@ -133,7 +133,6 @@ namespace CymeVio
         /// </summary>
         public void ReleaseMutex()
         {
-            m_mutex.GetAccessControl();
             m_mutexTag = "";
             m_mutex.ReleaseMutex();
         }

@@ -1,0 +1,10 @@
+using System;
+
+namespace CymeVio
+{
+    // One queued agent log entry of DatabaseLogs, kept in msgstorage.xml by XmlSerializer.
+    [Serializable]
+    public class AgentLogsEntry
+    {
+    }
+}
