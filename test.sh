@@ -6,8 +6,9 @@ export MONO_IOMAP=all
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a "$0" "$@"; fi
 dotnet build Security.sln -c Release -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+log=$(mktemp)
 set +e
-mono "$runner" tests/bin/Release/net48/Security.Tests.dll "$@" | tee /tmp/security-tests.log
+mono "$runner" tests/bin/Release/net48/Security.Tests.dll "$@" | tee "$log"
 status=${PIPESTATUS[0]}
-sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/echo "tests: $((\1-\3-\4)) passed, \3 failed, \4 skipped"/p' /tmp/security-tests.log | sh
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/echo "tests: $((\1-\3-\4)) passed, \3 failed, \4 skipped"/p' "$log" | sh
 exit $status
