@@ -1072,7 +1072,7 @@ namespace CymeVio
 								attr.Value = "0";
 							}
 							newNode.Attributes.Append(attr);
-							polFileDoc.SelectSingleNode("ESECConfiguration/Policy").AppendChild(newNode);
+							polFileDoc.SelectSingleNode("ESECConfiguration/Policy").ReplaceChild(newNode, polFileDoc.SelectSingleNode("ESECConfiguration/Policy/Logger"));
 
 
 							// add new policy file
@@ -1564,9 +1564,9 @@ namespace CymeVio
                                 {
                                     if ((xnode.SelectSingleNode("FileFilter").Attributes.Count > 0)
                                         || (xnode.SelectSingleNode("FileUsers").Attributes.Count > 0)
-                                        || (xnode.SelectSingleNode("ContentBlocking").Attributes.Count > 0)
-                                            || (xnode.SelectSingleNode("ContentBlockingUsers").Attributes.Count > 0)
-                                        || (xnode.SelectSingleNode("FileOptions").Attributes.Count > 0))
+                                        || ((xnode.SelectSingleNode("ContentBlocking") != null) && (xnode.SelectSingleNode("ContentBlocking").Attributes.Count > 0))
+                                            || ((xnode.SelectSingleNode("ContentBlockingUsers") != null) && (xnode.SelectSingleNode("ContentBlockingUsers").Attributes.Count > 0))
+                                        || ((xnode.SelectSingleNode("FileOptions") != null) && (xnode.SelectSingleNode("FileOptions").Attributes.Count > 0)))
                                     {
                                         filter |= SettingFilters.PolicyFileControl;
                                     }
@@ -3013,13 +3013,12 @@ namespace CymeVio
                     }
                     if ((filter & SettingFilters.AdvancedOptions) != SettingFilters.AdvancedOptions)
                     {
-                        foreach (XMLFileInfo xmlInfo in settings600.XmlFiles)
+                        foreach (XMLFileInfo xmlInfo in settings600.XmlFiles.ToArray())
                         {
                             if ((xmlInfo.RelativeName.ToLower() == "toolcfg_advancedsettings.xml")||
                                 (xmlInfo.RelativeName.ToLower() == "toolcfg_updates.xml"))
                             {
                                 settings600.XmlFiles.Remove(xmlInfo);
-                                break;
                             }
                         }
                     }
