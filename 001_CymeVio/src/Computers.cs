@@ -161,7 +161,6 @@ namespace CymeVio
                         GfiLogging.GFILog.LogError("Unable to find computer with guid {0}.", oldGuid);
                         return false;
                     }
-                    comp = newComputer;
                     bool removed = m_compGuids.Remove(oldGuid);
                     if (!removed)
                     {
@@ -173,7 +172,8 @@ namespace CymeVio
                         GfiLogging.GFILog.LogError("The new guid {0} is already contained in the computer guids!", newComputer.ComputerGuid);
                         return false;
                     }
-                    m_compGuids.Add(newComputer.ComputerGuid, newComputer);
+                    comp.ComputerGuid = newComputer.ComputerGuid;
+                    m_compGuids.Add(newComputer.ComputerGuid, comp);
                     return true;
                 }
             }
@@ -500,12 +500,12 @@ namespace CymeVio
                     if (foundComp.ComputerName != computer.ComputerName && hashtablesFilled)
                     {
                         m_compNames.Remove(foundComp.ComputerName.ToLower());
-                        m_compNames.Add(computer.ComputerName.ToLower(), computer);
+                        m_compNames.Add(computer.ComputerName.ToLower(), foundComp);
                     }
                     if (foundComp.ComputerGuid != computer.ComputerGuid && hashtablesFilled)
                     {
                         m_compGuids.Remove(foundComp.ComputerGuid);
-                        m_compGuids.Add(computer.ComputerGuid, computer);
+                        m_compGuids.Add(computer.ComputerGuid, foundComp);
                     }
                     foundComp.ComputerGuid = computer.ComputerGuid;
                     foundComp.ComputerName = computer.ComputerName;
