@@ -252,6 +252,7 @@ namespace CymeVio
             {
                 XmlNodeList messageArray = m_xmlDoc.SelectNodes("ESECConfiguration/Messages/Message");
                 messageArray[m_activityIndex].ParentNode.RemoveChild(messageArray[m_activityIndex]);
+                m_activityList.RemoveAt(m_activityIndex--);
             }
             catch (Exception exc)
             {

@@ -456,6 +456,7 @@ namespace CymeVio.DeploymentHistory
 
                 XmlNodeList deploymentNodes = m_xmlDoc.SelectNodes("ESECConfiguration/Deployment");
                 deploymentNodes[m_deploymentIndex].ParentNode.RemoveChild(deploymentNodes[m_deploymentIndex]);
+                m_deploymentsList.RemoveAt(m_deploymentIndex--);
                 m_xmlDoc.Save(Config.DeploymentXml);
                 mutex.ReleaseMutex();
                 lock (mutexLockObject)
@@ -624,6 +625,7 @@ namespace CymeVio.DeploymentHistory
                 if(System.IO.File.Exists(Config.DeploymentXml))
                     System.IO.File.Delete(Config.DeploymentXml);
                 doc.Save(Config.DeploymentXml);
+                m_xmlDoc.Load(Config.DeploymentXml);
                                 
                 GFILog.LogInfo("Deployment history xml fixed.");
             }
