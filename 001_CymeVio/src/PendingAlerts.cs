@@ -92,8 +92,8 @@ namespace CymeVio
 		}
 		public void WaitOne()
 		{
+			// The calls below enter the mutex again (it is re-entrant) and release only their own entry.
 			PendingAlerts.mutex.WaitOne();
-			this.havingMutex = true;
 		}
 		public void ReleaseMutex()
 		{
