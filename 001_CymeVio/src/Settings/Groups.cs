@@ -528,13 +528,13 @@ namespace CymeVio.Settings
         {
             try
             {
-                // The number of User elements is taken once, then the group's first child node is
-                // removed that many times, whatever kind of node it is.
+                // The number of User elements is taken once, then the group's first User element
+                // is removed that many times; other child nodes, such as the group's text, stay.
                 int nodesToDelete = UserNodesCount();
 
                 for (int i = 0; i < nodesToDelete; i++)
                 {
-                    XmlNode xmlNode = m_groupNodeList[m_indexOfGroupNodes].ChildNodes[0];
+                    XmlNode xmlNode = m_groupNodeList[m_indexOfGroupNodes].SelectSingleNode("User");
                     if (xmlNode != null)
                         xmlNode.ParentNode.RemoveChild(xmlNode);
                 }
