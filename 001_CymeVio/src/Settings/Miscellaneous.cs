@@ -216,6 +216,7 @@ namespace CymeVio.Settings
 			{
 				xmlDoc.Load(Config.MiscellaneousXml);
 				lastRead = DateTime.Now.ToOADate();
+				if (currentNode != null) currentNode = xmlDoc.SelectSingleNode("ESECConfiguration/" + currentNode.Name);	// the chosen module in the new load
 			}
 			catch(Exception e)
 			{
