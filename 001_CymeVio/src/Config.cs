@@ -37,6 +37,8 @@ namespace CymeVio
         public static string QueryFiltersXml { get { return InData("toolcfg_filters.xml"); } }
         public static string LandetroCommsXml { get { return InData("toolcfg_gficomms.xml"); } }
         public static string DevicesXml { get { return InData("toolcfg_devices.xml"); } }
+        public static string DatabaseSettingsXml { get { return InData("toolcfg_dbconfig.xml"); } }
+        public static string BrandingXml { get { return InData(Path.Combine("General", "branding.xml")); } }
         public static string AccessCodesXml { get { return InData("accesscodes.xml"); } }
         public static string ActivityLogXml { get { return InData("activitylog.xml"); } }
         public static string AlertsXml { get { return InData("alerts.xml"); } }
