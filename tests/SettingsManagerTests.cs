@@ -112,18 +112,11 @@ namespace Security.Tests
             return data.File("export30.xml");
         }
 
-        // Destination files the shipped data folder does not hold yet.
+        // The destination's licence file, where the shipped data folder does not hold one yet.
         static void Destination(DataFolder data)
         {
-            Dictionary<string, string> files = new Dictionary<string, string>
-            {
-                { "toolcfg_licensing.xml", Root("6.0", "<Settings>" + Cfg("Licensing", "<LicenseKey></LicenseKey>") + "</Settings>") },
-                { "toolcfg_loggingsettings.xml", Root("6.0", "<Logging defaultWinLog=\"1\" logName=\"Application\" />") },
-                { "toolcfg_computergroups.xml", Root("6.0", "<Groups />") },
-            };
-            foreach (KeyValuePair<string, string> file in files)
-                if (!File.Exists(data.File(file.Key)))
-                    File.WriteAllText(data.File(file.Key), file.Value);
+            if (!File.Exists(data.File("toolcfg_licensing.xml")))
+                File.WriteAllText(data.File("toolcfg_licensing.xml"), Root("6.0", "<Settings>" + Cfg("Licensing", "<LicenseKey></LicenseKey>") + "</Settings>"));
         }
 
         static string Xml(ESECSettings_600 settings, string name)
@@ -217,6 +210,9 @@ namespace Security.Tests
                 LoggingSettings logging = new LoggingSettings();
                 Assert.Equal("Application", logging.GetLoggingProperty("logName"));
                 Assert.Equal("1", logging.GetLoggingProperty("defaultWinLog"));
+                DatabaseSettings database = new DatabaseSettings();
+                Assert.Equal("db3", database.GetProperty("Server"));
+                Assert.Equal("4", database.GetProperty("RollOverIntervalValue"));
             }
         }
 
@@ -228,7 +224,7 @@ namespace Security.Tests
                 ESECSettingsManager manager = new ESECSettingsManager();
                 Destination(data);
                 ESECSettingsBase settings = manager.LoadSettingsFromDataFolder(Source(data, "6.0"));
-                SettingFilters filter = PolicyParts | SettingFilters.LoggingOptions | SettingFilters.CustomMessages | SettingFilters.SqlFilters | SettingFilters.Licensing;
+                SettingFilters filter = PolicyParts | SettingFilters.AlertingOptions | SettingFilters.LoggingOptions | SettingFilters.CustomMessages | SettingFilters.SqlFilters | SettingFilters.Licensing;
                 ErrorDetails errors;
                 Assert.True(manager.SaveSettingsToDataFolder(data.Path, settings, filter, out errors));
 
@@ -245,6 +241,10 @@ namespace Security.Tests
                 Assert.Equal(2, laptop.DeploymentType);
 
                 Assert.Equal("Source text", new CustomMessages().GetText("Blocked"));
+                // alerting is merged into the destination's file
+                Alerting alerting = new Alerting();
+                Assert.Equal("Source subject", alerting.GetProperty("EmailSubject"));
+                Assert.Equal(2, alerting.DigestAlertTypesCount());
                 Assert.Equal("SourceLog", new LoggingSettings().GetLoggingProperty("logName"));
                 QueryFilter queries = new QueryFilter();
                 Assert.True(queries.MoveToQuery("0a0a"));
