@@ -6,5 +6,7 @@ namespace CymeVio
     [Serializable]
     public class AgentLogsEntry
     {
+        // The log as the agent sent it.
+        public string LogData { get; set; }
     }
 }
