@@ -43,7 +43,7 @@ namespace CymeVio
                 Serializer xmlSerializer = new Serializer();
                 List<UpdateHistoryEntry> history = (List<UpdateHistoryEntry>)xmlSerializer.DeSerialize(typeof(List<UpdateHistoryEntry>), Config.UpdateHistoryXml);
 
-                return history;
+                if (history != null) return history;
             }
             catch (Exception ex)
             {
