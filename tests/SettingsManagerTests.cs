@@ -112,13 +112,6 @@ namespace Security.Tests
             return data.File("export30.xml");
         }
 
-        // The destination's licence file, where the shipped data folder does not hold one yet.
-        static void Destination(DataFolder data)
-        {
-            if (!File.Exists(data.File("toolcfg_licensing.xml")))
-                File.WriteAllText(data.File("toolcfg_licensing.xml"), Root("6.0", "<Settings>" + Cfg("Licensing", "<LicenseKey></LicenseKey>") + "</Settings>"));
-        }
-
         static string Xml(ESECSettings_600 settings, string name)
         {
             return settings.XmlFiles.First(x => x.RelativeName.ToLower() == name).XmlData;
@@ -194,7 +187,6 @@ namespace Security.Tests
         {
             using (DataFolder data = new DataFolder())
             {
-                Destination(data);
                 ESECSettingsManager manager = new ESECSettingsManager();
                 ESECSettingsBase settings = manager.ConvertSettings(manager.LoadSettingsFromDataFolder(Source30(data)));
                 ErrorDetails errors;
@@ -222,7 +214,6 @@ namespace Security.Tests
             using (DataFolder data = new DataFolder())
             {
                 ESECSettingsManager manager = new ESECSettingsManager();
-                Destination(data);
                 ESECSettingsBase settings = manager.LoadSettingsFromDataFolder(Source(data, "6.0"));
                 SettingFilters filter = PolicyParts | SettingFilters.AlertingOptions | SettingFilters.LoggingOptions | SettingFilters.CustomMessages | SettingFilters.SqlFilters | SettingFilters.Licensing;
                 ErrorDetails errors;
@@ -260,8 +251,7 @@ namespace Security.Tests
             {
                 using (DataFolder data = new DataFolder())
                 {
-                    Destination(data);
-                    ESECSettingsManager manager = new ESECSettingsManager();
+                        ESECSettingsManager manager = new ESECSettingsManager();
                     ESECSettingsBase settings = manager.LoadSettingsFromDataFolder(Source(data, "6.0", "General control"));
                     List<PolicyChoices> choices = manager.GetPolicyActions(settings, data.Path);
                     PolicyChoices choice = Assert.Single(choices);
