@@ -3,8 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using System.ServiceProcess;
+using System.Threading;
 using System.Windows.Forms;
 using ConfigDatabase;
 using ESECDataProtocols;
@@ -224,6 +226,23 @@ namespace Security.Tests
             Assert.Equal(Steps(asked, In("MainDatabase", created.Skip(2).ToArray()), In("BackupDatabase", created), started), steps);
             Assert.Equal("200 4.2 4.2", Version(name) + " " + Version(name + "2") + " " + Version(name + "2Bkp"));
             Assert.Equal(server + " " + name + "2 " + user + " " + password, Stored());
+        }
+
+        [Fact]
+        public void TheAcceptedAlternativeNameIsKeptWhenTheWindowIsSlowToAppear()
+        {
+            Create(name, "200");
+            using (ChangeDBProperty owner = new ChangeDBProperty())
+            using (DChangeDatabase change = new DChangeDatabase(Database(name)))
+            {
+                typeof(DChangeDatabase).GetProperty("ChangeDBDialog", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(change, owner);
+                change.Load += delegate { Thread.Sleep(500); };
+                ModalDialogs dialogs = Run(() => change.ShowDialog(), Answer(DialogResult.OK), Answer(DialogResult.OK));
+
+                Assert.Equal(0, dialogs.Pending);
+                Assert.True(change.Result);
+                Assert.Equal(name + "1", change.canditateDatabaseName);
+            }
         }
 
         [Fact]

@@ -444,7 +444,7 @@ namespace ConfigDatabase
             {
                 lblStatus.Text = Properties.Resources.ChangeDBCompletedWithErrors;
 
-                // questionResult starts as OK when the form is shown, so the help prompt is
+                // questionResult starts as OK when the form loads, so the help prompt is
                 // suppressed only when the user cancelled the rename question.
                 if ((ChangeDBDialog != null) && (questionResult != System.Windows.Forms.DialogResult.Cancel))
                 {
@@ -718,6 +718,11 @@ namespace ConfigDatabase
 
         private void DChangeDatabase_Load(object sender, EventArgs e)
         {
+            // Resets the prompt state before the worker starts (not in Shown, which can come after
+            // the worker has set the candidate name) so a previous cancel does not suppress the
+            // failure message.
+            canditateDatabaseName = "";
+            questionResult = System.Windows.Forms.DialogResult.OK;
             backgroundWorkerChangeDatabase.RunWorkerAsync(checkDatabase);
         }
 
@@ -732,10 +737,6 @@ namespace ConfigDatabase
 
         private void DChangeDatabase_Shown(object sender, EventArgs e)
         {
-            // Resets the prompt state on every show so a previous cancel does not suppress the
-            // failure message.
-            canditateDatabaseName = "";
-            questionResult = System.Windows.Forms.DialogResult.OK;
         }
 
         private delegate void InvokeFromThread();
