@@ -444,7 +444,7 @@ namespace ConfigDatabase
             {
                 lblStatus.Text = Properties.Resources.ChangeDBCompletedWithErrors;
 
-                // questionResult starts as OK when the form loads, so the help prompt is
+                // questionResult starts as OK when the form is shown, so the help prompt is
                 // suppressed only when the user cancelled the rename question.
                 if ((ChangeDBDialog != null) && (questionResult != System.Windows.Forms.DialogResult.Cancel))
                 {
@@ -718,12 +718,6 @@ namespace ConfigDatabase
 
         private void DChangeDatabase_Load(object sender, EventArgs e)
         {
-            // Resets the prompt state before the worker starts (not in Shown, which can come after
-            // the worker has set the candidate name) so a previous cancel does not suppress the
-            // failure message.
-            canditateDatabaseName = "";
-            questionResult = System.Windows.Forms.DialogResult.OK;
-            backgroundWorkerChangeDatabase.RunWorkerAsync(checkDatabase);
         }
 
         private void DChangeDatabase_FormClosing(object sender, FormClosingEventArgs e)
@@ -737,6 +731,12 @@ namespace ConfigDatabase
 
         private void DChangeDatabase_Shown(object sender, EventArgs e)
         {
+            // Resets the prompt state on every show so a previous cancel does not suppress the
+            // failure message, then starts the work: started earlier, in Load, the worker could set
+            // the candidate name before this reset, and report to a window not yet shown.
+            canditateDatabaseName = "";
+            questionResult = System.Windows.Forms.DialogResult.OK;
+            backgroundWorkerChangeDatabase.RunWorkerAsync(checkDatabase);
         }
 
         private delegate void InvokeFromThread();
