@@ -190,6 +190,36 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AMaintenanceSaveAfterABackendChangeKeepsTheNewDatabase()
+        {
+            Store("olddb", "oldpass");
+            using (Form console = new Form())
+            {
+                DatabaseOptionsPage page = new DatabaseOptionsPage();
+                console.Controls.Add(page);
+                console.Show();
+                Action maintenance = () => page.ContextMenuStrip.Items[1].PerformClick();
+                Run(maintenance, On<MaintenanceProperty>(form => Click(form, "btnCancel")));
+                Run(() => page.OnRequest("console", "ConfigureDatabase"), On<ChangeDBProperty>(form =>
+                {
+                    Find<TextBox>(form, "edDatabase").Text = name;
+                    Find<TextBox>(form, "edPassword").Text = password;
+                    Click(form, "btnOK");
+                }), Answer(DialogResult.OK));
+                ModalDialogs dialogs = Run(maintenance, On<MaintenanceProperty>(form =>
+                {
+                    Find<RadioButton>(form, "rbDelete").Checked = true;
+                    Find<TextBox>(form, "edPeriod").Text = "10";
+                    Click(form, "btnOK");
+                }));
+
+                Assert.Equal(0, dialogs.Pending);
+                Assert.Equal(server + " " + name + " " + user + " " + password, Stored());
+                Assert.Equal("2", new DatabaseSettings().GetProperty("MaintenanceType"));
+            }
+        }
+
+        [Fact]
         public void AnOlderMainDatabaseIsUpgradedAndACurrentBackupAccepted()
         {
             Create(name, "300");

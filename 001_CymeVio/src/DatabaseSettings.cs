@@ -2,9 +2,12 @@
  * The database settings of the data folder (toolcfg_dbconfig.xml). The whole file is kept encrypted,
  * with the key that ESECSettingsManager uses for it, so an imported file is what this class reads.
  * Each value is a child element of Settings/Configuration[@section="Database"] (Server, Database,
- * User, Pass and the maintenance values). Changes stay in memory until Save.
+ * User, Pass and the maintenance values). Changes stay in memory until Save, which reads the file
+ * again and writes only this instance's changes into it, so values that another instance stored in
+ * the meantime are kept.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 
@@ -14,6 +17,7 @@ namespace CymeVio
     {
         private const string sectionPath = "Settings/Configuration[@section=\"Database\"]";
         private XmlDocument xmlDoc;
+        private Dictionary<string, string> changes = new Dictionary<string, string>();
 
         public DatabaseSettings()
         {
@@ -61,6 +65,7 @@ namespace CymeVio
                     xmlNode = sectionNode.AppendChild(xmlDoc.CreateElement(propertyName));
                 }
                 xmlNode.InnerText = propertyValue;
+                changes[propertyName] = propertyValue;
                 return true;
             }
             catch (Exception x)
@@ -71,12 +76,18 @@ namespace CymeVio
         }
 
         /// <summary>
-        /// Writes the settings back, encrypted.
+        /// Writes this instance's changes into the stored settings, encrypted.
         /// </summary>
         public bool Save()
         {
             try
             {
+                Load();
+                foreach (KeyValuePair<string, string> change in new List<KeyValuePair<string, string>>(changes))
+                {
+                    SetProperty(change.Key, change.Value);
+                }
+                changes.Clear();
                 Utils utils = new Utils();
                 File.WriteAllText(Config.DatabaseSettingsXml, utils.EncryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlDoc.OuterXml));
                 return true;
