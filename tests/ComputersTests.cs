@@ -103,5 +103,53 @@ namespace Security.Tests
                 Assert.False(computers.ComputerIdExists(Ws01));
             }
         }
+
+        [Fact]
+        public void RefusedChangesLeaveTheListAndTheLookupsAsTheyWere()
+        {
+            using (new DataFolder())
+            {
+                Computers computers = new Computers();
+                computers.Begin();
+                Assert.Equal(1, computers.AddComputer(new Computer { ComputerGuid = Server, ComputerName = "SERVER01" }));
+                Computer stored = computers.GetComputerByGuid(Ws01);
+
+                // an add that clashes by GUID or by name is refused and not kept
+                Assert.Equal(-1, computers.AddComputer(new Computer { ComputerGuid = Laptop, ComputerName = "server01" }));
+                Assert.Equal(-1, computers.AddComputer(new Computer { ComputerGuid = Server, ComputerName = "LAPTOP01" }));
+                Assert.Equal(2, computers.GetComputerCount());
+                Assert.False(computers.ComputerIdExists(Laptop));
+                Assert.False(computers.ComputerNameExists("LAPTOP01"));
+
+                // a GUID or a name that another computer has is refused, and the computer stays found
+                Computer changed = (Computer)stored.Clone();
+                changed.ComputerGuid = Server;
+                Assert.False(computers.ComputerGuidChange(Ws01, changed));
+                Assert.Same(stored, computers.GetComputerByGuid(Ws01));
+                changed = (Computer)stored.Clone();
+                changed.ComputerName = "SERVER01";
+                Assert.Equal(-3, computers.UpdateComputer(changed));
+                Assert.Same(stored, computers.GetComputerByName("WORKSTATION01"));
+                Assert.Equal("SERVER01", computers.GetComputerByGuid(Server).ComputerName);
+                computers.Commit();
+
+                Assert.Equal(2, new Computers().GetComputerCount());
+            }
+        }
+
+        [Fact]
+        public void FixPolicyGuidsPassesOverComputersWithoutAPolicy()
+        {
+            using (new DataFolder())
+            {
+                Computers computers = new Computers();
+                computers.Begin();
+                computers.GetComputerAt(0).PolicyGuid = "";
+                computers.AddComputer(new Computer { ComputerGuid = Laptop, ComputerName = "LAPTOP01", PolicyGuid = Policy.Replace("-", "") });
+                Assert.True(computers.FixPolicyGuids());
+                Assert.Equal(Policy, computers.GetComputerByGuid(Laptop).PolicyGuid);
+                computers.Cancel();
+            }
+        }
     }
 }

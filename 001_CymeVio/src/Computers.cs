@@ -169,6 +169,7 @@ namespace CymeVio
                     }
                     if (m_compGuids.ContainsKey(newComputer.ComputerGuid))
                     {
+                        m_compGuids.Add(oldGuid, comp);
                         GfiLogging.GFILog.LogError("The new guid {0} is already contained in the computer guids!", newComputer.ComputerGuid);
                         return false;
                     }
@@ -438,6 +439,11 @@ namespace CymeVio
             {
                 lock (listLockObject)
                 {
+                    if (hashtablesFilled && (m_compGuids.ContainsKey(newComputer.ComputerGuid) || m_compNames.ContainsKey(newComputer.ComputerName.ToLower())))
+                    {
+                        GfiLogging.GFILog.LogError("A computer with guid {0} or name {1} already exists.", newComputer.ComputerGuid, newComputer.ComputerName);
+                        return -1;
+                    }
                     m_computers.Add(newComputer);
                     if (hashtablesFilled)
                     {
@@ -499,6 +505,12 @@ namespace CymeVio
                     }
                     if (foundComp.ComputerName != computer.ComputerName && hashtablesFilled)
                     {
+                        Computer namedComp = FindComputerByName(computer.ComputerName);
+                        if (namedComp != null && namedComp != foundComp)
+                        {
+                            GfiLogging.GFILog.LogError("The new name {0} is already used by another computer. Computer will not be updated!", computer.ComputerName);
+                            return -3;
+                        }
                         m_compNames.Remove(foundComp.ComputerName.ToLower());
                         m_compNames.Add(computer.ComputerName.ToLower(), foundComp);
                     }
@@ -733,7 +745,7 @@ namespace CymeVio
                 for (int i = 0; i < cnt; i++)
                 {
                     comp = GetComputerAt(i);
-                    if (!comp.PolicyGuid.Contains("-"))
+                    if (comp.PolicyGuid != null && comp.PolicyGuid != "" && !comp.PolicyGuid.Contains("-"))
                     {
                         string oldPGuid = comp.PolicyGuid;
                         GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Debug, "Fixing policy guid: " + oldPGuid);
