@@ -52,5 +52,24 @@ namespace Security.Tests
                 Assert.Equal("PC4", new DetectedComputers().GetFirstComputer().ComputerName);
             }
         }
+
+        [Fact]
+        public void RemovingTheCurrentComputerInAWalkGoesOnToTheNext()
+        {
+            using (new DataFolder())
+            {
+                DetectedComputers detected = new DetectedComputers();
+                detected.Begin();
+                foreach (string name in new[] { "A", "B", "C", "D", "E" })
+                    detected.AddComputer(Detected("guid-" + name, name));
+                for (Computer c = detected.GetFirstComputer(); c != null; c = detected.GetNextComputer())
+                    if (c.ComputerName == "C" || c.ComputerName == "D")
+                        Assert.True(detected.RemoveCurrentComputer());
+                detected.Commit();
+
+                Assert.False(new DetectedComputers().ComputerNameExists("D"));
+                Assert.True(new DetectedComputers().ComputerNameExists("E"));
+            }
+        }
     }
 }

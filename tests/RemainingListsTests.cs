@@ -39,6 +39,32 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void RemovingTheCurrentEntryInAWalkGoesOnToTheNext()
+        {
+            using (new DataFolder())
+            {
+                DatabaseLogs logs = new DatabaseLogs();
+                foreach (string text in new[] { "x", "y", "z" })
+                    logs.AddAgentLog(Log(text));
+                string handled = "";
+                for (AgentLogsEntry log = logs.GetFirstAgentLog(); log != null; log = logs.GetNextAgentLog())
+                {
+                    handled += log.LogData;
+                    Assert.True(logs.RemoveAgentLog());
+                }
+                Assert.Equal("xyz", handled);
+                Assert.Null(logs.GetFirstAgentLog());
+
+                NotifyMsgs msgs = new NotifyMsgs();
+                foreach (string id in new[] { "L1", "L2", "L3" })
+                    msgs.AddNewMessage(new ErrorMessage("E_service", MessageType.Information, id));
+                for (ErrorMessage msg = msgs.GetFirstMsg(); msg.MessageId != null; msg = msgs.GetNextMsg())
+                    msgs.DeleteMessage();
+                Assert.Null(new NotifyMsgs().GetFirstMsg().MessageId);
+            }
+        }
+
+        [Fact]
         public void MissingAgentLogFileIsCreatedEmpty()
         {
             using (DataFolder data = new DataFolder())

@@ -80,6 +80,7 @@ namespace CymeVio
                 }
 
                 lock (listLockObject) { agentLogs.Remove(agentLog); }
+                agentLogsIndex--;
                 return true;
             }
             catch (Exception ex)

@@ -243,6 +243,7 @@ namespace CymeVio
             try
             {
                 m_xmlDoc.SelectSingleNode("ESECConfiguration").RemoveChild(computerNodes[m_computerIndex]);
+                m_computerIndex--;
                 return true;
             }
             catch (Exception ex)

@@ -375,6 +375,7 @@ namespace CymeVio.NotifyMsgs
 
 				XmlNodeList tempNodeList = xmlDoc.SelectNodes(rootNode + "/Message");
 				tempNodeList[msgIndex].ParentNode.RemoveChild(tempNodeList[msgIndex]);
+				msgIndex--;
 				xmlDoc.Save(Config.NotifyXml);
 			}
 			catch(Exception e)
