@@ -36,11 +36,13 @@ namespace Security.Tests
 
                 history.Begin();
                 history.DeleteFirstNEntries(3);
+                Assert.Equal(new[] { "m4" }, Messages(history));
                 history.Commit();
                 Assert.Equal(new[] { "m4" }, Messages(new ComputerActivityHistory()));
 
                 history.Begin();
                 history.DeleteAllEntries();
+                Assert.Equal(0, history.ActivityCount());
                 history.Commit();
                 Assert.Equal(0, new ComputerActivityHistory().ActivityCount());
             }

@@ -46,11 +46,13 @@ namespace Security.Tests
                     new object[] { second.Computer, second.StatusType, second.DeploymentType, second.DeploymentMessage, second.DeploymentDate });
 
                 again.DeleteFirstNEntries(1);
+                Assert.Equal(new[] { "PC2", "PC3" }, Computers(again));
                 Touch(data);
                 deployment.Reload();
                 Assert.Equal(new[] { "PC2", "PC3" }, Computers(deployment));
 
                 deployment.DeleteAllEntries();
+                Assert.Equal(0, deployment.DeploymentCount());
                 Touch(data);
                 deployment.Reload();
                 Assert.Equal(0, deployment.DeploymentCount());

@@ -236,6 +236,7 @@ namespace CymeVio
                 {
                     messageNode.RemoveChild(messageNode.FirstChild);
                 }
+                m_activityList.Clear();
             }
             catch (Exception exc)
             {
@@ -282,6 +283,7 @@ namespace CymeVio
                 {
                     messageNode.RemoveChild(messageNode.FirstChild);
                 }
+                m_activityList.RemoveRange(0, n);
             }
             catch (Exception exc)
             {

@@ -392,6 +392,7 @@ namespace CymeVio.DeploymentHistory
 
                 while (deploymentNode.FirstChild != null)
                     deploymentNode.RemoveChild(deploymentNode.FirstChild);
+                m_deploymentsList.Clear();
 
                 m_xmlDoc.Save(Config.DeploymentXml);
                 mutex.ReleaseMutex();
@@ -524,6 +525,7 @@ namespace CymeVio.DeploymentHistory
                 
                 for(int i = 0;i<n;i++)
                     deploymentNode.RemoveChild(deploymentNode.FirstChild);
+                m_deploymentsList.RemoveRange(0, n);
                 
                 m_xmlDoc.Save(Config.DeploymentXml);
                 mutex.ReleaseMutex();
