@@ -221,6 +221,14 @@ namespace Security.Tests
             }
         }
 
+        static string Devices(PolicySettings settings)
+        {
+            string ids = "";
+            for (PolicySettingsDeviceEntry device = settings.GetFirstUserDevice(); device != null; device = settings.GetNextUserDevice())
+                ids += device.DeviceId + " ";
+            return ids.Trim();
+        }
+
         [Fact]
         public void CopiedSettingsKeepTheirOwnGuidAndGiveTheUsersTheOtherPolicysDevices()
         {
@@ -228,21 +236,24 @@ namespace Security.Tests
             {
                 PolicySettings source = new PolicySettings(OtherGuid);
                 source.AddNewUser("alice");
-                source.AddNewUserDevice(Device("copied", "s1"));
+                source.AddNewUserDevice(Device("copied1", "s1"));
+                source.AddNewUserDevice(Device("copied2", "s3"));
                 source.Save();
 
                 PolicySettings settings = new PolicySettings(GeneralGuid);
                 settings.AddNewUser("alice");
-                settings.AddNewUserDevice(Device("own", "s2"));
-                Assert.Equal("own", settings.GetFirstUserDevice().DeviceId);
+                settings.AddNewUserDevice(Device("own1", "s2"));
+                Assert.Equal("own1", Devices(settings));
 
                 Assert.False(settings.CopyPolicySettings(""));
                 Assert.True(settings.CopyPolicySettings(OtherGuid));
+                // the walk is on the copied document's users at once
+                Assert.Equal("copied1 copied2", Devices(settings));
                 Assert.True(settings.SelectNode(""));
                 Assert.Equal(GeneralGuid, settings.GetNodeProperty("guid"));
                 Assert.True(settings.MoveFirstUser());
-                Assert.Equal("copied", settings.GetFirstUserDevice().DeviceId);
-                Assert.True(settings.DeviceExists("copied"));
+                Assert.Equal("copied1 copied2", Devices(settings));
+                Assert.True(settings.DeviceExists("copied1"));
             }
         }
 
@@ -251,15 +262,21 @@ namespace Security.Tests
         {
             using (new DataFolder())
             {
+                PolicySettings first = new PolicySettings(GeneralGuid);
+                first.AddNewUser("alice");
+                first.AddNewUserDevice(Device("d1", "s1"));
+                first.Save();
                 PolicySettings reader = new PolicySettings(GeneralGuid);
+                Assert.True(reader.MoveFirstUser());
+                Assert.Equal("d1", Devices(reader));
                 Thread.Sleep(50);
                 PolicySettings writer = new PolicySettings(GeneralGuid);
-                writer.AddNewUser("alice");
+                Assert.True(writer.MoveFirstUser());
+                writer.AddNewUserDevice(Device("d9", "s9"));
                 Assert.True(writer.Save());
 
-                Assert.Equal(0, reader.UserNodesCount());
                 reader.Reload();
-                Assert.Equal(1, reader.UserNodesCount());
+                Assert.Equal("d1 d9", Devices(reader));
             }
         }
     }

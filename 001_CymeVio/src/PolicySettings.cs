@@ -962,6 +962,7 @@ namespace CymeVio
                 XmlNode srcNodeOriginal = m_xmlDoc.SelectSingleNode("ESECConfiguration/Policy");
                 m_xmlDoc.SelectSingleNode("ESECConfiguration").ReplaceChild(m_xmlDoc.ImportNode(srcNodeCopy, true), srcNodeOriginal);
                 m_xmlDoc.SelectSingleNode("ESECConfiguration/Policy").Attributes["guid"].Value = m_policyGuid;
+                UserNodesCount();
                 deviceListModified = true;
 
                 return true;
@@ -1298,6 +1299,7 @@ namespace CymeVio
                 {
                     LoadXml();
                 }
+                UserNodesCount();
                 deviceListModified = true;
             }
             catch (Exception e)
