@@ -245,6 +245,26 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ImportedComputersTakeTheDestinationsGuidOfAGroupOfTheSameName()
+        {
+            using (DataFolder data = new DataFolder())
+            {
+                const string SourceGroup = "1a2b3c4d-0000-4000-8000-000000000001", DestinationGroup = "1a2b3c4d-0000-4000-8000-000000000002";
+                string source = Source(data, "6.0");
+                File.WriteAllText(Path.Combine(source, "toolcfg_computergroups.xml"), Root("6.0", "<Groups><Group groupGUID=\"" + SourceGroup + "\" groupName=\"Lab Machines\" /></Groups>"));
+                File.WriteAllText(Path.Combine(source, "toolcfg_computers.xml"), File.ReadAllText(Path.Combine(source, "toolcfg_computers.xml"))
+                    .Replace("</ComputerName>", "</ComputerName><GroupGuid>" + SourceGroup + "</GroupGuid>"));
+                File.WriteAllText(data.File("toolcfg_computergroups.xml"), Root("6.0", "<Groups><Group groupGUID=\"" + DestinationGroup + "\" groupName=\"lab machines\" /></Groups>"));
+
+                ESECSettingsManager manager = new ESECSettingsManager();
+                ErrorDetails errors;
+                Assert.True(manager.SaveSettingsToDataFolder(data.Path, manager.LoadSettingsFromDataFolder(source), PolicyParts, out errors));
+
+                Assert.Equal(DestinationGroup, new Computers().GetComputerByName("LAPTOP07").GroupGuid);
+            }
+        }
+
+        [Fact]
         public void APolicyThatClashesByNameIsCreatedOverwrittenOrIgnoredAsChosen()
         {
             foreach (Action action in new[] { Action.Create, Action.Overwrite, Action.Ignore })

@@ -3,6 +3,7 @@ using System.Xml;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 using General;
 using GfiLogging;
@@ -1638,8 +1639,9 @@ namespace CymeVio
                 List<string> tempPolList = new List<string>();
                 List<string> newSettingsPolicyGuids = new List<string>();
 
-                // combine important settings
-                foreach (XMLFileInfo xmlInfo in settings600.XmlFiles)
+                // combine important settings; the computer groups go first, so that the computers
+                // read after them take the destination's guid of a group of the same name
+                foreach (XMLFileInfo xmlInfo in settings600.XmlFiles.OrderBy(xmlFile => xmlFile.RelativeName != "toolcfg_computergroups.xml"))
                 {
                     // Advanced
                     if (xmlInfo.RelativeName == "toolcfg_advancedsettings.xml")
