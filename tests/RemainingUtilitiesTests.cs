@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using CymeVio;
+using CymeVio.DeploymentHistory;
+using CymeVio.Settings;
 using Xunit;
 
 namespace Security.Tests
@@ -40,6 +42,69 @@ namespace Security.Tests
             SecondThreadGetsTheLockOnlyAfterRelease(mutex => mutex.WaitOne());
             SecondThreadGetsTheLockOnlyAfterRelease(mutex => mutex.WaitOne("tag"));
             SecondThreadGetsTheLockOnlyAfterRelease(mutex => mutex.WaitOne(5000));
+        }
+
+        // A thread that ends while it holds the named lock leaves it abandoned.
+        private static void Abandon(string name)
+        {
+            Thread owner = new Thread(() => new Mutex(false, name).WaitOne());
+            owner.Start();
+            owner.Join();
+        }
+
+        private static bool FreeForAnotherThread(string name)
+        {
+            bool got = false;
+            Thread other = new Thread(() =>
+            {
+                using (Mutex mutex = new Mutex(false, name))
+                {
+                    try { got = mutex.WaitOne(0); } catch (AbandonedMutexException) { got = true; }
+                    if (got)
+                        mutex.ReleaseMutex();
+                }
+            });
+            other.Start();
+            other.Join();
+            return got;
+        }
+
+        [Fact]
+        public void AnAbandonedLockIsHeldOnceAndAnExpiredWaitIsReported()
+        {
+            using (new DataFolder())
+            {
+                string name = "Global\\cymevio-test-" + Guid.NewGuid().ToString("N");
+                Abandon(name);
+                MutexClass mutex = new MutexClass(name);
+                mutex.WaitOne();
+                mutex.ReleaseMutex();
+                Assert.True(FreeForAnotherThread(name));
+
+                // The classes that take their named lock in their constructor release it again.
+                var constructors = new Dictionary<string, System.Action>
+                {
+                    { "Global\\ESEC4_Crmi_AutoProtectSettings", () => new AutoProtectSettings() },
+                    { "Global\\CYMEVIO_Scan", () => new Scan() },
+                    { "Global\\CYMEVIO_DetectedComputers", () => new DetectedComputers() },
+                    { "Global\\ESEC_CRMI_Deployment", () => new Deployment() },
+                };
+                foreach (KeyValuePair<string, System.Action> constructor in constructors)
+                {
+                    Abandon(constructor.Key);
+                    constructor.Value();
+                    Assert.True(FreeForAnotherThread(constructor.Key), constructor.Key);
+                }
+
+                MutexClass first = new MutexClass(name);
+                first.WaitOne();
+                bool obtained = true;
+                Thread second = new Thread(() => obtained = new MutexClass(name).WaitOne(200));
+                second.Start();
+                second.Join();
+                first.ReleaseMutex();
+                Assert.False(obtained);
+            }
         }
 
         [Fact]

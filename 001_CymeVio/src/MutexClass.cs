@@ -57,7 +57,7 @@ namespace CymeVio
             // Mutex should not be held longer than 10 seconds. If this turns out to be the case,
             // a warning is logged, because it is likely we will exceed execution time
             // on the queue taking this long
-            if (!m_mutex.WaitOne(initialTimeOut, false))
+            if (!Wait(initialTimeOut))
             {
                 // Mutex seems to be in a deadlock, because other processes should not be waiting this long.
                 // Let the user know about this situation, because it will cause queue "explosion".
@@ -65,7 +65,7 @@ namespace CymeVio
                 LANDETROLog.LogWarning("Waited for mutex {2} for {0} seconds. Tag of the mutex owner: {1}", initialTimeOut / 1000, 
                     m_mutexTag == "" ? "Unknown" : m_mutexTag, m_mutexName);
                 // Try waiting indefinitely
-                m_mutex.WaitOne();
+                Wait(Timeout.Infinite);
                 LANDETROLog.LogInfo("Obtained mutex.");
             }
 
@@ -80,7 +80,7 @@ namespace CymeVio
         /// <param name="tag"></param>
         public void WaitOne(string tag)
         {
-            if (!m_mutex.WaitOne(initialTimeOut, false))
+            if (!Wait(initialTimeOut))
             {
                 // Mutex seems to be in a deadlock, because other processes should not be waiting this long.
                 // Let the user know about this situation, because it will cause queue "explosion".
@@ -88,25 +88,28 @@ namespace CymeVio
                 LANDETROLog.LogWarning("Waited for mutex {2} for {0} seconds. Tag of the mutex owner: {1}", initialTimeOut / 1000,
                     m_mutexTag == "" ? "Unknown" : m_mutexTag, m_mutexName);
                 // Try waiting indefinitely
-                m_mutex.WaitOne();
+                Wait(Timeout.Infinite);
                 LANDETROLog.LogInfo("Obtained mutex.");
             }
             // Set the new tag
             m_mutexTag = tag;
         }
 
-        public void WaitOne(int timeout)
+        /// <summary>
+        /// Returns false when the timeout passed before the mutex was obtained.
+        /// </summary>
+        public bool WaitOne(int timeout)
         {
             bool ok = false;
             // If the timeout is longer than initialTimeOut, wait twice, so we don't
             // print out a longer-than-initialTimeOut message to the service log.
             if (timeout > initialTimeOut)
             {
-                ok = m_mutex.WaitOne(initialTimeOut, false);
+                ok = Wait(initialTimeOut);
             }
             else
             {
-                ok = m_mutex.WaitOne(timeout, false);
+                ok = Wait(timeout);
             }
 
             if (!ok)
@@ -119,13 +122,29 @@ namespace CymeVio
                 // Wait the rest of the timeout
                 if (timeout > initialTimeOut)
                 {
-                    m_mutex.WaitOne(timeout - initialTimeOut, false);
+                    ok = Wait(timeout - initialTimeOut);
                 }
-                LANDETROLog.LogInfo("Obtained mutex.");
+                if (ok) LANDETROLog.LogInfo("Obtained mutex.");
             }
 
             // Reset the previously held tag, because we always want to set a tag when we WaitOne.
             m_mutexTag = "";
+            return ok;
+        }
+
+        // A wait that finds the mutex abandoned by a thread or process that ended while holding it
+        // has obtained the mutex all the same: it is held once, and one ReleaseMutex frees it.
+        private bool Wait(int timeout)
+        {
+            try
+            {
+                return m_mutex.WaitOne(timeout, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                LANDETROLog.LogWarning("Mutex {0} was abandoned by its previous owner; it is now held by this thread.", m_mutexName);
+                return true;
+            }
         }
 
         /// <summary>
