@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using CymeVio.DeploymentHistory;
 using Xunit;
 
@@ -84,6 +85,42 @@ namespace Security.Tests
                 File.Delete(data.File("deployment.xml"));
                 Assert.True(new Deployment().InsertEntry(Entry("PC2", StatusType.None, DeploymentType.Install)));
                 Assert.Equal(new[] { "PC2" }, Computers(new Deployment()));
+            }
+        }
+
+        [Fact]
+        public void AnInsertKeepsWhatOthersWroteAndWaitsForTheNamedLockOutsideItsOwnLock()
+        {
+            using (DataFolder data = new DataFolder())
+            {
+                Deployment first = new Deployment();
+                Deployment second = new Deployment();
+                Assert.True(first.InsertEntry(Entry("PC1", StatusType.None, DeploymentType.Install)));
+                Touch(data);
+                Assert.True(second.InsertEntry(Entry("PC2", StatusType.None, DeploymentType.Install)));
+                Assert.Equal(new[] { "PC1", "PC2" }, Computers(new Deployment()));
+
+                // One thread holds the named lock, as the class's other methods do, while another
+                // thread inserts; the holder then deletes through the class and lets go.
+                ManualResetEventSlim held = new ManualResetEventSlim();
+                Thread holder = new Thread(() =>
+                {
+                    using (Mutex named = new Mutex(false, @"Global\ESEC_CRMI_Deployment"))
+                    {
+                        named.WaitOne();
+                        held.Set();
+                        Thread.Sleep(300);
+                        first.DeleteAllEntries();
+                        named.ReleaseMutex();
+                    }
+                }) { IsBackground = true };
+                Thread inserter = new Thread(() => second.InsertEntry(Entry("PC3", StatusType.None, DeploymentType.Install))) { IsBackground = true };
+                holder.Start();
+                held.Wait();
+                inserter.Start();
+                Assert.True(holder.Join(5000));
+                Assert.True(inserter.Join(5000));
+                Assert.Equal(new[] { "PC3" }, Computers(new Deployment()));
             }
         }
     }

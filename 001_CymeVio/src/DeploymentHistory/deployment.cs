@@ -226,26 +226,26 @@ namespace CymeVio.DeploymentHistory
                     return false;
                 }
 
-                //get the mutex
+                //get the mutex (outside the lock, which its holder takes to set its flag)
+                try
+                {
+                    mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    mutex.CloseMutex();//close the handle
+                    mutex = new MutexClass(mutexName); //create a new object
+                    mutex.WaitOne();//Get the mutex
+                }
                 lock (mutexLockObject)
                 {
-                    try
-                    {
-                        mutex.WaitOne();
-                    }
-                    catch (AbandonedMutexException)
-                    {
-                        mutex.CloseMutex();//close the handle
-                        mutex = new MutexClass(mutexName); //create a new object
-                        mutex.WaitOne();//Get the mutex
-                    }
-                    lock (mutexLockObject)
-                    {
-                        m_havingMutex = true;
-                    }
-                    weGotTheMutex = true;
+                    m_havingMutex = true;
                 }
-            
+                weGotTheMutex = true;
+
+                // take in what other writers have added since the last read
+                if (m_lastRead < new FileInfo(Config.DeploymentXml).LastWriteTime.ToOADate())
+                    UpdateList();
 
                 if (InsertSingleEntry(entry))
                 {
@@ -516,6 +516,8 @@ namespace CymeVio.DeploymentHistory
                     m_havingMutex = true;
                 }
                 weGotTheMutex = true;
+                if (m_lastRead < new FileInfo(Config.DeploymentXml).LastWriteTime.ToOADate())
+                    UpdateList();
 
                 XmlNode deploymentNode = m_xmlDoc.SelectSingleNode("ESECConfiguration");
                 XmlNodeList deploymentNodes = deploymentNode.SelectNodes("Deployment");
