@@ -119,7 +119,7 @@ namespace Security.Tests
         [Fact]
         public void NotificationsAreAddedWalkedAndDeleted()
         {
-            using (new DataFolder())
+            using (DataFolder data = new DataFolder())
             {
                 NotifyMsgs msgs = new NotifyMsgs();
                 Assert.Null(msgs.GetFirstMsg().MessageId);
@@ -155,6 +155,15 @@ namespace Security.Tests
                 msgs.AddNewMessage(added);
                 msgs.DeleteAllMessages();
                 Assert.Null(new NotifyMsgs().GetFirstMsg().MessageId);
+
+                // An add keeps what another instance added since this one read the file.
+                NotifyMsgs late = new NotifyMsgs();
+                msgs.AddNewMessage(new ErrorMessage("E_service", MessageType.Information, "8"));
+                File.SetLastWriteTime(data.File("notify.xml"), DateTime.Now.AddMinutes(1));
+                late.AddNewMessage(new ErrorMessage("E_service", MessageType.Information, "9"));
+                NotifyMsgs all = new NotifyMsgs();
+                Assert.Equal("8", all.GetFirstMsg().MessageId);
+                Assert.Equal("9", all.GetNextMsg().MessageId);
             }
         }
 

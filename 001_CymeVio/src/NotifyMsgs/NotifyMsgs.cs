@@ -240,7 +240,8 @@ namespace CymeVio.NotifyMsgs
 					mutex.WaitOne();
 					havingMutex = true;
 				}
-
+				// Take in what other processes have written since the last read
+				Reload();
 
 				XmlElement tempNode = xmlDoc.CreateElement("Message");
 				XmlAttribute tempAttribute;
@@ -415,6 +416,7 @@ namespace CymeVio.NotifyMsgs
 					mutex.WaitOne();
 					havingMutex = true;
 				}
+				Reload();
 					
 				XmlNode rootN = xmlDoc.SelectSingleNode(rootNode);
 				XmlNodeList aList = rootN.SelectNodes("Message");
