@@ -713,7 +713,7 @@ namespace CymeVio
                 List<Computer> localCopy;
                 lock (listLockObject)
                 {
-                    localCopy = m_computers;
+                    localCopy = new List<Computer>(m_computers);
                 }
                 int err = l_serializer.Serialize(localCopy, Config.ComputersXml + "_temp");
                 if (err == 1)

@@ -132,7 +132,7 @@ namespace CymeVio
                 serializer = new Serializer();
 
                 List<AgentLogsEntry> agentLogs;
-                lock (listLockObject) { agentLogs = this.agentLogs; }
+                lock (listLockObject) { agentLogs = new List<AgentLogsEntry>(this.agentLogs); }
 
                 int retCode;
                 retCode = serializer.Serialize(agentLogs, Config.MsgStorageXml + "_temp");
