@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using CymeVio;
 using Xunit;
 
@@ -149,6 +150,19 @@ namespace Security.Tests
                 Assert.True(computers.FixPolicyGuids());
                 Assert.Equal(Policy, computers.GetComputerByGuid(Laptop).PolicyGuid);
                 computers.Cancel();
+            }
+        }
+
+        [Fact]
+        public void ACorruptFileIsRecoveredFromTheTempFile()
+        {
+            using (DataFolder data = new DataFolder())
+            {
+                File.Copy(data.File("toolcfg_computers.xml"), data.File("toolcfg_computers.xml_temp"));
+                File.WriteAllText(data.File("toolcfg_computers.xml"), "<ArrayOfComputer");
+                Assert.Equal("WORKSTATION01", new Computers().GetComputerByGuid(Ws01).ComputerName);
+                Assert.Equal(1, new Computers().GetComputerCount());
+                Assert.False(File.Exists(data.File("toolcfg_computers.xml_temp")));
             }
         }
     }

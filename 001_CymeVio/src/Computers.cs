@@ -825,6 +825,8 @@ namespace CymeVio
 								this.FillHashTables();
 							}
 							GfiLogging.GFILog.LogInfo("Computer list / hash tables updated, computers count: {0}", computers.Count.ToString());
+							if (System.IO.File.Exists(Config.ComputersXml))
+								System.IO.File.Delete(Config.ComputersXml);
 							System.IO.File.Move(Config.ComputersXml + "_temp", Config.ComputersXml);
 							GfiLogging.GFILog.LogInfo("Computers xml file successfuly overwritten with temp file.");
 						}
