@@ -56,6 +56,8 @@ namespace Security.Tests
                 again.Begin();
                 again.RemoveComputer(Server);
                 again.Cancel();
+                again.Begin();
+                again.Commit();
                 Assert.True(new Computers().ComputerNameExists("Server01"));
             }
         }

@@ -75,6 +75,10 @@ namespace Security.Tests
                 first.AddPolicy("Cancelled");
                 first.Cancel();
                 Assert.Equal("", new Policies().PolicyNameExists("Cancelled"));
+                // a later Begin and Commit save nothing of what was cancelled
+                first.Begin();
+                first.Commit();
+                Assert.Equal("", new Policies().PolicyNameExists("Cancelled"));
 
                 Policies reader = new Policies();
                 Thread.Sleep(50);

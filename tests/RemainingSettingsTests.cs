@@ -118,6 +118,8 @@ namespace Security.Tests
                 updates.Begin();
                 updates.SetProperty("LastCheck", "cancelled");
                 updates.Cancel();
+                updates.Begin();
+                updates.Commit();
                 Assert.Equal("2024-01-02 <10:00>", new Updates().GetProperty("LastCheck"));
 
                 // Begin reads the file again once another instance has committed to it.

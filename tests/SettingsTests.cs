@@ -319,6 +319,8 @@ namespace Security.Tests
                 misc.Begin();
                 misc.SetProperty("Interval", "5");
                 misc.Cancel();
+                misc.Begin();
+                misc.Commit();
 
                 Miscellaneous again = new Miscellaneous();
                 again.SetModule("Preferences");
@@ -410,6 +412,8 @@ namespace Security.Tests
                 doc.Load(data.File("scan.xml"));
                 Assert.Equal(stored, doc.SelectSingleNode("PRINODORConfiguration/Password").InnerText);
                 Assert.Equal("Idle", doc.SelectSingleNode("PRINODORConfiguration/ScanRequest").InnerText);
+                again.Begin();
+                again.Commit();
                 Assert.Equal("WORKSTATION01", new Scan().ScanTarget);
             }
         }

@@ -620,6 +620,9 @@ namespace CymeVio
             {
                 if(m_havingMutex)
                 {
+                    // drop the changes made since Begin
+                    m_lastRead = 0;
+                    ReloadWithoutMutex();
                     lock(mutexLockObject)
                     {
                         m_havingMutex = false;

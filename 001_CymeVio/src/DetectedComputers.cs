@@ -366,6 +366,8 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
+                        // drop the changes made since Begin
+                        Load();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }

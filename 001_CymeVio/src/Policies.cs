@@ -368,6 +368,8 @@ namespace CymeVio
 			{
 				if(m_havingMutex)
 				{
+					// drop the changes made since Begin
+					Load();
 					lock(mutexLockObject)
 					{
 						m_havingMutex = false;					
@@ -418,6 +420,7 @@ namespace CymeVio
 			{			
 				xmlDoc.Load(Config.PoliciesXml);
 				m_lastRead = System.DateTime.Now.ToOADate();			
+				policyNodes = xmlDoc.SelectNodes("ESECConfiguration/Policies/Policy");	// the current policy in the new load
 			}
 			catch(System.Exception e)
 			{

@@ -355,6 +355,8 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
+                        // drop the changes made since Begin
+                        UpdateList();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }

@@ -382,6 +382,8 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
+                        // drop the changes made since Begin
+                        Load();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -429,6 +431,7 @@ namespace CymeVio
             {
                 xmlDoc.Load(Config.ComputerGroupsXml);
                 m_lastRead = DateTime.Now.ToOADate();
+                groupNodes = xmlDoc.SelectNodes("ESECConfiguration/Groups/Group");	// the current group in the new load
             }
             catch (System.Exception exc)
             {

@@ -262,6 +262,8 @@ namespace CymeVio
             {
                 if (m_havingMutex)
                 {
+                    // drop the changes made since Begin
+                    Load();
                     lock (mutexLockObject)
                     {
                         m_havingMutex = false;

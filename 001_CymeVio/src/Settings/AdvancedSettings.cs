@@ -217,6 +217,8 @@ namespace CymeVio.Settings
                 {
                     if (m_havingMutex)
                     {
+                        // drop the changes made since Begin
+                        Load();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }

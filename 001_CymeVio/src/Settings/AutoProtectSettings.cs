@@ -154,6 +154,8 @@ namespace CymeVio.Settings
                 {
                     if (m_havingMutex)
                     {
+                        // drop the changes made since Begin
+                        Load();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }

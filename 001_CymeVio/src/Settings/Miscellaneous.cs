@@ -366,6 +366,8 @@ namespace CymeVio.Settings
 			{
 				if (m_havingMutex)
 				{
+					// drop the changes made since Begin
+					Load();
 					// release the lock
 					try
 					{

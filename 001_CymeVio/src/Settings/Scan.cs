@@ -264,6 +264,8 @@ namespace CymeVio.Settings
         {
           if (m_havingMutex == true)
           {
+            // drop the changes made since Begin
+            Load();
             Scan.mutex.ReleaseMutex();
             m_havingMutex = false;
           }
