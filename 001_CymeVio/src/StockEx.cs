@@ -174,6 +174,11 @@ namespace CymeVio
       int decryptedByteCount = cryptoStream.Read(plainTextBytes,
                                                  0,
                                                  plainTextBytes.Length);
+      // A read may return only part of the data: read on until the stream ends.
+      for (int read = decryptedByteCount; read > 0; decryptedByteCount += read)
+        read = cryptoStream.Read(plainTextBytes,
+                                 decryptedByteCount,
+                                 plainTextBytes.Length - decryptedByteCount);
 
       // Close both streams.
       memoryStream.Close();
