@@ -236,6 +236,21 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ACurrentDatabaseIsAcceptedInTheDigitOnlyVersionFormToo()
+        {
+            Create(name, "420");
+            Create(name + "Bkp", "4.2");
+            Store("olddb", "oldpass");
+
+            ModalDialogs dialogs = Change(name, password, DialogResult.OK);
+
+            Assert.Equal(0, dialogs.Pending);
+            Assert.Equal(Steps(stopped, "MainDatabase/CheckDatabaseExists", "MainDatabase/DatabaseExistCorrect",
+                "BackupDatabase/CheckDatabaseExists", "BackupDatabase/DatabaseExistCorrect", started), steps);
+            Assert.Equal(server + " " + name + " " + user + " " + password, Stored());
+        }
+
+        [Fact]
         public void AnotherVersionLeadsToAFreeAlternativeNameWhenTheUserAgrees()
         {
             Create(name, "200");

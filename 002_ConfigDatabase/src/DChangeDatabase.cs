@@ -243,9 +243,9 @@ namespace ConfigDatabase
                     {
                         databaseVersion = maintDatabaseVersion;
 
-                        // Version "4.2" is the only one accepted as current; any other version is
-                        // reported as a previous version.
-                        if (maintDatabaseVersion == "4.2")
+                        // Version 4.2, written "4.2" or in the digit-only form "420" (as "300" is), is the
+                        // only one accepted as current; any other version is reported as a previous version.
+                        if (maintDatabaseVersion == "4.2" || maintDatabaseVersion == "420")
                         {
                             backgroundWorkerChangeDatabase.ReportProgress(40, new StatusNotification(Properties.Resources.ChangeDBDatabaseExistCorrect, StatusType.Complete, isBackup));
                             result = true;
