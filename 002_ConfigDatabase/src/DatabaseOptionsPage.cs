@@ -78,10 +78,11 @@ namespace ConfigDatabase
         private void taskPadItemChangeDatabase_Clicked()
         {
             // A fresh dialog is built on every call and given this page's Framework before it is
-            // shown modally, owned by the page.
+            // shown modally, owned by the page, and disposed once closed.
             ChangeDBProperty pbProp = new ChangeDBProperty();
             pbProp.Framework = this.Framework;
             pbProp.ShowDialog(this);
+            pbProp.Dispose();
 
         }
 

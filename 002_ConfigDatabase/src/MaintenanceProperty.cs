@@ -106,7 +106,7 @@ namespace ConfigDatabase
             }
 
             string sUnits = dbSettings.GetProperty("MaintenanceIntervalUnits");
-            if ((sPeriod != "") && (IsNumeric(sUnits)))
+            if ((sUnits != "") && (IsNumeric(sUnits)))
             {
                 try
                 {
