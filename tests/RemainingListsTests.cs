@@ -190,6 +190,12 @@ namespace Security.Tests
                 Assert.Equal("card numbers", loaded.Description);
                 Assert.Equal(ContentTemplates.TemplateType.Dictionary, loaded.Type);
                 Assert.Equal("visa\nmastercard", loaded.Value);
+
+                // A template that cannot be written leaves the file as it was.
+                ContentTemplates.Templates.Add(new ContentTemplates.Template { Id = Guid.NewGuid() });
+                ContentTemplates.Save();
+                ContentTemplates.Load();
+                Assert.Equal("Cards", Assert.Single(ContentTemplates.Templates).Name);
             }
         }
 

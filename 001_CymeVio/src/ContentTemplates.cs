@@ -59,23 +59,25 @@ namespace CymeVio
 
         public static void Save()
         {
-            if (Templates.IsNullOrEmpty()) { return; }
+            // An empty list is written too, so that deleted templates stay deleted.
+            if (Templates == null) { return; }
 
             try
             {
+                // The document is built before the file is opened, which empties it.
+                var xDoc = new XDocument(
+                    new XDeclaration("1.0","UTF-8","yes"),
+                    new XElement("Templates",
+                        Templates.Select(template => 
+                            new XElement("Template",
+                                new XAttribute("id", template.Id),
+                                new XAttribute("name", template.Name),
+                                new XAttribute("description", template.Description),
+                                new XAttribute("type", template.Type),
+                                new XCData(template.Value)))));
+
                 using (var stream = new FileStream(Config.ContentTemplatesXml, FileMode.Create, FileAccess.Write))
                 {
-                    var xDoc = new XDocument(
-                        new XDeclaration("1.0","UTF-8","yes"),
-                        new XElement("Templates",
-                            Templates.Select(template => 
-                                new XElement("Template",
-                                    new XAttribute("id", template.Id),
-                                    new XAttribute("name", template.Name),
-                                    new XAttribute("description", template.Description),
-                                    new XAttribute("type", template.Type),
-                                    new XCData(template.Value)))));
- 
                     xDoc.Save(stream);
                     stream.Flush();
                 }
