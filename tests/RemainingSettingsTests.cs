@@ -73,6 +73,11 @@ namespace Security.Tests
                 again.Reload();
                 Assert.True(again.Templates.MoveToTemplateByName("default"));
                 Assert.Equal("Alert on %computer%\nline two", again.Templates.GetTemplateProperty("text"));
+
+                // A save that cannot write the file says so.
+                File.Delete(again.GetXMLPath());
+                Directory.CreateDirectory(again.GetXMLPath());
+                Assert.Equal(-1, again.SaveUpdates());
             }
         }
 

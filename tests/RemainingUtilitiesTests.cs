@@ -151,6 +151,7 @@ namespace Security.Tests
 
             Assert.Equal(12.5, Utils.SafeConvertToDouble("12.5"));
             Assert.Equal(12.5, Utils.SafeConvertToDouble("12,5"));
+            Assert.Equal(-12.5, Utils.SafeConvertToDouble("-12,5"));
             Assert.Equal(0, Utils.SafeConvertToDouble(""));
             Assert.Equal(0, Utils.SafeConvertToDouble("x"));
         }

@@ -92,7 +92,7 @@ namespace CymeVio
             }
         }
 
-        // saves any updates to the xml file.
+        // saves any updates to the xml file; returns 0, or -1 when the file could not be written.
         public long SaveUpdates()
         {
             try
@@ -103,7 +103,7 @@ namespace CymeVio
             catch (System.Exception e)
             {
                 LandetroLogging.LANDETROLog.LogError("Exception caught: " + e.Message);
-                return 0;
+                return -1;
             }        
         }
 

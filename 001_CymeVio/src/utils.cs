@@ -166,7 +166,12 @@ namespace CymeVio
 
                 for (int i = 0; i < strDouble.Length; i++)
                 {
-                    if (!strDbValid.Contains(strDouble[i].ToString()))
+                    if (i == 0 && strDouble[i] == '-')
+                    {
+                        //a leading minus sign - keep it
+                        strValid += "-";
+                    }
+                    else if (!strDbValid.Contains(strDouble[i].ToString()))
                     {
                         //it's possible that we have a decimal separator in the middle of our string
                         if (decimalSeparatorUsed == false) strValid += ".";
