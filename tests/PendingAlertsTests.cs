@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using CymeVio;
@@ -71,7 +73,7 @@ namespace Security.Tests
         [Fact]
         public void ACallersLockHoldsAcrossCallsUntilItsReleaseMutex()
         {
-            using (new DataFolder())
+            using (DataFolder data = new DataFolder())
             {
                 PendingAlerts alerts = new PendingAlerts();
                 alerts.WaitOne();
@@ -81,6 +83,17 @@ namespace Security.Tests
                 Assert.Equal(1, alerts.Save());
                 alerts.ReleaseMutex();
                 Assert.True(FreeForAnotherThread());
+
+                // Under the lock, a save keeps what another instance saved since this one read the file.
+                PendingAlerts late = new PendingAlerts();
+                alerts.AddUser("bob");
+                alerts.Save();
+                File.SetLastWriteTime(data.File("alerts.xml"), DateTime.Now.AddMinutes(1));
+                late.WaitOne();
+                Assert.Equal(1, late.AddUser("carol"));
+                Assert.Equal(1, late.Save());
+                late.ReleaseMutex();
+                Assert.Equal(3, new PendingAlerts().UsersCount);
             }
         }
     }

@@ -14,6 +14,7 @@ namespace CymeVio
 		private int eventIndex;
 		private static MutexClass mutex;
 		private bool havingMutex;
+		private double lastRead;
 		public long UsersCount
 		{
 			get
@@ -94,6 +95,13 @@ namespace CymeVio
 		{
 			// The calls below enter the mutex again (it is re-entrant) and release only their own entry.
 			PendingAlerts.mutex.WaitOne();
+			// Holding the lock, take in what others have saved since this instance read the file,
+			// so that a Save under the lock does not write over it.
+			if (this.lastRead < new System.IO.FileInfo(Config.AlertsXml).LastWriteTime.ToOADate())
+			{
+				this.m_xmlDoc.Load(Config.AlertsXml);
+				this.lastRead = DateTime.Now.ToOADate();
+			}
 		}
 		public void ReleaseMutex()
 		{
@@ -113,12 +121,18 @@ namespace CymeVio
 				PendingAlerts.mutex.WaitOne();
 				this.havingMutex = true;
 				this.m_xmlDoc.Load(Config.AlertsXml);
+				this.lastRead = DateTime.Now.ToOADate();
 				PendingAlerts.mutex.ReleaseMutex();
 				this.havingMutex = false;
 			}
 			catch (Exception ex)
 			{
 				GFILog.LogEntry(GFILogType.Error, "Internal error occurred: " + ex.Message, new object[0]);
+				if (this.havingMutex)
+				{
+					PendingAlerts.mutex.ReleaseMutex();
+					this.havingMutex = false;
+				}
 			}
 		}
 		private static string XPathLiteral(string value)
@@ -725,6 +739,7 @@ namespace CymeVio
 					this.havingMutex = true;
 				}
 				this.m_xmlDoc.Save(Config.AlertsXml);
+				this.lastRead = DateTime.Now.ToOADate();
 				result = 1;
 			}
 			catch (Exception ex)
