@@ -435,6 +435,14 @@ namespace Security.Tests
                 Assert.Equal(Scan.AreaType.CurrentDomain, area.type);
                 Assert.Equal(Scan.AreaAction.Include, area.action);
                 Assert.Equal("lab", area.param);
+
+                // Without a file the settings start from their initial values and are saved.
+                File.Delete(data.File("scan.xml"));
+                scan = new Scan();
+                scan.Begin();
+                scan.ScanTarget = "first run";
+                scan.Commit();
+                Assert.Equal("first run", new Scan().ScanTarget);
             }
         }
 

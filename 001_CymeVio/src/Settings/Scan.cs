@@ -163,6 +163,8 @@ namespace CymeVio.Settings
       catch (Exception ex)
       {
         GFILog.LogEntry(GFILogType.Error, "Unable to load xml: " + ex.Message);
+        // Without a file the settings start from their initial values
+        ParseData();
       }
     }
 
@@ -313,6 +315,8 @@ namespace CymeVio.Settings
 
 
       ScanArea = new List<AreaDefinition>();
+      if (mainNode == null)
+        return;
 
       // Use Other Credentials //
 
