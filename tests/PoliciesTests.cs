@@ -12,12 +12,12 @@ namespace Security.Tests
         [Fact]
         public void AddedPolicyIsReadBackByANewInstance()
         {
-            using (new DataFolder())
+            using (DataFolder data = new DataFolder())
             {
                 Policies policies = new Policies();
                 policies.Begin();
                 Assert.Equal(1, policies.AddPolicy("Servers"));
-                policies.Commit();
+                Assert.True(policies.Commit());
 
                 Policies again = new Policies();
                 string guid = again.PolicyNameExists("Servers");
@@ -26,6 +26,13 @@ namespace Security.Tests
                 Assert.Equal("General control", again.PolicyIdExists(GeneralGuid));
                 Assert.Equal("", again.PolicyNameExists("Nobody"));
                 Assert.Equal("", again.PolicyIdExists("0"));
+
+                // A commit that cannot write the file says so.
+                policies.Begin();
+                policies.AddPolicy("Lost");
+                File.Delete(data.File("toolcfg_policies.xml"));
+                Directory.CreateDirectory(data.File("toolcfg_policies.xml"));
+                Assert.False(policies.Commit());
             }
         }
 

@@ -320,9 +320,11 @@ namespace CymeVio
 			}
 		}
 		
-		public void Commit()
+		/// Saves the changes and releases the lock; returns false when nothing was saved
+		public bool Commit()
 		{
 			bool fatalError=false;
+			bool saved=false;
 			
 			try
 			{
@@ -330,7 +332,7 @@ namespace CymeVio
 				{
 					if(m_havingMutex)
 					{
-						Save();
+						saved = Save();
 						mutex.ReleaseMutex();
 						m_havingMutex = false;
 					}			
@@ -357,6 +359,7 @@ namespace CymeVio
 					}
 				}
 			}
+			return saved;
 		}
 		
 		public void Cancel()
@@ -429,16 +432,18 @@ namespace CymeVio
 			}
 		}
 		
-		private void Save()
+		private bool Save()
 		{
 			try
 			{
 				xmlDoc.Save(Config.PoliciesXml);
+				return true;
 			}
 			catch(System.Exception e)
 			{
 				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
 						            "Error while saving xml: " + e.Message);
+				return false;
 			}
 		}
 		
