@@ -321,8 +321,9 @@ namespace CymeVio
             }
             
         }
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             bool error = false;
 
             try
@@ -331,7 +332,7 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
-                        Save();
+                        saved = Save();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -356,6 +357,7 @@ namespace CymeVio
                     }
                 }
             }
+            return saved;
         }
         public void Cancel()
         {

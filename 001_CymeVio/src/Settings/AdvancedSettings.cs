@@ -167,8 +167,9 @@ namespace CymeVio.Settings
         /// <summary>
         /// Saves the settings and releases the lock
         /// </summary>
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             bool returnFalse = false;
             try
             {
@@ -176,7 +177,7 @@ namespace CymeVio.Settings
                 {
                     if (m_havingMutex)
                     {
-                        Save();
+                        saved = Save();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -203,6 +204,7 @@ namespace CymeVio.Settings
                     }
                 }
             }
+            return saved;
         }
 
         /// <summary>

@@ -107,8 +107,9 @@ namespace CymeVio.Settings
             }
         }
 
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             bool returnFalse = false;
             try
             {
@@ -116,7 +117,7 @@ namespace CymeVio.Settings
                 {
                     if (m_havingMutex)
                     {
-                        Save();
+                        saved = Save();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -143,6 +144,7 @@ namespace CymeVio.Settings
                     }
                 }
             }
+            return saved;
         }
 
         public void Cancel()

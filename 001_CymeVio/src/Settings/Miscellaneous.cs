@@ -292,8 +292,9 @@ namespace CymeVio.Settings
 		/// <summary>
 		/// This functions completes the modification process of the preferences xml
 		/// </summary>
-		public void Commit()
+		public bool Commit()
 		{
+			bool saved = false;
 			bool needReleaseMutex = false;
 			bool bAcquiredLock = false;
 
@@ -305,7 +306,7 @@ namespace CymeVio.Settings
 					System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 					if (m_havingMutex)
 					{
-						Save();							
+						saved = Save();							
 						mutex.ReleaseMutex();
 						m_havingMutex = false;
 					}
@@ -350,6 +351,7 @@ namespace CymeVio.Settings
 
 			}
 
+			return saved;
 		}
 
 

@@ -224,10 +224,11 @@ namespace CymeVio.Settings
     }
 
     /// <summary>
-    /// Save data and release the lock
+    /// Save data and release the lock; false when the data could not be saved
     /// </summary>
-    public void Commit()
+    public bool Commit()
     {
+      bool saved = false;
       try
       {
         lock (Scan.mutexLockObject)
@@ -235,7 +236,7 @@ namespace CymeVio.Settings
           if (m_havingMutex == true)
           {
             // Save //
-            Save();
+            saved = Save();
 
             Scan.mutex.ReleaseMutex();
             m_havingMutex = false;
@@ -255,6 +256,7 @@ namespace CymeVio.Settings
           }
         }      
       }
+      return saved;
     }
 
     public void Cancel()
