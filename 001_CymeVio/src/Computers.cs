@@ -573,8 +573,9 @@ namespace CymeVio
             }
         }
 
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             bool released = false;
             try
             {
@@ -582,7 +583,7 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
-                        SaveXml();
+                        saved = SaveXml();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                         GfiLogging.GFILog.LogInfo("Commit: mutex released.");
@@ -609,6 +610,7 @@ namespace CymeVio
                     }
                 }
             }
+            return saved;
         }
 
         public void Cancel()
@@ -708,7 +710,7 @@ namespace CymeVio
             }
         }
 
-        private void SaveXml()
+        private bool SaveXml()
         {
             try
             {
@@ -728,10 +730,12 @@ namespace CymeVio
                     }
                     System.IO.File.Move(Config.ComputersXml + "_temp", Config.ComputersXml);
                 }
+                return err == 1;
             }
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error, "Error while saving xml: " + ex.Message);
+                return false;
             }
         }
 

@@ -343,15 +343,16 @@ namespace CymeVio
         /// <summary>
         /// Saves into file and releases mutex
         /// </summary>
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             try
             {
                 lock (mutexLockObject)
                 {
                     if (m_havingMutex)
                     {
-                        Save();
+                        saved = Save();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -369,6 +370,7 @@ namespace CymeVio
                     }
                 }
             }
+            return saved;
         } // Commit
 
         /// <summary>
@@ -442,15 +444,17 @@ namespace CymeVio
         /// <summary>
         /// Saves the xml file to disk
         /// </summary>
-        private void Save()
+        private bool Save()
         {
             try
             {
                 xmlDoc.Save(Config.ComputerGroupsXml);
+                return true;
             }
             catch (System.Exception exc)
             {
                 LANDETROLog.LogEntry(LANDETROLogType.Error, "Error while saving xml: " + exc.Message);
+                return false;
             }
         } // Save
     

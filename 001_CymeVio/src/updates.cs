@@ -164,15 +164,17 @@ namespace CymeVio
         //***********************************************************************
         // Saves an XML file
         //***********************************************************************
-        private void Save()
+        private bool Save()
         {
             try
             {
                 m_xmlDoc.Save(Config.UpdatesXml);
+                return true;
             }
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Information, "Error saving xml: " + ex.Message);
+                return false;
             }
         }
 
@@ -213,8 +215,9 @@ namespace CymeVio
         //******************************************************************************
         // Saves the actual states and enables other class to alter properties
         //******************************************************************************
-        public void Commit()
+        public bool Commit()
         {
+            bool saved = false;
             bool deleteMutex = false;
 
             try
@@ -223,7 +226,7 @@ namespace CymeVio
                 {
                     if (m_havingMutex)
                     {
-                        Save();
+                        saved = Save();
                         mutex.ReleaseMutex();
                         m_havingMutex = false;
                     }
@@ -248,6 +251,7 @@ namespace CymeVio
                     }
                 }
             }
+            return saved;
         }
 
         //******************************************************************************
