@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using GfiLogging;
 using System.Globalization;
@@ -64,7 +65,7 @@ namespace CymeVio.DeviceData
 
 
         /// <summary>
-        ///     Reloads the xml file and rebuilds the list of devices, optionally for a single vendor.
+        ///     Rebuilds the list of devices from the document, optionally for a single vendor.
         /// </summary>
         private void UpdateList(string vendorId)
         {
@@ -73,7 +74,6 @@ namespace CymeVio.DeviceData
                 XmlNodeList devices;
                 DeviceEntry dev;
 
-                m_xmlDoc.Load(Config.DevicesXml);
                 m_devicesList.Clear();
                 m_deviceIndex = 0;
                 devices = m_xmlDoc.SelectNodes("ESECConfiguration/Devices/Device");
@@ -372,7 +372,7 @@ namespace CymeVio.DeviceData
                 nodeDevice.Attributes["originalDeviceID"].Value = device.OriginalDeviceId;
 
                 XmlNodeList portElems = nodeDevice.SelectNodes("Port");
-                foreach (XmlNode portElem in portElems)
+                foreach (XmlNode portElem in portElems.Cast<XmlNode>().ToList())
                 {
                     portElem.ParentNode.RemoveChild(portElem);
                 }
@@ -569,6 +569,7 @@ namespace CymeVio.DeviceData
                 theFileAccess = new FileInfo(Config.DevicesXml);
                 if (this.m_lastRead < theFileAccess.LastWriteTime.ToOADate())
                 {
+                    m_xmlDoc.Load(Config.DevicesXml);
                     UpdateList(vendorId);
                 }
             }
