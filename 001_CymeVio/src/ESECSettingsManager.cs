@@ -1236,6 +1236,7 @@ namespace CymeVio
                         if (versionAttribute != null)
                         {
                             versionAttribute.Value = "4.1";
+                            xmlInfo.XmlData = xmlDoc.OuterXml;
                         }
                     }
                 }
@@ -1267,6 +1268,7 @@ namespace CymeVio
                         if (versionAttribute != null)
                         {
                             versionAttribute.Value = "4.2";
+                            xmlInfo.XmlData = xmlDoc.OuterXml;
                         }
                     }
                 }
@@ -1298,6 +1300,7 @@ namespace CymeVio
                         if (versionAttribute != null)
                         {
                             versionAttribute.Value = "4.3";
+                            xmlInfo.XmlData = xmlDoc.OuterXml;
                         }
                     }
                 }
@@ -1329,6 +1332,7 @@ namespace CymeVio
                         if (versionAttribute != null)
                         {
                             versionAttribute.Value = "5.0";
+                            xmlInfo.XmlData = xmlDoc.OuterXml;
                         }
                     }
                 }
@@ -1360,6 +1364,7 @@ namespace CymeVio
                         if (versionAttribute != null)
                         {
                             versionAttribute.Value = "6.0";
+                            xmlInfo.XmlData = xmlDoc.OuterXml;
                         }
                     }
                 }
