@@ -420,6 +420,8 @@ namespace CymeVio
                     namenode.AppendChild(cdata);
                     m_xmlCurrentPropertyNode.AppendChild(namenode);
                 }
+                if (namenode.ChildNodes.Count == 0)	// an element left empty
+                    namenode.AppendChild(m_xmlDoc.CreateCDataSection(""));
                 namenode.ChildNodes[0].InnerText = val;
             }
             catch (Exception e)

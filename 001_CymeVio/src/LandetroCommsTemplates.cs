@@ -198,6 +198,8 @@ namespace CymeVio
                     namenode.AppendChild(cdata);
                     m_xmlCurrentTemplateNode.AppendChild(namenode);
                 }
+                if (namenode.ChildNodes.Count == 0)	// an element left empty
+                    namenode.AppendChild(m_xmlDoc.CreateCDataSection(""));
                 namenode.ChildNodes[0].InnerText = val;
             }
             catch (Exception e)

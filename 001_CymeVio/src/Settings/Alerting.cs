@@ -128,6 +128,8 @@ namespace CymeVio.Settings
                     rootNode.AppendChild(xmlNode);
                 }
 
+                if (xmlNode.ChildNodes.Count == 0)	// an element left empty
+                    xmlNode.AppendChild(m_xmlDoc.CreateCDataSection(""));
                 xmlNode.ChildNodes[0].InnerText = propertyValue;
             }
 
@@ -321,6 +323,8 @@ namespace CymeVio.Settings
                     mailSeverNodes[m_nIndexOfMailServer].AppendChild(xmlNode);
                 }
 
+                if (xmlNode.ChildNodes.Count == 0)	// an element left empty
+                    xmlNode.AppendChild(m_xmlDoc.CreateCDataSection(""));
                 xmlNode.ChildNodes[0].InnerText = strValue;
             }
 
