@@ -59,7 +59,7 @@ namespace CymeVio
             {
                 if (m_xmlCurrentOptionNode == null)
                     return false;
-                m_xmlCurrentOptionNode = m_xmlCurrentOptionNode.NextSibling;
+                m_xmlCurrentOptionNode = m_xmlCurrentOptionNode.SelectSingleNode("following-sibling::option[1]");	// passes over comments
                 if (m_xmlCurrentOptionNode == null)
                     return false;
               

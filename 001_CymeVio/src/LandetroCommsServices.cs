@@ -105,7 +105,7 @@ namespace CymeVio
                 if (m_xmlCurrentServiceNode == null)
                     return false;
                 m_xmlCurrentServiceNode = 
-                    m_xmlCurrentServiceNode.NextSibling;
+                    m_xmlCurrentServiceNode.SelectSingleNode("following-sibling::service[1]");	// passes over comments
                 if (m_xmlCurrentServiceNode == null)
                     return false;
               
@@ -263,7 +263,7 @@ namespace CymeVio
             {
                 if (m_xmlCurrentPropertyNode == null)
                     return false;
-                m_xmlCurrentPropertyNode = m_xmlCurrentPropertyNode.NextSibling;
+                m_xmlCurrentPropertyNode = m_xmlCurrentPropertyNode.SelectSingleNode("following-sibling::property[1]");	// passes over comments
                 if (m_xmlCurrentPropertyNode == null)
                     return false;
               

@@ -67,7 +67,7 @@ namespace CymeVio
                 if (m_xmlCurrentTemplateNode == null)
                     return false;
                 m_xmlCurrentTemplateNode = 
-                    m_xmlCurrentTemplateNode.NextSibling;
+                    m_xmlCurrentTemplateNode.SelectSingleNode("following-sibling::template[1]");	// passes over comments
                 if (m_xmlCurrentTemplateNode == null)
                     return false;
               
