@@ -171,7 +171,7 @@ namespace CymeVio
       {
         for (int i = 0; i < ColumnCount(); i++)
         {
-          if (columnNodes[i].Attributes["id"].Value == columnId)
+          if (columnNodes[i].Attributes["id"]?.Value == columnId)
           {
             m_indexOfColumnNodes = i;
             return true;
@@ -287,7 +287,7 @@ namespace CymeVio
       {
         for (int i = 0; i < PanelCount(); i++)
         {
-          if (panelNodes[i].Attributes["id"].Value == panelId)
+          if (panelNodes[i].Attributes["id"]?.Value == panelId)
           {
             m_indexOfPanelNodes = i;
             return true;
