@@ -91,8 +91,8 @@ namespace CymeVio
         {
             try
             {
-                string s = "gficomms/templates/template[@name=\"" + 
-                    templateName + "\"]";
+                string s = "gficomms/templates/template[@name=" + 
+                    ComputerGroups.XPathLiteral(templateName) + "]";
                 m_xmlCurrentTemplateNode = m_xmlDoc.SelectSingleNode(s);
                 if (m_xmlCurrentTemplateNode == null)
                     return false;

@@ -102,7 +102,7 @@ namespace CymeVio
 		{	
 			try
 			{
-				System.Xml.XmlNode node = xmlDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=\"" + policyName + "\"]");
+				System.Xml.XmlNode node = xmlDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=" + ComputerGroups.XPathLiteral(policyName) + "]");
 				if(node == null)
 					return "";
 				
@@ -173,7 +173,7 @@ namespace CymeVio
 		{
 			try
 			{				
-				System.Xml.XmlNode node = xmlDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=\"" + policyName + "\"]");
+				System.Xml.XmlNode node = xmlDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=" + ComputerGroups.XPathLiteral(policyName) + "]");
 				string guid = node.Attributes["policyGUID"].Value.Replace("-","");
 				node.ParentNode.RemoveChild(node);
 				

@@ -74,7 +74,7 @@ namespace CymeVio
         /// </summary>
         /// <param name="value">Value to quote</param>
         /// <returns>The XPath literal</returns>
-        private static string XPathLiteral(string value)
+        internal static string XPathLiteral(string value)
         {
             if (value == null)
             {

@@ -250,11 +250,11 @@ namespace CymeVio.DeviceData
 
                 if (serial != "")
                 {
-                    device = m_xmlDoc.SelectSingleNode("ESECConfiguration/Devices/Device[@vendorID=\"" + vendorId + "\"][@originalDeviceID=\"" + originalId + "\"][@serial=\"" + serial + "\"]");
+                    device = m_xmlDoc.SelectSingleNode("ESECConfiguration/Devices/Device[@vendorID=" + ComputerGroups.XPathLiteral(vendorId) + "][@originalDeviceID=" + ComputerGroups.XPathLiteral(originalId) + "][@serial=" + ComputerGroups.XPathLiteral(serial) + "]");
                 }
                 else
                 {
-                    device = m_xmlDoc.SelectSingleNode("ESECConfiguration/Devices/Device[@vendorID=\"" + vendorId + "\"][@originalDeviceID=\"" + originalId + "\"]");
+                    device = m_xmlDoc.SelectSingleNode("ESECConfiguration/Devices/Device[@vendorID=" + ComputerGroups.XPathLiteral(vendorId) + "][@originalDeviceID=" + ComputerGroups.XPathLiteral(originalId) + "]");
                 }
 
                 if (device != null)

@@ -283,13 +283,12 @@ namespace CymeVio.Settings
             {
                 XmlNode xmlNode;
                 // Name lookups lower-case the input and compare it with nameString, so "SALES"
-                // finds a group named "Sales"; id lookups are exact. A value containing a double
-                // quote breaks the expression, and the resulting exception is reported as not
-                // found.
+                // finds a group named "Sales"; id lookups are exact. The value is quoted as an
+                // XPath literal, so quotes in it are matched as they are.
                 if (groupNameUsed)
-                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@nameString=\"" + group.ToLower() + "\"]");
+                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@nameString=" + ComputerGroups.XPathLiteral(group.ToLower()) + "]");
                 else
-                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@id=\"" + group + "\"]");
+                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@id=" + ComputerGroups.XPathLiteral(group) + "]");
 
                 if (xmlNode != null)
                 {
@@ -362,9 +361,9 @@ namespace CymeVio.Settings
                 // case-sensitive. Only the first matching group is removed, and the group cursor
                 // is not adjusted, so it may then point at the next group or past the end.
                 if (groupNameUsed)
-                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@name=\"" + group + "\"]");
+                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@name=" + ComputerGroups.XPathLiteral(group) + "]");
                 else
-                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@id=\"" + group + "\"]");
+                    xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@id=" + ComputerGroups.XPathLiteral(group) + "]");
 
                 if (xmlNode == null) return false;
                 xmlNode.ParentNode.RemoveChild(xmlNode);
@@ -645,10 +644,11 @@ namespace CymeVio.Settings
             try
             {
                 // On failure m_lastRead keeps its old value, so the next Reload tries again. The
-                // cached node lists and cursor indices are not reset here; the next count call
-                // reselects the lists, and the indices keep their old values.
+                // group list is reselected from the new document, so the current group is one of
+                // its nodes; the cursor indices keep their old values.
                 m_xmlDoc.Load(Config.GroupsXml);
                 m_lastRead = DateTime.Now.ToOADate();
+                m_groupNodeList = m_xmlDoc.SelectNodes("ESECConfiguration/Groups/Group");
             }
             catch (Exception x)
             {
