@@ -124,7 +124,7 @@ namespace CymeVio
                 throw exc;
             }
         }
-        public void Save()
+        public bool Save()
         {
             try
             {
@@ -142,10 +142,12 @@ namespace CymeVio
                     if (File.Exists(Config.MsgStorageXml)) File.Delete(Config.MsgStorageXml);
                     File.Move(Config.MsgStorageXml + "_temp", Config.MsgStorageXml);
                 }
+                return retCode == 1;
             }
             catch (Exception ex)
             {
                 GFILog.LogEntry(GFILogType.gf_log_error, "Error while saving xml: " + ex.Message);
+                return false;
             }
         }
     }

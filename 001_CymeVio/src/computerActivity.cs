@@ -203,7 +203,6 @@ namespace CymeVio
             {
                 if (m_activityList != null)
                 {
-                    m_activityList.Add(entry);
                     XmlNode messageNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Messages");
                     XmlElement messageEl = m_xmlDoc.CreateElement("Message");
                     XmlAttribute messageAttr = m_xmlDoc.CreateAttribute("messageDate");
@@ -213,6 +212,7 @@ namespace CymeVio
                     messageAttr.Value = entry.ActivityMessage;
                     messageEl.Attributes.Append(messageAttr);
                     messageNode.AppendChild(messageEl);
+                    m_activityList.Add(entry);	// once the file's document holds it
                     return true;
                 }
                 return false;

@@ -272,8 +272,8 @@ namespace CymeVio
                     {
                         m_havingMutex = false;
                     }
+                    haveMutex = true;	// a failed release is not tried again below
                     mutex.ReleaseMutex();
-                    haveMutex = true;
                 }
             }
             catch (Exception ex)

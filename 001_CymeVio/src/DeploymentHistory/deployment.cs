@@ -298,7 +298,6 @@ namespace CymeVio.DeploymentHistory
             {
                 if (m_deploymentsList != null)
                 {
-                    m_deploymentsList.Add(entry);
 
                     XmlNode deploymentsNode = m_xmlDoc.SelectSingleNode("ESECConfiguration");
                     XmlElement deploymentElement = m_xmlDoc.CreateElement("Deployment");
@@ -350,6 +349,7 @@ namespace CymeVio.DeploymentHistory
                     deploymentElement.Attributes.Append(att);
 
                     deploymentsNode.AppendChild(deploymentElement);
+                    m_deploymentsList.Add(entry);	// once the file's document holds it
                     return true;
                 }
                 else

@@ -579,15 +579,17 @@ namespace CymeVio.DeviceData
             }
         }
 
-        public void Save()
+        public bool Save()
         {
             try
             {
                 m_xmlDoc.Save(Config.DevicesXml);
+                return true;
             }
             catch (Exception ex)
             {
                 GFILog.LogEntry(GFILogType.Error, "Unable to save Xml file: " + ex.Message);
+                return false;
             }
         }
 
