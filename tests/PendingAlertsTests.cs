@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using CymeVio;
 using Xunit;
 
@@ -56,20 +54,6 @@ namespace Security.Tests
             }
         }
 
-        private static bool FreeForAnotherThread()
-        {
-            return Task.Run(() =>
-            {
-                using (Mutex other = Mutex.OpenExisting("Global\\ESEC_CRMI_Alerts"))
-                {
-                    bool got = other.WaitOne(0);
-                    if (got)
-                        other.ReleaseMutex();
-                    return got;
-                }
-            }).Result;
-        }
-
         [Fact]
         public void ACallersLockHoldsAcrossCallsUntilItsReleaseMutex()
         {
@@ -79,10 +63,10 @@ namespace Security.Tests
                 alerts.WaitOne();
                 Assert.Equal(1, alerts.AddUser("alice"));
                 Assert.Equal(1, alerts.AddMessage("alice", "11"));
-                Assert.False(FreeForAnotherThread());
+                Assert.False(RemainingUtilitiesTests.FreeForAnotherThread("Global\\ESEC_CRMI_Alerts"));
                 Assert.Equal(1, alerts.Save());
                 alerts.ReleaseMutex();
-                Assert.True(FreeForAnotherThread());
+                Assert.True(RemainingUtilitiesTests.FreeForAnotherThread("Global\\ESEC_CRMI_Alerts"));
 
                 // Under the lock, a save keeps what another instance saved since this one read the file.
                 PendingAlerts late = new PendingAlerts();

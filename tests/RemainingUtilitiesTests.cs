@@ -52,7 +52,8 @@ namespace Security.Tests
             owner.Join();
         }
 
-        private static bool FreeForAnotherThread(string name)
+        // Whether another thread can take the named lock now.
+        internal static bool FreeForAnotherThread(string name)
         {
             bool got = false;
             Thread other = new Thread(() =>
