@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using System.Threading;
 using CymeVio;
 using Xunit;
 
@@ -57,7 +57,7 @@ namespace Security.Tests
         [Fact]
         public void ACallersLockHoldsAcrossCallsUntilItsReleaseMutex()
         {
-            using (DataFolder data = new DataFolder())
+            using (new DataFolder())
             {
                 PendingAlerts alerts = new PendingAlerts();
                 alerts.WaitOne();
@@ -68,11 +68,16 @@ namespace Security.Tests
                 alerts.ReleaseMutex();
                 Assert.True(RemainingUtilitiesTests.FreeForAnotherThread("Global\\ESEC_CRMI_Alerts"));
 
-                // Under the lock, a save keeps what another instance saved since this one read the file.
+                // A save does not write over what another instance saved since this one read the
+                // file; under the lock, the file is read again and the save keeps both.
                 PendingAlerts late = new PendingAlerts();
+                Thread.Sleep(50);
                 alerts.AddUser("bob");
                 alerts.Save();
-                File.SetLastWriteTime(data.File("alerts.xml"), DateTime.Now.AddMinutes(1));
+                Assert.Equal(1, late.AddUser("carol"));
+                Assert.Equal(-1, late.Save());
+                Assert.Equal(-1, late.RemoveUser("alice"));
+                Assert.Equal(2, new PendingAlerts().UsersCount);
                 late.WaitOne();
                 Assert.Equal(1, late.AddUser("carol"));
                 Assert.Equal(1, late.Save());

@@ -297,8 +297,7 @@ namespace CymeVio
 				else
 				{
 					xmlNode.ParentNode.RemoveChild(xmlNode);
-					this.m_xmlDoc.Save(Config.AlertsXml);
-					result = 1;
+					result = this.Save();
 				}
 			}
 			catch (Exception ex)
@@ -737,6 +736,12 @@ namespace CymeVio
 				{
 					PendingAlerts.mutex.WaitOne();
 					this.havingMutex = true;
+				}
+				// A file saved by another process since this instance read it is not written over;
+				// WaitOne reads it again, so the changes can be made anew under the lock.
+				if (this.lastRead < new System.IO.FileInfo(Config.AlertsXml).LastWriteTime.ToOADate())
+				{
+					throw new InvalidOperationException("the file was saved by another process since it was read");
 				}
 				this.m_xmlDoc.Save(Config.AlertsXml);
 				this.lastRead = DateTime.Now.ToOADate();
