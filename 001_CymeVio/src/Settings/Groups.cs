@@ -359,7 +359,8 @@ namespace CymeVio.Settings
                 XmlNode xmlNode;
                 // Unlike GroupExists, removal by name matches the name attribute exactly and is
                 // case-sensitive. Only the first matching group is removed, and the group cursor
-                // is not adjusted, so it may then point at the next group or past the end.
+                // is not adjusted, so it may then point at the next group or past the end, or, until
+                // the next count, at the removed group, to which AddUser adds nothing.
                 if (groupNameUsed)
                     xmlNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Groups/Group[@name=" + ComputerGroups.XPathLiteral(group) + "]");
                 else
@@ -477,6 +478,9 @@ namespace CymeVio.Settings
             {
                 // A user id already present in this group is refused with false.
                 if (UserExists(userId)) return false;
+                // A group removed since it was selected is no longer in the document, and a user
+                // added to it would not be saved.
+                if (m_groupNodeList[m_indexOfGroupNodes].ParentNode == null) return false;
                 XmlElement xmlElement = m_xmlDoc.CreateElement("User");
 
                 xmlElement.Attributes.Append(m_xmlDoc.CreateAttribute("id"));
