@@ -7,8 +7,7 @@ namespace GfiLogging
 {
     public enum GFILogType
     {
-        Debug, Error, Information, Internal, LogError, PolicyEditorError, Warning,
-        eGFILogTypeError, gf_log_error, giltError, giltInformation
+        Debug, Error, Information, Internal, LogError, PolicyEditorError, Warning
     }
 
     public static class GFILog

@@ -34,7 +34,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Unable to get the first agent log: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Unable to get the first agent log: " + ex.Message);
                 return null;
             }
         }
@@ -49,7 +49,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Unable to get the first agent log: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Unable to get the first agent log: " + ex.Message);
                 return null;
             }
         }
@@ -62,7 +62,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error while adding new agent log: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error while adding new agent log: " + ex.Message);
                 return false;
             }
         }
@@ -117,7 +117,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Unable to de-serialize xml file into a list of AgentLogsEntries: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Unable to de-serialize xml file into a list of AgentLogsEntries: " + ex.Message);
 
                 Exception exc;
                 exc = new Exception("Error de-serializing xml", ex);
@@ -146,7 +146,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error while saving xml: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error while saving xml: " + ex.Message);
                 return false;
             }
         }

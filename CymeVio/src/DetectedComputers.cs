@@ -317,7 +317,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error in DetectedComputers Begin(): " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error in DetectedComputers Begin(): " + ex.Message);
             }
             
         }
@@ -340,7 +340,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error in DetectedComputers Commit(): " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error in DetectedComputers Commit(): " + ex.Message);
                 error = true;
             }
             finally
@@ -377,7 +377,7 @@ namespace CymeVio
             }
             catch (Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error in DetectedComputers Cancel(): " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error in DetectedComputers Cancel(): " + ex.Message);
                 error = true;
             }
             finally

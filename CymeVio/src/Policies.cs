@@ -110,7 +110,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to determine whether policy with name {0} exists: " + e.Message, policyName);	
 				return "";
 			}
@@ -129,7 +129,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to determine whether policy with id {0} exists: " + e.Message, policyGuid);	
 				return "";
 			}
@@ -159,7 +159,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to add policy {0}: " + e.Message, policyName);	
 				
 				return -1;				
@@ -184,7 +184,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error removing policy {0}: " + e.Message, policyName);	
 				
 				return -1;				
@@ -206,7 +206,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to get the first policy: " + e.Message);
 				return false;
 			}
@@ -225,7 +225,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to select the next policy: " + e.Message);
 				return false;
 			}
@@ -247,7 +247,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to select the policy {0}: " + e.Message, policyName);
 				return false;
 			}			
@@ -263,7 +263,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError, 
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error, 
 							    "Unable to get property {0}: " + e.Message, propertyName);				
 				return "";
 			}
@@ -286,7 +286,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Unable to set property {0}: " + e.Message, propertyName);							
 			}
 		}
@@ -315,7 +315,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error in Policies Begin(): " + e.Message);
 			}
 		}
@@ -340,7 +340,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error in Policies Commit(): " + e.Message);
 
 				fatalError=true;
@@ -384,7 +384,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error in Policies Cancel(): " + e.Message);
 
 				fatalError=true;
@@ -427,7 +427,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError, 
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error, 
 							    "Unable to load xml file: " + e.Message);
 			}
 		}
@@ -441,7 +441,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error while saving xml: " + e.Message);
 				return false;
 			}
@@ -461,7 +461,7 @@ namespace CymeVio
 					
 					if(!guid.Contains("-"))
 					{
-						GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltInformation,
+						GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Information,
 						            "Fixing policy guid: " + guid);
 						
 						u.ConvertGuidToLinesFormat(ref guid);
@@ -474,7 +474,7 @@ namespace CymeVio
 			}
 			catch(System.Exception e)
 			{
-				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.giltError,
+				GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error,
 						            "Error while fixing policy guids: " + e.Message);
 				return false;
 			}

@@ -135,7 +135,7 @@ namespace CymeVio.DeploymentHistory
                             entry.StatusType = StatusType.None;
                             break;
                         default:
-                            GFILog.LogEntry(GFILogType.eGFILogTypeError, "Unknown message type: " + message_type);
+                            GFILog.LogEntry(GFILogType.Error, "Unknown message type: " + message_type);
                             break;
                     }
                     //entry.Computer
@@ -155,7 +155,7 @@ namespace CymeVio.DeploymentHistory
                             entry.DeploymentType = DeploymentType.Uninstall;
                             break;
                         default:
-                            GFILog.LogEntry(GFILogType.eGFILogTypeError, "Unknown deployment type: " + deployment_type);
+                            GFILog.LogEntry(GFILogType.Error, "Unknown deployment type: " + deployment_type);
                             break;
                     }
 
@@ -172,7 +172,7 @@ namespace CymeVio.DeploymentHistory
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.eGFILogTypeError, "Error occurred while updating deployment list from xml: " + e.Message);                
+                GFILog.LogEntry(GFILogType.Error, "Error occurred while updating deployment list from xml: " + e.Message);                
             }
         }
 
@@ -264,7 +264,7 @@ namespace CymeVio.DeploymentHistory
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.eGFILogTypeError, "Error inserting entry for computer {0}: " + e.Message, entry.Computer);
+                GFILog.LogEntry(GFILogType.Error, "Error inserting entry for computer {0}: " + e.Message, entry.Computer);
                 exceptionOccurred = true;
             }
             finally
@@ -285,7 +285,7 @@ namespace CymeVio.DeploymentHistory
                 }
                 catch (Exception e)
                 {
-                    GFILog.LogEntry(GFILogType.eGFILogTypeError,
+                    GFILog.LogEntry(GFILogType.Error,
                     "Error releasing mutex :" + e.Message);
                 }
             }
@@ -403,7 +403,7 @@ namespace CymeVio.DeploymentHistory
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.eGFILogTypeError, "Error deleting all entries: " + e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error deleting all entries: " + e.Message);
                 exceptionOccurred = true;
             }
             finally
@@ -424,7 +424,7 @@ namespace CymeVio.DeploymentHistory
                 }
                 catch (Exception e)
                 {
-                    GFILog.LogEntry(GFILogType.eGFILogTypeError,
+                    GFILog.LogEntry(GFILogType.Error,
                     "Error releasing mutex :" + e.Message);
                 }
             }
@@ -467,7 +467,7 @@ namespace CymeVio.DeploymentHistory
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.eGFILogTypeError, "Error deleting current entry: " + e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error deleting current entry: " + e.Message);
                 exceptionOccurred = true;
             }
             finally
@@ -488,7 +488,7 @@ namespace CymeVio.DeploymentHistory
                 }
                 catch (Exception e)
                 {
-                    GFILog.LogEntry(GFILogType.eGFILogTypeError,
+                    GFILog.LogEntry(GFILogType.Error,
                     "Error releasing mutex :" + e.Message);
                 }
             }
@@ -538,7 +538,7 @@ namespace CymeVio.DeploymentHistory
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.eGFILogTypeError, "Error deleting first {0} entries: " + e.Message, n.ToString());
+                GFILog.LogEntry(GFILogType.Error, "Error deleting first {0} entries: " + e.Message, n.ToString());
                 exceptionOccurred = true;
             }
             finally
@@ -559,7 +559,7 @@ namespace CymeVio.DeploymentHistory
                 }
                 catch (Exception e)
                 {
-                    GFILog.LogEntry(GFILogType.eGFILogTypeError,
+                    GFILog.LogEntry(GFILogType.Error,
                     "Error releasing mutex :" + e.Message);
                 }
             }

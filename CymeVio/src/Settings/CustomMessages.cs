@@ -133,7 +133,7 @@ namespace CymeVio.Settings
             }
             catch(Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Unable to load xml: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Unable to load xml: " + ex.Message);
             }
         }
         public bool Save()
@@ -146,7 +146,7 @@ namespace CymeVio.Settings
             }
             catch(Exception ex)
             {
-                GFILog.LogEntry(GFILogType.gf_log_error, "Error saving xml: " + ex.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error saving xml: " + ex.Message);
 
                 return false;
             }
