@@ -86,30 +86,30 @@ namespace CymeVio
                 ESECSettings_300 settings = new ESECSettings_300();
 
                 XMLFileInfo xmlInfo = LoadXmlFile(dataFolder, "toolcfg_groups.xml");
-                string decreptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
+                string decryptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
                 // workaround: decryption adds a trailing character
-                decreptedXml = decreptedXml.Substring(0, decreptedXml.Length - 1);
-                xmlInfo.XmlData = decreptedXml;
+                decryptedXml = decryptedXml.Substring(0, decryptedXml.Length - 1);
+                xmlInfo.XmlData = decryptedXml;
                 settings.XmlFiles.Add(xmlInfo);
 
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.LoadXml(decreptedXml);
+                xmlDoc.LoadXml(decryptedXml);
                 XmlNode mainGroupNode = xmlDoc.SelectSingleNode("Settings/Configuration[@section=\"Groups\"]/MainGroup");
                 XmlNodeList groupNodes = xmlDoc.SelectNodes("Settings/Configuration[@section=\"Groups\"]/Groups/Group");
 
                 // get main group profile
                 xmlInfo = LoadXmlFile(dataFolder + "\\Profiles", mainGroupNode.SelectSingleNode("File").InnerText);
-                decreptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
+                decryptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
                 // workaround: decryption adds a trailing character
-                xmlInfo.XmlData = decreptedXml.Substring(0, decreptedXml.Length - 1);
+                xmlInfo.XmlData = decryptedXml.Substring(0, decryptedXml.Length - 1);
                 settings.XmlFiles.Add(xmlInfo);
                 foreach(XmlNode groupNode in groupNodes)
                 {
                     // get group profile
                     xmlInfo = LoadXmlFile(dataFolder + "\\Profiles", groupNode.SelectSingleNode("File").InnerText);
-                    decreptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
+                    decryptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
                     // workaround: decryption adds a trailing character
-                    xmlInfo.XmlData = decreptedXml.Substring(0, decreptedXml.Length - 1);
+                    xmlInfo.XmlData = decryptedXml.Substring(0, decryptedXml.Length - 1);
                     settings.XmlFiles.Add(xmlInfo);
                 }
                 // retrieve general settings
@@ -117,10 +117,10 @@ namespace CymeVio
 
                 // retrieve db settings
                 xmlInfo = LoadXmlFile(dataFolder, "toolcfg_dbconfig.xml");
-                decreptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
+                decryptedXml = utils.DecryptStr("ENCRYPTION_KEY_PLACEHOLDER", xmlInfo.XmlData);
                 // workaround: decryption adds a trailing character
-                decreptedXml = decreptedXml.Substring(0, decreptedXml.Length - 1);
-                xmlInfo.XmlData = decreptedXml;
+                decryptedXml = decryptedXml.Substring(0, decryptedXml.Length - 1);
+                xmlInfo.XmlData = decryptedXml;
                 settings.XmlFiles.Add(xmlInfo);
 
                 GFILog.LogInfo("Load finished for ESEC 3 settings.");
@@ -300,7 +300,6 @@ namespace CymeVio
         // Additional code for version 4.1 where the devices settings have changed structure
         private string ConvertDevicesXml(XmlDocument oldDevicesXml)
         {
-            string resultXml = "";
             try
             {
                 XmlDocument newDevicesXml = new XmlDocument();
@@ -367,8 +366,7 @@ namespace CymeVio
                     // add vendor
                     newDevicesXml.SelectSingleNode("DeviceAndVendorEntries/VendorEntries").AppendChild(vendorEntryNode);
                 }
-                resultXml =  newDevicesXml.OuterXml;
-                return resultXml;
+                return newDevicesXml.OuterXml;
             }
             catch(Exception ex)
             {
@@ -784,7 +782,7 @@ namespace CymeVio
 						Utils utils = new Utils();
 
 						
-						Dictionary<string, string> polFiles = new Dictionary<string, string>();
+						Dictionary<string, string> groupPolicyGuids = new Dictionary<string, string>();
 
 						// get default group settings
 						XMLFileInfo defProfileInfo = null;
@@ -830,7 +828,7 @@ namespace CymeVio
 							XmlDocument polFileDoc = new XmlDocument();
 							polFileDoc.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ESECConfiguration Version=\"6.0\">\n<Policy guid=\"" + policyGuid + "\"><LogonCredentials /><ControlledPorts /><ControlledDeviceCategories /><PowerUsers /><Users /><DeviceExceptions /><FileFilter /><FileUsers /><Logger /><Alerting /></Policy>\n</ESECConfiguration>");
 
-							polFiles.Add(group30Node.Attributes["id"].Value, policyGuid);
+							groupPolicyGuids.Add(group30Node.Attributes["id"].Value, policyGuid);
 
 							// convert credentials
 							attr = polFileDoc.CreateAttribute("inherit");
@@ -1115,14 +1113,14 @@ namespace CymeVio
 								newNode.InnerText = computerNode30.SelectSingleNode("Name").InnerText;
 								compNode.AppendChild(newNode);
 
-								string pGuid;
-								if(!polFiles.TryGetValue(computerNode30.Attributes["parent"].Value, out pGuid))
+								string parentPolicyGuid;
+								if(!groupPolicyGuids.TryGetValue(computerNode30.Attributes["parent"].Value, out parentPolicyGuid))
 								{
 									GFILog.LogError("Error getting esec 3 computer's parent group!");
 									return null;
 								}
 								newNode = compDoc.CreateElement("PolicyGuid");
-								newNode.InnerText = pGuid;
+								newNode.InnerText = parentPolicyGuid;
 								compNode.AppendChild(newNode);
 									
 								newNode = compDoc.CreateElement("LastDeployment");
@@ -1380,7 +1378,7 @@ namespace CymeVio
         // Used to determine the Policy Actions
         public System.Collections.Generic.List<PolicyChoices> GetPolicyActions(ESECSettingsBase settingsBase, String dataFolder)
         {
-            System.Collections.Generic.List<PolicyChoices> pocis = new System.Collections.Generic.List<PolicyChoices>();
+            System.Collections.Generic.List<PolicyChoices> matchingPolicies = new System.Collections.Generic.List<PolicyChoices>();
             try
             {
                 ESECSettings_600 settings = (ESECSettings_600)settingsBase;
@@ -1399,19 +1397,19 @@ namespace CymeVio
                 if (xmlDoc == null)
                 {
                     GFILog.LogWarning("Unable to find toolcfg_policies.xml data within the source esec settings.");
-                    return pocis;
+                    return matchingPolicies;
                 }
 
                 // check current policies....
-                XmlDocument curPolicies = new XmlDocument();
-                curPolicies.Load(dataFolder + "\\toolcfg_policies.xml");
+                XmlDocument currentPoliciesDoc = new XmlDocument();
+                currentPoliciesDoc.Load(dataFolder + "\\toolcfg_policies.xml");
 
                 XmlNodeList policies = xmlDoc.SelectNodes("ESECConfiguration/Policies/Policy");
-                XmlNodeList curPolics = curPolicies.SelectNodes("ESECConfiguration/Policies/Policy");
+                XmlNodeList currentPolicyNodes = currentPoliciesDoc.SelectNodes("ESECConfiguration/Policies/Policy");
 
                 foreach (XmlNode policy in policies)
                 {
-                    foreach (XmlNode curPolicy in curPolics)
+                    foreach (XmlNode curPolicy in currentPolicyNodes)
                     {
                         if (policy.Attributes["policyName"].Value.ToLower() == curPolicy.Attributes["policyName"].Value.ToLower())
                         {
@@ -1420,12 +1418,12 @@ namespace CymeVio
                             pc.Action = Action.Create;
                             pc.PolicyGuid = curPolicy.Attributes["policyGUID"].Value;
                             pc.PolicyName = policy.Attributes["policyName"].Value;
-                            pocis.Add(pc);
+                            matchingPolicies.Add(pc);
                             break;
                         }
                     }
                 }
-                return pocis;
+                return matchingPolicies;
             }
             catch(Exception ex)
             {
@@ -1442,13 +1440,13 @@ namespace CymeVio
             {
                 if (!polChoices[i].PolicyGuid.Contains("-")) 
                 {
-                    PolicyChoices tempPolChoi = polChoices[i];
-                    String tempPolGuid = polChoices[i].PolicyGuid;
+                    PolicyChoices choice = polChoices[i];
+                    String policyGuid = polChoices[i].PolicyGuid;
                     Utils util = new Utils();
-                    util.ConvertGuidToLinesFormat(ref tempPolGuid);
-                    tempPolChoi.PolicyGuid = tempPolGuid;
+                    util.ConvertGuidToLinesFormat(ref policyGuid);
+                    choice.PolicyGuid = policyGuid;
                     
-                    this.policyChoices.Add(tempPolChoi);
+                    this.policyChoices.Add(choice);
                 }
                 else
                 {
@@ -1523,7 +1521,6 @@ namespace CymeVio
                             {
                                 // find on what xml this policy belongs
                                 string policyFile = policyNode.Attributes["policyGUID"].Value.Replace("-", "") + ".xml";
-                                int index = 0;
                                 XMLFileInfo policyInfo = null;
                                 foreach (XMLFileInfo xi in settings600.XmlFiles)
                                 {
@@ -1532,7 +1529,6 @@ namespace CymeVio
                                         policyInfo = xi;
                                         break;
                                     }
-                                    index++;
                                 }
                                 if (policyInfo == null)
                                 {
@@ -1634,14 +1630,14 @@ namespace CymeVio
 
                 // translate policy guids
                 Dictionary<string, string> guidTranslation = new Dictionary<string, string>();
-                // translate policy guids
+                // new guids for new policies whose guid is already taken in the destination
                 Dictionary<string, string> policyModifiers = new Dictionary<string, string>();
-                // translate if changed because of duplicate guids; but because of kept policy content remains unchanged
+                // guid inside a source policy file -> guid of its file name, where the two differ
                 Dictionary<string, string> newGuidTranslation = new Dictionary<string, string>();
 
                 List<string> policiesToBeIgnored = new List<string>();
 
-                List<string> tempPolList = new List<string>();
+                List<string> overwrittenPolicyGuids = new List<string>();
                 List<string> newSettingsPolicyGuids = new List<string>();
 
                 // combine important settings; the computer groups go first, so that the computers
@@ -2057,18 +2053,17 @@ namespace CymeVio
                                             if ((checkForDuplicateGuidNode != null) &&
                                                 (checkForDuplicateGuidNode.Attributes["policyName"].Value != node.Attributes["policyName"].Value))
                                             {
-                                                Guid tempGuid = System.Guid.NewGuid();
-                                                string tempPolGuid = tempGuid.ToString();
+                                                string tempPolGuid = System.Guid.NewGuid().ToString();
                                                 oldPolicyGuid = pc.PolicyGuid;
                                                 pc.PolicyGuid = tempPolGuid;
                                                 node.Attributes["policyGUID"].Value = tempPolGuid;
                                                 nodeGuidChanged = true;
                                                 newPolicyGuid = tempPolGuid;
-                                                tempPolList.Add(node.Attributes["policyGUID"].Value);
+                                                overwrittenPolicyGuids.Add(node.Attributes["policyGUID"].Value);
                                             }
                                             else
                                             {
-                                                tempPolList.Add(pc.PolicyGuid);
+                                                overwrittenPolicyGuids.Add(pc.PolicyGuid);
                                             }
                                             
 
@@ -2090,12 +2085,12 @@ namespace CymeVio
 
                                             if (checkForDuplicateGuidNode == null)
                                             {
-                                                XmlNode checkIfNewPolGuidIsDuplicateNode = xmlDestinationFileDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=" +
+                                                XmlNode sameNamePolicyNode = xmlDestinationFileDoc.SelectSingleNode("ESECConfiguration/Policies/Policy[@policyName=" +
                                                 EscapeSpecialCharacters(pc.PolicyName) + "]");
-                                                if (checkIfNewPolGuidIsDuplicateNode != null)
+                                                if (sameNamePolicyNode != null)
                                                 {
                                                     guidTranslation.Add(node.Attributes["policyGUID"].Value,
-                                                        checkIfNewPolGuidIsDuplicateNode.Attributes["policyGUID"].Value);
+                                                        sameNamePolicyNode.Attributes["policyGUID"].Value);
                                                 }
                                             }
                                             
@@ -2152,8 +2147,7 @@ namespace CymeVio
                                     }
                                     if (collision)
                                     {
-                                        Guid tempGuid = System.Guid.NewGuid();
-                                        tempPolGuid = tempGuid.ToString();
+                                        tempPolGuid = System.Guid.NewGuid().ToString();
                                         policyModifiers.Add(node.Attributes["policyGUID"].Value, tempPolGuid);
                                     }
                                     XmlElement polNode = xmlDestinationFileDoc.CreateElement("Policy");
@@ -2205,7 +2199,7 @@ namespace CymeVio
 
                                     // Fixing the guid in the source policy settings xml
                                     string newGuid = "";
-                                    string pmRelativeName = sourcePolicyXmlSettingsFileInfo.RelativeName.Substring(0, sourcePolicyXmlSettingsFileInfo.RelativeName.Length - ".xml".Length).ToLower();
+                                    string fileNameGuid = sourcePolicyXmlSettingsFileInfo.RelativeName.Substring(0, sourcePolicyXmlSettingsFileInfo.RelativeName.Length - ".xml".Length).ToLower();
                                     XmlNode policyNode = sourcePolicyXmlSettings.SelectSingleNode("ESECConfiguration/Policy");
                                     string policyXmlGuid = policyNode.Attributes["guid"].Value.ToLower();
 
@@ -2216,19 +2210,19 @@ namespace CymeVio
                                         newGuid = policyXmlGuid;
                                     }
 
-                                    if (pmRelativeName.Replace("-", "") != policyXmlGuid.Replace("-",""))
+                                    if (fileNameGuid.Replace("-", "") != policyXmlGuid.Replace("-",""))
                                     {
                                         GFILog.LogInfo("Fixing policy guid in source policy xml: {0}", sourcePolicyXmlSettingsFileInfo.RelativeName);
 
-                                        if (!pmRelativeName.Contains("-"))
+                                        if (!fileNameGuid.Contains("-"))
                                         {
                                             Utils checker = new Utils();
-                                            checker.ConvertGuidToLinesFormat(ref pmRelativeName);
-                                            policyNode.Attributes["guid"].Value = pmRelativeName;
+                                            checker.ConvertGuidToLinesFormat(ref fileNameGuid);
+                                            policyNode.Attributes["guid"].Value = fileNameGuid;
                                         }
                                         else
                                         {
-                                            policyNode.Attributes["guid"].Value = pmRelativeName;
+                                            policyNode.Attributes["guid"].Value = fileNameGuid;
                                         }
                                         newGuidTranslation.Add(policyXmlGuid, policyNode.Attributes["guid"].Value);
                                     }
@@ -2307,8 +2301,8 @@ namespace CymeVio
                                     ImportNode(sourcePolicyXmlSettings, policyDoc, "ESECConfiguration/Policy", "DeviceExceptions");
                                     ImportNode(sourcePolicyXmlSettings, policyDoc, "ESECConfiguration/Policy", "EncryptionSupport");
 
-                                    XmlNode vpNodeTemp = sourcePolicyXmlSettings.SelectSingleNode("ESECConfiguration/Policy/VolumeEncryption");
-                                    if (vpNodeTemp != null)
+                                    XmlNode volumeEncryptionNode = sourcePolicyXmlSettings.SelectSingleNode("ESECConfiguration/Policy/VolumeEncryption");
+                                    if (volumeEncryptionNode != null)
                                     {
                                         ImportNode(sourcePolicyXmlSettings, policyDoc, "ESECConfiguration/Policy", "VolumeEncryption");
                                     }
@@ -2395,21 +2389,21 @@ namespace CymeVio
                             {
                                 XmlDocument groupDoc = new XmlDocument();
 
-                                string guidNodeValue = node.Attributes["groupName"].Value;
+                                string groupName = node.Attributes["groupName"].Value;
                                 string groupGuid = node.Attributes["groupGUID"].Value;
 
                                 // compute group name to escape
-                                string temp = EscapeSpecialCharacters(guidNodeValue.ToLower());
+                                string escapedGroupName = EscapeSpecialCharacters(groupName.ToLower());
 
                                 // check if group name already exists
                                 // if group name exists, do not merge into database; save the new group guid into the dictionary
                                 XmlNode groupNode = xmlDestinationFileDoc.SelectSingleNode("ESECConfiguration/Groups/Group[translate(@groupName, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz') = "
-                                    + temp + "]");
+                                    + escapedGroupName + "]");
                                 if (groupNode != null)
                                 {
                                     //skip group import
-                                    string namedGuidValue = groupNode.Attributes["groupGUID"].Value;
-                                    changedGroupGuids.Add(groupGuid, namedGuidValue);
+                                    string existingGroupGuid = groupNode.Attributes["groupGUID"].Value;
+                                    changedGroupGuids.Add(groupGuid, existingGroupGuid);
                                 }
                                 else
                                 {
@@ -2417,7 +2411,7 @@ namespace CymeVio
                                        + groupGuid + "\"]");
                                     if (groupNode != null)
                                     {
-                                        groupNode.Attributes["groupName"].Value = guidNodeValue;
+                                        groupNode.Attributes["groupName"].Value = groupName;
                                     }
                                     else
                                     {
@@ -2543,7 +2537,7 @@ namespace CymeVio
                                         }
 
                                         bool computerAdded = false;
-                                        if (tempPolList.Contains(policyGuid))
+                                        if (overwrittenPolicyGuids.Contains(policyGuid))
                                         {
                                             // locate duplicate guid node
                                             XmlNode existingNode = xmlDestinationFileDoc.SelectSingleNode("ArrayOfComputer/Computer[ComputerGuid=\"" + computerGuid + "\"]");
@@ -2754,11 +2748,11 @@ namespace CymeVio
                                             if (node.SelectSingleNode("GroupGuid") != null &&
                                                 node.SelectSingleNode("GroupGuid").InnerText != "")
                                             {
-                                                String GroupGuid = node.SelectSingleNode("GroupGuid").InnerText;
-                                                if (GroupGuid == null) GroupGuid = "";
+                                                String groupGuid = node.SelectSingleNode("GroupGuid").InnerText;
+                                                if (groupGuid == null) groupGuid = "";
                                                 String newGroupGuid = "";
                                                
-                                                if (changedGroupGuids.TryGetValue(GroupGuid, out newGroupGuid))
+                                                if (changedGroupGuids.TryGetValue(groupGuid, out newGroupGuid))
                                                 {
                                                     node.SelectSingleNode("GroupGuid").InnerText = newGroupGuid;
                                                     
@@ -2785,8 +2779,8 @@ namespace CymeVio
                         // update all decovered policy guids to be deployed
                         foreach (XmlNode node in compNodes)
                         {
-                            string polGuidNode = node.SelectSingleNode("PolicyGuid").InnerText;
-                            if (newSettingsPolicyGuids.Contains(polGuidNode) &&
+                            string computerPolicyGuid = node.SelectSingleNode("PolicyGuid").InnerText;
+                            if (newSettingsPolicyGuids.Contains(computerPolicyGuid) &&
                                 (node.SelectSingleNode("PendingDeployment").InnerText == "false"))
                             {
                                 node.SelectSingleNode("PendingDeployment").InnerText = "true";
@@ -2881,15 +2875,13 @@ namespace CymeVio
             }
         }
 
-        private void VerifyCompNameAndGuid(XmlNode sourceComputer, out string newCompGuid1, out bool compNameExists)
+        private void VerifyCompNameAndGuid(XmlNode sourceComputer, out string newComputerGuid, out bool compNameExists)
         {
             bool searchCycle = true;
             string compGuid = sourceComputer.SelectSingleNode("ComputerGuid").InnerText;
             string computerName = sourceComputer.SelectSingleNode("ComputerName").InnerText;
-            string newCompGuid = computerName;
-
             // check whether a computer with this name already exists
-            if (computerGuids.ContainsValue(newCompGuid.ToLower()))
+            if (computerGuids.ContainsValue(computerName.ToLower()))
             {
                 compNameExists = true;
             }
@@ -2899,8 +2891,7 @@ namespace CymeVio
             }
 
             // regenerate comp guid
-            searchCycle = true;
-            newCompGuid = compGuid;
+            string newCompGuid = compGuid;
             while (searchCycle)
             {
                 if (computerGuids.ContainsKey(newCompGuid))
@@ -2915,7 +2906,7 @@ namespace CymeVio
                 }
             }
 
-            newCompGuid1 = newCompGuid;
+            newComputerGuid = newCompGuid;
         }
 
 
@@ -3044,8 +3035,7 @@ namespace CymeVio
                     {
                         foreach (XMLFileInfo xmlInfo in settings600.XmlFiles)
                         {
-                            if ((xmlInfo.RelativeName.ToLower() == "toolcfg_autoprotectsettings.xml")||
-                                (xmlInfo.RelativeName.ToLower() == "toolcfg_autoprotectsettings.xml"))
+                            if (xmlInfo.RelativeName.ToLower() == "toolcfg_autoprotectsettings.xml")
                             {
                                 settings600.XmlFiles.Remove(xmlInfo);
                                 break;
@@ -3380,26 +3370,26 @@ namespace CymeVio
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
             builder.Append("concat(");
 
-            string[] nodes = value.Split('"');
+            string[] parts = value.Split('"');
 
-            for (int i = 0; i < nodes.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
-                bool placeNodeSeparator = i > 0;
-                if (nodes[i] != "")
+                bool placeSeparator = i > 0;
+                if (parts[i] != "")
                 {
                     if (i > 0)
                         builder.Append(", ");
 
                     builder.Append('\"');
-                    builder.Append(nodes[i]);
+                    builder.Append(parts[i]);
                     builder.Append('\"');
 
-                    placeNodeSeparator = true;
+                    placeSeparator = true;
                 }
 
-                if (i < nodes.Length - 1)
+                if (i < parts.Length - 1)
                 {
-                    if (placeNodeSeparator)
+                    if (placeSeparator)
                         builder.Append(", ");
 
                     builder.Append("'\"'");
