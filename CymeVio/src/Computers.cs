@@ -113,14 +113,14 @@ namespace CymeVio
         {
             m_compGuids.Clear();
             m_compNames.Clear();
-            List<Computer> r_compList = new List<Computer>();
+            List<Computer> duplicateComputers = new List<Computer>();
 
             foreach (Computer comp in m_computers)
             {
                 if (m_compGuids.ContainsKey(comp.ComputerGuid) || m_compNames.ContainsKey(comp.ComputerName.ToLower()))
                 {
                     GfiLogging.GFILog.LogWarning("Computer with guid={0}, name={1} was tried to be added twice in list, ignoring it.", comp.ComputerGuid, comp.ComputerName.ToLower());
-                    r_compList.Add(comp);
+                    duplicateComputers.Add(comp);
                     continue;
                 }
 
@@ -131,9 +131,9 @@ namespace CymeVio
             // Remove from list duplicates that were detected while adding items in hash tables ... all the duplicates in list.
             try
             {
-                if (r_compList.Count > 0)
+                if (duplicateComputers.Count > 0)
                 {
-                    foreach (Computer comp in r_compList)
+                    foreach (Computer comp in duplicateComputers)
                     {
                         GfiLogging.GFILog.LogWarning("Duplicate computer with guid={0}, name={1} is being removed from computers...", comp.ComputerGuid, comp.ComputerName.ToLower());
                         m_computers.Remove(comp);
@@ -344,12 +344,12 @@ namespace CymeVio
                        m_currComputerIndex = 0;
                        return m_computers[0];
                     }
-                    for (int l_compCount = 0; l_compCount < m_computers.Count; l_compCount++)
+                    for (int computerIndex = 0; computerIndex < m_computers.Count; computerIndex++)
                     {
-                        if (m_computers[l_compCount].PolicyGuid == policyGuid)
+                        if (m_computers[computerIndex].PolicyGuid == policyGuid)
                         {
-                            m_currComputerIndex = l_compCount;
-                            return m_computers[l_compCount];
+                            m_currComputerIndex = computerIndex;
+                            return m_computers[computerIndex];
                         }
                     }
                     return null; //none found ...
@@ -374,12 +374,12 @@ namespace CymeVio
                         {
                             return m_computers[m_currComputerIndex];
                         }
-                        for (int l_compCount = m_currComputerIndex; l_compCount < m_computers.Count; l_compCount++)
+                        for (int computerIndex = m_currComputerIndex; computerIndex < m_computers.Count; computerIndex++)
                         {
-                            if (m_computers[l_compCount].PolicyGuid == policyGuid)
+                            if (m_computers[computerIndex].PolicyGuid == policyGuid)
                             {
-                                m_currComputerIndex = l_compCount;
-                                return m_computers[l_compCount];
+                                m_currComputerIndex = computerIndex;
+                                return m_computers[computerIndex];
                             }
                         }
                     }
@@ -576,7 +576,7 @@ namespace CymeVio
         public bool Commit()
         {
             bool saved = false;
-            bool released = false;
+            bool fatalError = false;
             try
             {
                 lock (mutexLockObject)
@@ -593,11 +593,11 @@ namespace CymeVio
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error, "Error in Computers Commit(): " + ex.Message);
-                released = true;
+                fatalError = true;
             }
             finally
             {
-                if (released)
+                if (fatalError)
                 {
                     lock (mutexLockObject)
                     {
@@ -615,8 +615,8 @@ namespace CymeVio
 
         public void Cancel()
         {
-            bool released=false;
-			bool releasedForLogging=false;
+            bool fatalError=false;
+			bool mutexReleased=false;
 			
             try
             {
@@ -630,22 +630,22 @@ namespace CymeVio
                         m_havingMutex = false;
                     }
                     mutex.ReleaseMutex();
-					releasedForLogging = true;
+					mutexReleased = true;
                     GfiLogging.GFILog.LogInfo("Cancel: Mutex released.");
                 }
             }
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Error, "Error in Computers Cancel(): " + ex.Message);
-                released = true;
+                fatalError = true;
             }
             finally
             {
-                if (released)
+                if (fatalError)
                 {
                     lock (mutexLockObject)
                     {
-						if(!releasedForLogging)//we don't want to release the mutex twice
+						if(!mutexReleased)//we don't want to release the mutex twice
 						{
 							mutex.ReleaseMutex();
 							GfiLogging.GFILog.LogInfo("Cancel: mutex released.");
@@ -678,8 +678,7 @@ namespace CymeVio
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogError("Error refreshing Xml: " + ex.Message);
-				Exception realEx = new Exception("Error refreshing Xml.", ex);
-                throw realEx;
+                throw new Exception("Error refreshing Xml.", ex);
             }
         }
 
@@ -797,9 +796,9 @@ namespace CymeVio
             try
             {
                 GfiLogging.GFILog.LogInfo("Trying to recover temp file / computers xml ... ");
-                //1. Check for an existing computers_temp.xml file if that exists then do it:
+                //1. Check for an existing temp file (Config.ComputersXml + "_temp") if that exists then do it:
                 string tempFileName = Config.ComputersXml + "_temp";
-                bool failed = true;
+                bool recovered = true;
                 Serializer l_serializer = new Serializer();
                 
 				if(System.IO.File.Exists(tempFileName))
@@ -814,14 +813,14 @@ namespace CymeVio
 					catch (Exception tmpFileEx)
 					{
 						GfiLogging.GFILog.LogError("Unable to de-serialize temp file: {0}", tmpFileEx.ToString());
-						failed = false; //no need to update the following if computers which were not correctly de-serialized were obtained from temp file.
+						recovered = false; //no need to update the following if computers which were not correctly de-serialized were obtained from temp file.
 					}
 						
                     if (computers == null)
                     {
                         computers = new List<Computer>();
                     }
-					if (failed)
+					if (recovered)
 					{
 						//update to comp handler and hash tables
 						try
@@ -839,24 +838,24 @@ namespace CymeVio
 						}
 						catch(Exception renameException)
 						{
-							failed = false;
+							recovered = false;
 							GfiLogging.GFILog.LogError("Error moving temp file: {0}", renameException.Message);
 						}
 					}
                 }
                 else
                 {
-                    failed = false;
+                    recovered = false;
                 }
 				
 				//2. if that test failed, we make a new xml as an empty computers list and use it instead ...
-				if(!failed)
+				if(!recovered)
                 {
-					string newComLst = "<?xml version=\"1.0\" encoding=\"utf-8\"?><ArrayOfComputer xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"></ArrayOfComputer>";
+					string emptyComputerListXml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><ArrayOfComputer xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"></ArrayOfComputer>";
 					
 					//2.1. create xml doc w the string ...
 					XmlDocument newDoc = new XmlDocument();
-					newDoc.LoadXml(newComLst);
+					newDoc.LoadXml(emptyComputerListXml);
 					
 					//2.2. check if old computers file exists and delete
 					if(System.IO.File.Exists(Config.ComputersXml))

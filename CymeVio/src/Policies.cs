@@ -20,7 +20,7 @@ namespace CymeVio
 		
 		public Policies ()
 		{
-			bool mutexHelped=false;
+			bool mutexHeld=false;
 			bool fatalError=false;
 
 			try
@@ -50,7 +50,7 @@ namespace CymeVio
 					m_havingMutex = true;					
 				}
 					
-				mutexHelped=true;
+				mutexHeld=true;
 
 				Load();
 
@@ -72,7 +72,7 @@ namespace CymeVio
 				{
 					lock(mutexLockObject)
 					{
-						if(mutexHelped)
+						if(mutexHeld)
 						{
 							mutex.ReleaseMutex();
 							m_havingMutex = false;
@@ -142,8 +142,6 @@ namespace CymeVio
 		{
 			try
 			{
-				Utils u = new Utils();
-				
 				System.Xml.XmlElement elem = xmlDoc.CreateElement("Policy");
 				
 				System.Xml.XmlAttribute attr = xmlDoc.CreateAttribute("policyGUID");
@@ -423,7 +421,7 @@ namespace CymeVio
 			{			
 				xmlDoc.Load(Config.PoliciesXml);
 				m_lastRead = System.DateTime.Now.ToOADate();			
-				policyNodes = xmlDoc.SelectNodes("ESECConfiguration/Policies/Policy");	// the current policy in the new load
+				policyNodes = xmlDoc.SelectNodes("ESECConfiguration/Policies/Policy");	// all policies of the new load
 			}
 			catch(System.Exception e)
 			{

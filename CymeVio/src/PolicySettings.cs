@@ -990,17 +990,17 @@ namespace CymeVio
                 XmlNodeList devices = m_userNodeList[m_indexOfUserNodes].SelectNodes("Devices/Device");
                 foreach (XmlNode device in devices)
                 {
-                    PolicySettingsDeviceEntry deviceDescr = new PolicySettingsDeviceEntry();
-                    deviceDescr.DeviceId = device.Attributes["id"].Value;
-                    deviceDescr.DeviceDescr = device.Attributes["description"].Value;
-                    deviceDescr.VendorId = device.Attributes["vendorID"].Value;
-                    deviceDescr.OriginalDeviceId = device.Attributes["originalDeviceID"].Value;
-                    deviceDescr.Serial = device.Attributes["serial"].Value;
-                    deviceDescr.HardwareId = device.Attributes["hardwareID"].Value;
-                    deviceDescr.DeviceCategory = int.Parse(device.Attributes["deviceCategory"].Value);
-                    deviceDescr.Priority = int.Parse(device.Attributes["priority"].Value);
-                    deviceDescr.ReadAccess = int.Parse(device.Attributes["readAccess"].Value);
-                    deviceDescr.WriteAccess = int.Parse(device.Attributes["writeAccess"].Value);
+                    PolicySettingsDeviceEntry deviceEntry = new PolicySettingsDeviceEntry();
+                    deviceEntry.DeviceId = device.Attributes["id"].Value;
+                    deviceEntry.DeviceDescr = device.Attributes["description"].Value;
+                    deviceEntry.VendorId = device.Attributes["vendorID"].Value;
+                    deviceEntry.OriginalDeviceId = device.Attributes["originalDeviceID"].Value;
+                    deviceEntry.Serial = device.Attributes["serial"].Value;
+                    deviceEntry.HardwareId = device.Attributes["hardwareID"].Value;
+                    deviceEntry.DeviceCategory = int.Parse(device.Attributes["deviceCategory"].Value);
+                    deviceEntry.Priority = int.Parse(device.Attributes["priority"].Value);
+                    deviceEntry.ReadAccess = int.Parse(device.Attributes["readAccess"].Value);
+                    deviceEntry.WriteAccess = int.Parse(device.Attributes["writeAccess"].Value);
                     XmlNodeList ports = device.SelectNodes("Port");
                     string portsVal = "";
                     Int32 placementOrder = 0;
@@ -1010,8 +1010,8 @@ namespace CymeVio
                         portsVal += port.InnerText;
                         if (ports.Count != placementOrder) portsVal += ";";
                     }
-                    deviceDescr.DevicePorts = portsVal;
-                    m_devicesList.Add(deviceDescr);
+                    deviceEntry.DevicePorts = portsVal;
+                    m_devicesList.Add(deviceEntry);
                 }
                 lastDeviceUser = m_userNodeList[m_indexOfUserNodes].Attributes["name"].Value;
                 deviceListModified = false;
@@ -1037,16 +1037,16 @@ namespace CymeVio
 
                     if (!String.IsNullOrEmpty(isEnabled))
                     {
-                        bool isParsed = false;
-                        if (bool.TryParse(isEnabled, out isParsed)) result.IsVolumeEncryptionEnabled = isParsed;
+                        bool enabled = false;
+                        if (bool.TryParse(isEnabled, out enabled)) result.IsVolumeEncryptionEnabled = enabled;
                         else GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not convert \"VolumeEncryption[@enabled]\" attribute value {0} to bool", isEnabled));
                     }
                     string isSecurityEnabled = GetNodeProperty("securityEnabled");
 
                     if (!String.IsNullOrEmpty(isSecurityEnabled))
                     {
-                        bool isParsed = false;
-                        if (bool.TryParse(isSecurityEnabled, out isParsed)) result.IsPasswordSecurityEnabled = isParsed;
+                        bool securityEnabled = false;
+                        if (bool.TryParse(isSecurityEnabled, out securityEnabled)) result.IsPasswordSecurityEnabled = securityEnabled;
                         else GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not convert \"VolumeEncryption[@securityEnabled]\" attribute value {0} to bool", isSecurityEnabled));
                     }
 
@@ -1125,8 +1125,8 @@ namespace CymeVio
                             {
                                 try
                                 {
-                                    var top = Enum.Parse(typeof(PolicySettingsVolumeEncryptionSettingsOperation), travelerOperation);
-                                    if (top != null) result.TravelerOperation = (PolicySettingsVolumeEncryptionSettingsOperation)top;
+                                    var travelerOp = Enum.Parse(typeof(PolicySettingsVolumeEncryptionSettingsOperation), travelerOperation);
+                                    if (travelerOp != null) result.TravelerOperation = (PolicySettingsVolumeEncryptionSettingsOperation)travelerOp;
                                     else GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> error converting {0} to bool", travelerOperation));
                                 }
                                 catch
@@ -1186,7 +1186,7 @@ namespace CymeVio
                     if (!AddSubNode("", "VolumeEncryption"))
                     {
                         success = false;
-                        GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption\""));
+                        GfiLogging.GFILog.LogError("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption\"");
                     }
                     else
                     {
@@ -1206,7 +1206,7 @@ namespace CymeVio
                 {
                     if (!AddSubNode("VolumeEncryption", "Users"))
                     {
-                        GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/Users\""));
+                        GfiLogging.GFILog.LogError("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/Users\"");
                         success = false;
                     }
                     else
@@ -1219,7 +1219,7 @@ namespace CymeVio
                     m_currNode.ParentNode.RemoveChild(m_currNode);
                     if (!AddSubNode("VolumeEncryption", "Users"))
                     {
-                        GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/Users\""));
+                        GfiLogging.GFILog.LogError("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/Users\"");
                         success = false;
                     }
                     else
@@ -1244,7 +1244,7 @@ namespace CymeVio
                 {
                     if (!AddSubNode("VolumeEncryption", "TravelerUsers"))
                     {
-                        GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/TravelerUsers\""));
+                        GfiLogging.GFILog.LogError("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/TravelerUsers\"");
                         success = false;
                     }
                     else
@@ -1257,7 +1257,7 @@ namespace CymeVio
                     m_currNode.ParentNode.RemoveChild(m_currNode);
                     if (!AddSubNode("VolumeEncryption", "TravelerUsers"))
                     {
-                        GfiLogging.GFILog.LogError(string.Format("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/TravelerUsers\""));
+                        GfiLogging.GFILog.LogError("GetVolumeEncryptionSettings >> Could not create node \"VolumeEncryption/TravelerUsers\"");
                         success = false;
                     }
                     else

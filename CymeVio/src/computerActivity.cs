@@ -294,7 +294,7 @@ namespace CymeVio
         /// <summary>
         /// Locks mutex and reloads from file if the file has been modified.
         /// Begin(), Commit(), Cancel() are mostly for multi-client support, ensuring that operations are atomic.
-        /// Must always be used after write operations.
+        /// Must always be used before write operations.
         /// </summary>
         public void Begin()
         {

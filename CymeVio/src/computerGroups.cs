@@ -21,7 +21,7 @@ namespace CymeVio
 
         public ComputerGroups()
         {
-            bool m = false;
+            bool mutexHeld = false;
             bool cleanup = false;
 
             try
@@ -43,7 +43,7 @@ namespace CymeVio
                 {
                     m_havingMutex = true;
                 }
-                m = true;
+                mutexHeld = true;
                 Load();
                 mutex.ReleaseMutex();
 
@@ -58,7 +58,7 @@ namespace CymeVio
                 {
                     lock (mutexLockObject)
                     {
-                        if (m)
+                        if (mutexHeld)
                         {
                             mutex.ReleaseMutex();
                             m_havingMutex = false;
@@ -137,7 +137,7 @@ namespace CymeVio
         /// Returns the name of the specified group ID e.g. {CD1EFAF5-24B3-444C-9417-19AEA6D318F4}
         /// </summary>
         /// <param name="groupGuid">Group ID (GUID) e.g. {CD1EFAF5-24B3-444C-9417-19AEA6D318F4}</param>
-        /// <returns>Returns the group ID</returns>
+        /// <returns>Returns the group name, or "" if there is no such group</returns>
         public string GroupIdExists(string groupGuid)
         {
             try
@@ -166,7 +166,6 @@ namespace CymeVio
         {
             try
             {
-                Utils utils = new Utils();
                 XmlElement groupEl = xmlDoc.CreateElement("Group");
                 XmlAttribute attr = xmlDoc.CreateAttribute("groupGUID");
                 attr.Value = Guid.NewGuid().ToString();
@@ -321,7 +320,7 @@ namespace CymeVio
         /// <summary>
         /// Locks mutex and reloads from file if the file has been modified.
         /// Begin(), Commit(), Cancel() are mostly for multi-client support, ensuring that operations are atomic.
-        /// Must always be used after write operations.
+        /// Must always be used before write operations.
         /// </summary>
         public void Begin()
         {
@@ -433,7 +432,7 @@ namespace CymeVio
             {
                 xmlDoc.Load(Config.ComputerGroupsXml);
                 m_lastRead = DateTime.Now.ToOADate();
-                groupNodes = xmlDoc.SelectNodes("ESECConfiguration/Groups/Group");	// the current group in the new load
+                groupNodes = xmlDoc.SelectNodes("ESECConfiguration/Groups/Group");	// all groups of the new load
             }
             catch (System.Exception exc)
             {

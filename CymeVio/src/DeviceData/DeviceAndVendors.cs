@@ -5,24 +5,24 @@ namespace CymeVio.DeviceData
 {
     public class DeviceAndVendorEntries
     {
-        private List<DeviceEntry> deviceEntry;
-        private List<VendorEntry> vendorEntry;
+        private List<DeviceEntry> deviceEntries;
+        private List<VendorEntry> vendorEntries;
 
         public List<DeviceEntry> DeviceEntries
         {
-            get { return deviceEntry; }
-            set { deviceEntry = value; }
+            get { return deviceEntries; }
+            set { deviceEntries = value; }
         }
         public List<VendorEntry> VendorEntries
         {
-            get { return vendorEntry; }
-            set { vendorEntry = value; }
+            get { return vendorEntries; }
+            set { vendorEntries = value; }
         }
 
 
     }
     /// <summary>
-    /// Stores the data read from the Vendors.xml file
+    /// Stores one vendor entry of the devices file (Config.DevicesXml)
     /// </summary>
     public class VendorEntry
     {
@@ -56,7 +56,7 @@ namespace CymeVio.DeviceData
         private string m_hardwareId;
 
 		/// <summary>
-		/// Is the device id currently in the product device definition file (ExceptionDevices.xml)
+		/// Is the device id currently in the product device definition file (Config.DevicesXml)
 		/// </summary>
         public string DeviceId
         {
