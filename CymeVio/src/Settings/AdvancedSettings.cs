@@ -16,7 +16,7 @@ namespace CymeVio.Settings
         public AdvancedSettings()
 	    {
             bool locked = false;
-            bool returnFalse = false;
+            bool exceptionOccurred = false;
 
 		    try
 		    {
@@ -59,12 +59,12 @@ namespace CymeVio.Settings
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogError("Internal error occurred: " + ex.Message);
-                returnFalse = true;
+                exceptionOccurred = true;
             }
 
             finally 
 		    {
-			    if (returnFalse) 
+			    if (exceptionOccurred) 
 			    {
                     lock (mutexLockObject)
                     {
@@ -170,7 +170,7 @@ namespace CymeVio.Settings
         public bool Commit()
         {
             bool saved = false;
-            bool returnFalse = false;
+            bool exceptionOccurred = false;
             try
             {
                 lock (mutexLockObject)
@@ -187,12 +187,12 @@ namespace CymeVio.Settings
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Internal, "Internal error: " + ex.Message);
-                returnFalse = true;
+                exceptionOccurred = true;
             }
 
             finally
             {
-                if (returnFalse)
+                if (exceptionOccurred)
                 {
                     lock (mutexLockObject)
                     {
@@ -212,7 +212,7 @@ namespace CymeVio.Settings
         /// </summary>
         public void Cancel()
         {
-            bool returnFalse = false;
+            bool exceptionOccurred = false;
             try
             {
                 lock (mutexLockObject)
@@ -230,12 +230,12 @@ namespace CymeVio.Settings
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Internal, "Internal error: " + ex.Message);
-                returnFalse = true;
+                exceptionOccurred = true;
             }
 
             finally
             {
-                if (returnFalse)
+                if (exceptionOccurred)
                 {
                     lock (mutexLockObject)
                     {

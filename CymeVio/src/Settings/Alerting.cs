@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using System.Globalization;
 
 namespace CymeVio.Settings
 {
@@ -18,7 +17,7 @@ namespace CymeVio.Settings
         protected int m_nIndexOfMailServer;
 
         /// <summary>
-        /// List node referring to all alerting nodes
+        /// The EmailServers/Server nodes
         /// </summary>
         protected XmlNodeList mailSeverNodes;
 
@@ -33,7 +32,7 @@ namespace CymeVio.Settings
         protected int indexOfDigestAlertType;
 
         /// <summary>
-        /// List containing all nodes
+        /// The ActivityDigestReport/Alert nodes
         /// </summary>
         protected XmlNodeList digestAlertTypes;
         #endregion
@@ -540,7 +539,7 @@ namespace CymeVio.Settings
             try
             {
                 m_xmlDoc.Load(Config.AlertingXml);
-                m_lastRead = Convert.ToDouble(System.DateTime.Now.ToOADate(), new CultureInfo("en-US"));
+                m_lastRead = System.DateTime.Now.ToOADate();
 
                 rootNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Configuration[@Section=\"AlertingOptions\"]");
 

@@ -110,7 +110,7 @@ namespace CymeVio.Settings
         public bool Commit()
         {
             bool saved = false;
-            bool returnFalse = false;
+            bool exceptionOccurred = false;
             try
             {
                 lock (mutexLockObject)
@@ -127,12 +127,12 @@ namespace CymeVio.Settings
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Internal, "Internal error: " + ex.Message);
-                returnFalse = true;
+                exceptionOccurred = true;
             }
 
             finally
             {
-                if (returnFalse)
+                if (exceptionOccurred)
                 {
                     lock (mutexLockObject)
                     {
@@ -149,7 +149,7 @@ namespace CymeVio.Settings
 
         public void Cancel()
         {
-            bool returnFalse = false;
+            bool exceptionOccurred = false;
             try
             {
                 lock (mutexLockObject)
@@ -167,12 +167,12 @@ namespace CymeVio.Settings
             catch (Exception ex)
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Internal, "Internal error: " + ex.Message);
-                returnFalse = true;
+                exceptionOccurred = true;
             }
 
             finally
             {
-                if (returnFalse)
+                if (exceptionOccurred)
                 {
                     lock (mutexLockObject)
                     {

@@ -89,7 +89,7 @@ namespace CymeVio.Settings
             try
             {
                 // -1 means no group list has been built yet, which is the case until
-                // GroupNodesCount or a group Move method has run.
+                // Load or GroupNodesCount has succeeded.
                 if (m_groupNodeList == null) return -1;
 
                 // Only direct User children of the selected group are counted; the list is cached
@@ -317,14 +317,14 @@ namespace CymeVio.Settings
             {
                 // The id comes from Utils.GenerateGUID. No check is made here for an existing
                 // group of the same name; GroupExists can test for that first.
-                Utils u = new Utils();
+                Utils utils = new Utils();
                 XmlElement xmlElement = m_xmlDoc.CreateElement("Group");
 
                 xmlElement.Attributes.Append(m_xmlDoc.CreateAttribute("name"));
                 xmlElement.Attributes["name"].Value = groupName;
 
                 xmlElement.Attributes.Append(m_xmlDoc.CreateAttribute("id"));
-                xmlElement.Attributes["id"].Value = u.GenerateGUID();
+                xmlElement.Attributes["id"].Value = utils.GenerateGUID();
 
                 xmlElement.Attributes.Append(m_xmlDoc.CreateAttribute("nameString"));
                 xmlElement.Attributes["nameString"].Value = groupName.ToLower();
@@ -563,9 +563,9 @@ namespace CymeVio.Settings
                 XmlNodeList xmlNodes = m_xmlDoc.SelectNodes("ESECConfiguration/Groups/Group/User[@id=\"" + userId + "\"]");
                 if (xmlNodes == null) return false;
 
-                foreach (XmlNode x in xmlNodes)
+                foreach (XmlNode userNode in xmlNodes)
                 {
-                    x.ParentNode.RemoveChild(x);
+                    userNode.ParentNode.RemoveChild(userNode);
                 }
                 // True is returned even when no group contained the user.
                 return true;
@@ -594,17 +594,17 @@ namespace CymeVio.Settings
                 string[] groups = new string[xmlNodes.Count];
 
                 int i = 0;
-                foreach (XmlNode x in xmlNodes)
+                foreach (XmlNode userNode in xmlNodes)
                 {
                     // A parent group without an id is logged and its slot is left null, which
                     // keeps later ids at their positions.
-                    if (x.ParentNode.Attributes["id"] == null)
+                    if (userNode.ParentNode.Attributes["id"] == null)
                     {
                         GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.LogError, "Found group with no group id!");
                         i++;
                         continue;
                     }
-                    groups[i] = x.ParentNode.Attributes["id"].Value;
+                    groups[i] = userNode.ParentNode.Attributes["id"].Value;
                     i++;
                 }
 

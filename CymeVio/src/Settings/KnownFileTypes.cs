@@ -1,7 +1,7 @@
 /*
  * Reads the known file types XML and walks its FileType elements with a single cursor.
- * FileTypeNodesCount re-queries and caches the list the cursor indexes, so MoveFirstFileType must
- * run before properties are read. The class only reads and has no save. Reload loads the file
+ * FileTypeNodesCount re-queries and caches the list the cursor indexes; GetFileTypeProperty calls it
+ * before it reads, and the cursor starts at the first file type. The class only reads and has no save. Reload loads the file
  * again when it is newer than the last load.
  */
 using System;

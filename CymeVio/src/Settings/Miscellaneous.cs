@@ -29,7 +29,6 @@ namespace CymeVio.Settings
 		{
 			bool needReleaseMutex = false;
 			bool exceptionOccurred = false;
-			bool bAcquiredLock = false;
 
 			try
 			{
@@ -55,18 +54,9 @@ namespace CymeVio.Settings
 					mutex.WaitOne();
 				}
 
-				bAcquiredLock = false;
-				try
+				lock (mutexLockObject)
 				{
-					System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 					m_havingMutex = true;
-				}
-				finally
-				{
-					if (bAcquiredLock)
-					{
-						System.Threading.Monitor.Exit(mutexLockObject);
-					}
 				}
 
 				needReleaseMutex = true;
@@ -74,18 +64,9 @@ namespace CymeVio.Settings
 				xmlDoc = new XmlDocument();			// Create the XML document used to load the miscellaneous xml file
 				xmlDoc.XmlResolver = null;
 				Load();
-				bAcquiredLock = false;
-				try
+				lock (mutexLockObject)
 				{
-					System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 					m_havingMutex = false;
-				}
-				finally
-				{
-					if (bAcquiredLock)
-					{
-						System.Threading.Monitor.Exit(mutexLockObject);
-					}
 				}
 				mutex.ReleaseMutex();
 			}
@@ -99,21 +80,12 @@ namespace CymeVio.Settings
 				if (exceptionOccurred)
 				{
 					// release the lock
-					bAcquiredLock = false;
-					try
+					lock (mutexLockObject)
 					{
-						System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 						if (needReleaseMutex)
 						{
 							mutex.ReleaseMutex();
 							m_havingMutex = false;
-						}
-					}
-					finally
-					{
-						if (bAcquiredLock)
-						{
-							System.Threading.Monitor.Exit(mutexLockObject);
 						}
 					}
 				}
@@ -250,8 +222,6 @@ namespace CymeVio.Settings
 		/// </summary>
 		public void Begin()
 		{
-			bool bAcquiredLock = false;
-
 			try
 			{
 				try 
@@ -267,17 +237,9 @@ namespace CymeVio.Settings
 				}
 
 
-				try
+				lock (mutexLockObject)
 				{
-					Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 					m_havingMutex = true;
-				}
-				finally
-				{
-					if (bAcquiredLock)
-					{
-						Monitor.Exit(mutexLockObject);
-					}
 				}
 
 				ReloadWithoutMutex();
@@ -296,26 +258,17 @@ namespace CymeVio.Settings
 		{
 			bool saved = false;
 			bool needReleaseMutex = false;
-			bool bAcquiredLock = false;
 
 			try
 			{
-				try
+				lock (mutexLockObject)
 				{
 					// release the lock
-					System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 					if (m_havingMutex)
 					{
 						saved = Save();							
 						mutex.ReleaseMutex();
 						m_havingMutex = false;
-					}
-				}
-				finally
-				{
-					if (bAcquiredLock)
-					{
-						System.Threading.Monitor.Exit(mutexLockObject);
 					}
 				}
 			}
@@ -330,21 +283,12 @@ namespace CymeVio.Settings
 				if (needReleaseMutex)
 				{
 					// release the lock
-					bAcquiredLock = false;
-					try
+					lock (mutexLockObject)
 					{
-						System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 						if (m_havingMutex)
 						{
 							mutex.ReleaseMutex();
 							m_havingMutex = false;
-						}
-					}
-					finally
-					{
-						if (bAcquiredLock)
-						{
-							System.Threading.Monitor.Exit(mutexLockObject);
 						}
 					}
 				}
@@ -362,7 +306,6 @@ namespace CymeVio.Settings
 		{
 			bool needReleaseMutex = false;
 			bool releaseOK = false;
-			bool bAcquiredLock = false;
 			
 			try
 			{
@@ -371,17 +314,9 @@ namespace CymeVio.Settings
 					// drop the changes made since Begin
 					Load();
 					// release the lock
-					try
+					lock (mutexLockObject)
 					{
-						System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 						m_havingMutex = false;
-					}
-					finally
-					{
-						if (bAcquiredLock)
-						{
-							System.Threading.Monitor.Exit(mutexLockObject);
-						}
 					}
 					mutex.ReleaseMutex();
 					releaseOK = true;
@@ -397,21 +332,12 @@ namespace CymeVio.Settings
 				if (needReleaseMutex)
 				{
 					// release the lock
-					bAcquiredLock = false;
-					try
+					lock (mutexLockObject)
 					{
-						System.Threading.Monitor.Enter(mutexLockObject, ref bAcquiredLock);
 						if (!releaseOK)
 						{
 							mutex.ReleaseMutex();
 							m_havingMutex = false;
-						}
-					}
-					finally
-					{
-						if (bAcquiredLock)
-						{
-							System.Threading.Monitor.Exit(mutexLockObject);
 						}
 					}
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CymeVio;                   // Config.
 using System.Xml;                 // XmlDocument.
 using System.IO;                  // File.
-using System.Net;                 // Dns.
 using GfiLogging;
 
 
@@ -427,18 +426,6 @@ namespace CymeVio.Settings
         }
       }
 
-      // Targets count //
-
-      pNode = mainNode.SelectSingleNode("TargetsCount");
-      if (pNode != null)
-      {
-        int targets = 0;
-        if (int.TryParse(pNode.InnerText, out targets))
-        {
-          TargetsCount = targets;
-        }
-      }
-
       // Scan error //
 
       pNode = mainNode.SelectSingleNode("ScanError");
@@ -457,9 +444,9 @@ namespace CymeVio.Settings
         foreach (XmlNode areaNode in pNode.ChildNodes)
         {
           AreaDefinition definition = new AreaDefinition();
-          if (!Enum.TryParse<AreaType>((string)areaNode.Attributes["type"].InnerText, true, out definition.type))
+          if (!Enum.TryParse<AreaType>(areaNode.Attributes["type"].InnerText, true, out definition.type))
             definition.type = AreaType.CurrentDomain;
-          if (!Enum.TryParse<AreaAction>((string)areaNode.Attributes["action"].InnerText, true, out definition.action))
+          if (!Enum.TryParse<AreaAction>(areaNode.Attributes["action"].InnerText, true, out definition.action))
             definition.action = AreaAction.Include;
           definition.param = areaNode.InnerText;
           ScanArea.Add(definition);

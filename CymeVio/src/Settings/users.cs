@@ -144,7 +144,7 @@ namespace CymeVio.Settings
         {
             try
             {
-                //check if the index is still the same
+                //check if the index is still in range
                 if (m_indexOfUserNodes >= UserNodesCount())
                 {
                     return;
@@ -153,8 +153,8 @@ namespace CymeVio.Settings
                 if (m_userNodeList[m_indexOfUserNodes].SelectSingleNode(sectionName) == null)
                 {
                     //add node
-                    XmlElement mainNode = (XmlElement)m_xmlDoc.CreateElement(sectionName);
-                    m_userNodeList[m_indexOfUserNodes].AppendChild(mainNode);
+                    XmlElement sectionNode = m_xmlDoc.CreateElement(sectionName);
+                    m_userNodeList[m_indexOfUserNodes].AppendChild(sectionNode);
                 }
 
                 if (propertyName == null)
@@ -182,7 +182,7 @@ namespace CymeVio.Settings
                             m_userNodeList[m_indexOfUserNodes].SelectSingleNode(sectionName).Attributes.Append(currentAttribute);
                         }
 
-                        currentAttribute.Value = (propertyValue).ToLower();
+                        currentAttribute.Value = propertyValue.ToLower();
                     }
                 }
             }
@@ -252,19 +252,19 @@ namespace CymeVio.Settings
         {
             try
             {
-                XmlNode temp;
+                XmlNode generalNode;
                 if (userNameUsed)
                 {
-                    temp = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@nameString=" + ToXPathLiteral(user.ToLower()) + "]");
+                    generalNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@nameString=" + ToXPathLiteral(user.ToLower()) + "]");
                 }
                 else
                 {
-                    temp = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@id=" + ToXPathLiteral(user) + "]");
+                    generalNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@id=" + ToXPathLiteral(user) + "]");
                 }
 
-                if (temp != null)
+                if (generalNode != null)
                 {
-                    return temp.Attributes["id"].Value;
+                    return generalNode.Attributes["id"].Value;
                 }
 
                 return "";
@@ -301,13 +301,13 @@ namespace CymeVio.Settings
 
                 //this is used to do case insensitive comparisons when adding group
                 attr = m_xmlDoc.CreateAttribute("nameString");
-                attr.Value = (userName).ToLower();
+                attr.Value = userName.ToLower();
                 sec.Attributes.Append(attr);
 
                 user.AppendChild(sec);
 
-                XmlNode userNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users");
-                userNode.AppendChild(user);
+                XmlNode usersNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users");
+                usersNode.AppendChild(user);
 
                 m_indexOfUserNodes = UserNodesCount() - 1;
 
@@ -330,23 +330,23 @@ namespace CymeVio.Settings
         {
             try
             {
-                XmlNode temp;
+                XmlNode generalNode;
                 if (userNameUsed)
                 {
-                    temp = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@name=" + ToXPathLiteral(user) + "]");
+                    generalNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@name=" + ToXPathLiteral(user) + "]");
                 }
                 else
                 {
-                    temp = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@id=" + ToXPathLiteral(user) + "]");
+                    generalNode = m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User/General[@id=" + ToXPathLiteral(user) + "]");
                 }
 
                 //obtain this user
-                if (temp == null)
+                if (generalNode == null)
                 {
                     return false;
                 }
 
-                temp.ParentNode.ParentNode.RemoveChild(temp.ParentNode);
+                generalNode.ParentNode.ParentNode.RemoveChild(generalNode.ParentNode);
 
                 return true;
             }
