@@ -119,9 +119,7 @@ namespace CymeVio
             {
                 GFILog.LogEntry(GFILogType.Error, "Unable to de-serialize xml file into a list of AgentLogsEntries: " + ex.Message);
 
-                Exception exc;
-                exc = new Exception("Error de-serializing xml", ex);
-                throw exc;
+                throw new Exception("Error de-serializing xml", ex);
             }
         }
         public bool Save()
@@ -131,11 +129,11 @@ namespace CymeVio
                 Serializer serializer;
                 serializer = new Serializer();
 
-                List<AgentLogsEntry> agentLogs;
-                lock (listLockObject) { agentLogs = new List<AgentLogsEntry>(this.agentLogs); }
+                List<AgentLogsEntry> logsCopy;
+                lock (listLockObject) { logsCopy = new List<AgentLogsEntry>(this.agentLogs); }
 
                 int retCode;
-                retCode = serializer.Serialize(agentLogs, Config.MsgStorageXml + "_temp");
+                retCode = serializer.Serialize(logsCopy, Config.MsgStorageXml + "_temp");
 
                 if (retCode == 1)
                 {

@@ -34,12 +34,12 @@ namespace CymeVio
 					}
 					else
 					{
-						result = (long)this.userNodes.Count;
+						result = this.userNodes.Count;
 					}
 				}
 				catch (Exception ex)
 				{
-					GFILog.LogError("Error getting user count: " + ex.Message, new object[0]);
+					GFILog.LogError("Error getting user count: " + ex.Message);
 					result = 0L;
 				}
 				finally
@@ -72,12 +72,12 @@ namespace CymeVio
 					}
 					else
 					{
-						result = (long)this.eventNodes.Count;
+						result = this.eventNodes.Count;
 					}
 				}
 				catch (Exception ex)
 				{
-					GFILog.LogError("Error getting events count: " + ex.Message, new object[0]);
+					GFILog.LogError("Error getting events count: " + ex.Message);
 					result = 0L;
 				}
 				finally
@@ -127,7 +127,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Internal error occurred: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Internal error occurred: " + ex.Message);
 				if (this.havingMutex)
 				{
 					PendingAlerts.mutex.ReleaseMutex();
@@ -169,7 +169,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error getting  first user node: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error getting  first user node: " + ex.Message);
 				result = "";
 			}
 			return result;
@@ -191,7 +191,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error getting the next user node: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error getting the next user node: " + ex.Message);
 				result = "";
 			}
 			return result;
@@ -219,10 +219,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Error getting user {0}: " + ex.Message, new object[]
-				{
-					username
-				});
+				GFILog.LogError("Error getting user {0}: " + ex.Message, username);
 				result = -1;
 			}
 			finally
@@ -248,7 +245,7 @@ namespace CymeVio
 				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
 				if (xmlNode != null)
 				{
-					GFILog.LogEntry(GFILogType.Warning, "User already exists!", new object[0]);
+					GFILog.LogEntry(GFILogType.Warning, "User already exists!");
 					result = 0;
 				}
 				else
@@ -263,10 +260,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error adding user {0}: " + ex.Message, new object[]
-				{
-					username
-				});
+				GFILog.LogEntry(GFILogType.Error, "Error adding user {0}: " + ex.Message, username);
 				result = -1;
 			}
 			finally
@@ -302,10 +296,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error removing user {0}: " + ex.Message, new object[]
-				{
-					username
-				});
+				GFILog.LogEntry(GFILogType.Error, "Error removing user {0}: " + ex.Message, username);
 				result = -1;
 			}
 			finally
@@ -334,34 +325,33 @@ namespace CymeVio
 				}
 				else
 				{
-					XmlNodeList xmlNodeList = this.m_currUser.SelectNodes("Message");
-					if (xmlNodeList.Count == 0)
+					XmlNodeList messageNodes = this.m_currUser.SelectNodes("Message");
+					if (messageNodes.Count == 0)
 					{
 						result = null;
 					}
 					else
 					{
-						string[] array = new string[xmlNodeList.Count];
-						for (int i = 0; i < xmlNodeList.Count; i++)
+						string[] messageIds = new string[messageNodes.Count];
+						for (int i = 0; i < messageNodes.Count; i++)
 						{
-							if (xmlNodeList[i].Attributes["internalId"] != null)
+							if (messageNodes[i].Attributes["internalId"] != null)
 							{
-								array[i] = xmlNodeList[i].Attributes["internalId"].Value;
+								messageIds[i] = messageNodes[i].Attributes["internalId"].Value;
 							}
 							else
 							{
-								GFILog.LogEntry(GFILogType.Error, "Unable to find 'internalId' attribute for the current node!", new object[0]);
-								result = null;
-								return result;
+								GFILog.LogEntry(GFILogType.Error, "Unable to find 'internalId' attribute for the current node!");
+								return null;
 							}
 						}
-						result = array;
+						result = messageIds;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Error retieving message Ids for the current user: " + ex.Message, new object[0]);
+				GFILog.LogError("Error retieving message Ids for the current user: " + ex.Message);
 				result = null;
 			}
 			finally
@@ -384,22 +374,15 @@ namespace CymeVio
 					PendingAlerts.mutex.WaitOne();
 					this.havingMutex = true;
 				}
-				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
-				if (xmlNode == null)
+				XmlNode userNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (userNode == null)
 				{
 					result = -1;
 				}
 				else
 				{
-					XmlNode xmlNode2 = this.m_xmlDoc.SelectSingleNode(string.Concat(new string[]
-					{
-						"ESECConfiguration/Users/User[@name=",
-						PendingAlerts.XPathLiteral(username),
-						"]/Message[@internalId=",
-						PendingAlerts.XPathLiteral(messageId),
-						"]"
-					}));
-					if (xmlNode2 != null)
+					XmlNode messageNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]/Message[@internalId=" + PendingAlerts.XPathLiteral(messageId) + "]");
+					if (messageNode != null)
 					{
 						result = -2;
 					}
@@ -409,14 +392,14 @@ namespace CymeVio
 						XmlAttribute xmlAttribute = this.m_xmlDoc.CreateAttribute("internalId");
 						xmlAttribute.Value = messageId;
 						xmlElement.Attributes.Append(xmlAttribute);
-						xmlNode.AppendChild(xmlElement);
+						userNode.AppendChild(xmlElement);
 						result = 1;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error adding message to user: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error adding message to user: " + ex.Message);
 				result = -3;
 			}
 			finally
@@ -439,35 +422,28 @@ namespace CymeVio
 					PendingAlerts.mutex.WaitOne();
 					this.havingMutex = true;
 				}
-				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
-				if (xmlNode == null)
+				XmlNode userNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]");
+				if (userNode == null)
 				{
 					result = -1;
 				}
 				else
 				{
-					XmlNode xmlNode2 = this.m_xmlDoc.SelectSingleNode(string.Concat(new string[]
-					{
-						"ESECConfiguration/Users/User[@name=",
-						PendingAlerts.XPathLiteral(username),
-						"]/Message[@internalId=",
-						PendingAlerts.XPathLiteral(messageId),
-						"]"
-					}));
-					if (xmlNode2 == null)
+					XmlNode messageNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Users/User[@name=" + PendingAlerts.XPathLiteral(username) + "]/Message[@internalId=" + PendingAlerts.XPathLiteral(messageId) + "]");
+					if (messageNode == null)
 					{
 						result = -2;
 					}
 					else
 					{
-						xmlNode.RemoveChild(xmlNode2);
+						userNode.RemoveChild(messageNode);
 						result = 1;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error removing message from user: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error removing message from user: " + ex.Message);
 				result = -3;
 			}
 			finally
@@ -498,7 +474,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Unable to get the first event: " + ex.Message, new object[0]);
+				GFILog.LogError("Unable to get the first event: " + ex.Message);
 				result = -1;
 			}
 			return result;
@@ -520,7 +496,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Unable to get the next event: " + ex.Message, new object[0]);
+				GFILog.LogError("Unable to get the next event: " + ex.Message);
 				result = -1;
 			}
 			return result;
@@ -548,10 +524,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Error selecting event node {0}: " + ex.Message, new object[]
-				{
-					internalId
-				});
+				GFILog.LogError("Error selecting event node {0}: " + ex.Message, internalId);
 				result = -1;
 			}
 			finally
@@ -577,7 +550,7 @@ namespace CymeVio
 				XmlNode xmlNode = this.m_xmlDoc.SelectSingleNode("ESECConfiguration/Events/Event[@internalId=" + PendingAlerts.XPathLiteral(internalId) + "]");
 				if (xmlNode != null)
 				{
-					GFILog.LogEntry(GFILogType.Warning, "Event already exists!", new object[0]);
+					GFILog.LogEntry(GFILogType.Warning, "Event already exists!");
 					result = 0;
 				}
 				else
@@ -592,7 +565,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error adding new event: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error adding new event: " + ex.Message);
 				result = -1;
 			}
 			finally
@@ -634,7 +607,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogError("Error getting event property: " + ex.Message, new object[0]);
+				GFILog.LogError("Error getting event property: " + ex.Message);
 				result = null;
 			}
 			finally
@@ -675,7 +648,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error setting event property: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error setting event property: " + ex.Message);
 				result = -1;
 			}
 			finally
@@ -711,10 +684,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error removing event {0}: " + ex.Message, new object[]
-				{
-					internalId
-				});
+				GFILog.LogEntry(GFILogType.Error, "Error removing event {0}: " + ex.Message, internalId);
 				result = -1;
 			}
 			finally
@@ -749,7 +719,7 @@ namespace CymeVio
 			}
 			catch (Exception ex)
 			{
-				GFILog.LogEntry(GFILogType.Error, "Error saving xml: " + ex.Message, new object[0]);
+				GFILog.LogEntry(GFILogType.Error, "Error saving xml: " + ex.Message);
 				result = -1;
 			}
 			finally

@@ -55,7 +55,7 @@ namespace CymeVio
         /// </summary>
         public ComputerActivityHistory()
         {
-            bool m = false;
+            bool mutexHeld = false;
             bool cleanup = false;
 
             try
@@ -76,7 +76,7 @@ namespace CymeVio
                 {
                     m_havingMutex = true;
                 }
-                m = true;
+                mutexHeld = true;
                 UpdateList();
                 mutex.ReleaseMutex();
 
@@ -95,7 +95,7 @@ namespace CymeVio
                 {
                     lock (mutexLockObject)
                     {
-                        if (m)
+                        if (mutexHeld)
                         {
                             mutex.ReleaseMutex();
                             m_havingMutex = false;

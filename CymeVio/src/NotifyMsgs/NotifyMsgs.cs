@@ -40,7 +40,7 @@ namespace CymeVio.NotifyMsgs
 		// The Xml document
 		XmlDocument xmlDoc;				
 		// The root node of the file
-		string rootNode;				
+		string rootPath;				
 		// Hold the nodes matching message tag
 		XmlNodeList msgNodes;			
 		// Last accessed message index
@@ -74,7 +74,7 @@ namespace CymeVio.NotifyMsgs
 				mutex.ReleaseMutex();
 				havingMutex = false;
 
-				rootNode = "ESECConfiguration/Messages";
+				rootPath = "ESECConfiguration/Messages";
 			}
 			catch(Exception e)
 			{
@@ -86,7 +86,7 @@ namespace CymeVio.NotifyMsgs
 
 		private int MsgNodesCount()
 		{
-			msgNodes = xmlDoc.SelectNodes(rootNode + "/Message");
+			msgNodes = xmlDoc.SelectNodes(rootPath + "/Message");
 			return msgNodes.Count;
 		}
 
@@ -288,7 +288,7 @@ namespace CymeVio.NotifyMsgs
 				tempAttribute.Value = message.Parameters;
 				tempNode.Attributes.Append(tempAttribute);
 
-				xmlDoc.SelectSingleNode(rootNode).AppendChild(tempNode);
+				xmlDoc.SelectSingleNode(rootPath).AppendChild(tempNode);
 
 				xmlDoc.Save(Config.NotifyXml);
 				lastRead = DateTime.Now.ToOADate();
@@ -332,8 +332,8 @@ namespace CymeVio.NotifyMsgs
 					havingMutex = true;
 				}
 
-				XmlNode rootN = xmlDoc.SelectSingleNode(rootNode);
-				while (rootN.FirstChild != null) rootN.RemoveChild(rootN.FirstChild);
+				XmlNode messagesNode = xmlDoc.SelectSingleNode(rootPath);
+				while (messagesNode.FirstChild != null) messagesNode.RemoveChild(messagesNode.FirstChild);
 
 				xmlDoc.Save(Config.NotifyXml);
 			}
@@ -374,8 +374,8 @@ namespace CymeVio.NotifyMsgs
 				}
 
 
-				XmlNodeList tempNodeList = xmlDoc.SelectNodes(rootNode + "/Message");
-				tempNodeList[msgIndex].ParentNode.RemoveChild(tempNodeList[msgIndex]);
+				XmlNodeList messageNodes = xmlDoc.SelectNodes(rootPath + "/Message");
+				messageNodes[msgIndex].ParentNode.RemoveChild(messageNodes[msgIndex]);
 				msgIndex--;
 				xmlDoc.Save(Config.NotifyXml);
 			}
@@ -418,13 +418,13 @@ namespace CymeVio.NotifyMsgs
 				}
 				Reload();
 					
-				XmlNode rootN = xmlDoc.SelectSingleNode(rootNode);
-				XmlNodeList aList = rootN.SelectNodes("Message");
-				if (aList.Count < n) n = aList.Count;
+				XmlNode messagesNode = xmlDoc.SelectSingleNode(rootPath);
+				XmlNodeList messageNodes = messagesNode.SelectNodes("Message");
+				if (messageNodes.Count < n) n = messageNodes.Count;
 				for (int i = 0; i < n; i++)
 				{
-					XmlNode lMsg = rootN.SelectSingleNode("Message");
-					rootN.RemoveChild(lMsg);
+					XmlNode firstMessage = messagesNode.SelectSingleNode("Message");
+					messagesNode.RemoveChild(firstMessage);
 				}
 	
 				xmlDoc.Save(Config.NotifyXml);
