@@ -292,7 +292,7 @@ namespace CymeVio
         }
 
         /// <summary>
-        /// Gets or sets member attribute columnNames
+        /// Gets or sets member attribute columnsInformation
         /// </summary>
         public List<ColumnInfo> ColumnsInformation
         {

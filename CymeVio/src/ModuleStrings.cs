@@ -13,7 +13,7 @@ namespace CymeVio
 	public class ModuleStrings
 	{
 
-		// <summary> ############## PROTECTED MEMBERS ######### </summary>
+		// <summary> ############## PRIVATE MEMBERS ######### </summary>
 		private XmlDocument					doc;
 		private XmlNode						moduleNode;
 

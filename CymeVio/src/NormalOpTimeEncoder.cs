@@ -22,12 +22,12 @@ namespace CymeVio
 		}
 		public override string ToString()
 		{
-			System.Text.StringBuilder _SB = new System.Text.StringBuilder();
+			System.Text.StringBuilder builder = new System.Text.StringBuilder();
 			for (int iDay = 0; iDay < 7; iDay++)
 			{
-				_SB.Append(_Days[iDay] + ",");
+				builder.Append(_Days[iDay] + ",");
 			}
-			return _SB.ToString();
+			return builder.ToString();
 		}
 
 		public bool this[int day, int hour]

@@ -89,14 +89,14 @@ namespace CymeVio
         private int GetRiskCriteriaValue(XmlNode rootNode, string criteriaName)
         {
             int result = 0;
-            int result2 = 0;
+            int parsed = 0;
 
             XmlNode riskCriteriaNode = rootNode.SelectSingleNode(string.Format("Risk[@name='{0}']", criteriaName));
             if (riskCriteriaNode != null)
             {
-                if (int.TryParse(riskCriteriaNode.InnerText, out result2))
+                if (int.TryParse(riskCriteriaNode.InnerText, out parsed))
                 {
-                    result = result2;
+                    result = parsed;
                 }
             }
 
@@ -115,9 +115,9 @@ namespace CymeVio
                 {
                     result = categoriesAttribute.Value.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(s =>
                     {
-                        int result2 = 0;
-                        int.TryParse(s, out result2);
-                        return result2;
+                        int value = 0;
+                        int.TryParse(s, out value);
+                        return value;
                     }).ToList<int>();
                 }
             }

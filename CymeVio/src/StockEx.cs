@@ -160,7 +160,7 @@ namespace CymeVio
       MemoryStream memoryStream = new MemoryStream(cipherTextBytes);
 
       // Define memory stream which will be used to read encrypted data as
-      // cryptographic stream (always use Read mode for encryption).
+      // cryptographic stream (always use Read mode for decryption).
       CryptoStream cryptoStream = new CryptoStream(memoryStream,
                                                    decryptor,
                                                    CryptoStreamMode.Read);

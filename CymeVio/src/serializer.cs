@@ -75,9 +75,7 @@ namespace CymeVio
                 XmlReaderSettings readerSettings = new XmlReaderSettings();
                 readerSettings.DtdProcessing = DtdProcessing.Prohibit;
                 readerSettings.XmlResolver = null;
-                object result = m_serializer.Deserialize(XmlReader.Create(fileStream, readerSettings));
-
-                return result;
+                return m_serializer.Deserialize(XmlReader.Create(fileStream, readerSettings));
             }
             catch (Exception ex)
             {

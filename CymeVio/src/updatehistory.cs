@@ -50,9 +50,7 @@ namespace CymeVio
                 GfiLogging.GFILog.LogError("Unable to deserialize xml file to load update history: " + ex.Message);
             }
             
-            List<UpdateHistoryEntry> list = new List<UpdateHistoryEntry>();
-
-            return list;
+            return new List<UpdateHistoryEntry>();
         }
 
         //***********************************************************************
@@ -108,8 +106,7 @@ namespace CymeVio
             try
             {
                 Serializer xmlSerializer = new Serializer();
-                List<UpdateHistoryEntry> entries = this.updates;
-                if (xmlSerializer.Serialize(entries, Config.UpdateHistoryXml + "_temp") == 1)
+                if (xmlSerializer.Serialize(this.updates, Config.UpdateHistoryXml + "_temp") == 1)
                 {
                     File.Delete(Config.UpdateHistoryXml);
 

@@ -260,7 +260,7 @@ namespace CymeVio
         public void Cancel()
         {
             bool deleteMutex = false;
-            bool haveMutex = false;
+            bool releaseAttempted = false;
 
             try
             {
@@ -272,7 +272,7 @@ namespace CymeVio
                     {
                         m_havingMutex = false;
                     }
-                    haveMutex = true;	// a failed release is not tried again below
+                    releaseAttempted = true;	// a failed release is not tried again below
                     mutex.ReleaseMutex();
                 }
             }
@@ -287,7 +287,7 @@ namespace CymeVio
                 {
                     lock (mutexLockObject)
                     {
-                        if (!haveMutex)
+                        if (!releaseAttempted)
                         {
                             mutex.ReleaseMutex();
                             m_havingMutex = false;

@@ -190,9 +190,7 @@ namespace CymeVio
                 cultinf.NumberFormat.NumberDecimalSeparator = ".";
                 cultinf.NumberFormat.NegativeSign = "-";
 
-                double dblRet = Convert.ToDouble(strValid, cultinf);
-
-                return dblRet;
+                return Convert.ToDouble(strValid, cultinf);
             }
             catch (Exception ex)
             {
