@@ -19,7 +19,7 @@ namespace ConfigDatabase
 
         private CultureInfo mainCultureInfo = System.Threading.Thread.CurrentThread.CurrentUICulture;
 
-        private object lockOpbject = new object();
+        private object lockObject = new object();
         private bool userHasAnswered = false;
         private int questionNumber = 0;
 
@@ -100,7 +100,7 @@ namespace ConfigDatabase
             }
         }
 
-        private string GetFormateDatabaseVersion()
+        private string GetFormattedDatabaseVersion()
         {
             if (databaseVersion.Length == 0)
             {
@@ -110,8 +110,7 @@ namespace ConfigDatabase
             {
                 // Takes only the first two characters of the version string, e.g. "300" is shown
                 // as "3.0"; a one-character version would throw here.
-                string databaseVersionFormatted = databaseVersion[0] + "." + databaseVersion[1];
-                return databaseVersionFormatted;
+                return databaseVersion[0] + "." + databaseVersion[1];
             }
         }
 
@@ -157,14 +156,14 @@ namespace ConfigDatabase
         {
             get
             {
-                lock (lockOpbject)
+                lock (lockObject)
                 {
                     return userHasAnswered;
                 }
             }
             set
             {
-                lock (lockOpbject)
+                lock (lockObject)
                 {
                     userHasAnswered = value;
                 }
@@ -176,14 +175,14 @@ namespace ConfigDatabase
         {
             get
             {
-                lock (lockOpbject)
+                lock (lockObject)
                 {
                     return questionNumber;
                 }
             }
             set
             {
-                lock (lockOpbject)
+                lock (lockObject)
                 {
                     questionNumber = value;
                 }
@@ -195,15 +194,15 @@ namespace ConfigDatabase
             // Only the rename proposal is handled; the UserHasAnswered flag is set only here.
             if (QuestionNumber == (int)DChangeDatabase.QuestionOptions.ProposeDifferentName)
             {
-                questionResult = CommonUtils.MsgBox.Show(string.Format(Properties.Resources.QuestionAlternateName, GetFormateDatabaseVersion(), canditateDatabaseName), MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
+                questionResult = CommonUtils.MsgBox.Show(string.Format(Properties.Resources.QuestionAlternateName, GetFormattedDatabaseVersion(), canditateDatabaseName), MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                 UserHasAnswered = true;
             }
         }
 
         /// <summary>
-        /// Change the database based on plug-in
+        /// Checks, creates or upgrades one database through the database manager
         /// </summary>
-        /// <param name="dbCheck">The MaintenanceDPBase object from the plug-in</param>
+        /// <param name="dbCheck">The MaintenanceDPBase object of the database to change</param>
         /// <param name="isBackup">Informs if this is a backup database or not</param>
         private bool ChangeDatabase(MaintenanceDPBase dbCheck , bool isBackup , bool promptUser)
         {
@@ -213,12 +212,12 @@ namespace ConfigDatabase
             {
                 GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Debug, ">>");
 
-                ESECDbOperations.DatabaseManager plugin = new ESECDbOperations.DatabaseManager();
+                ESECDbOperations.DatabaseManager databaseManager = new ESECDbOperations.DatabaseManager();
                 //database existence check first
                 backgroundWorkerChangeDatabase.ReportProgress(10 , new StatusNotification(Properties.Resources.ChangeDBCheckDatabaseExists , StatusType.Run , isBackup));
 
                 string maintDatabaseVersion = "";
-                ESECDbOperations.returnCodes errorType = plugin.CheckDatabase(dbCheck, true, out maintDatabaseVersion);
+                ESECDbOperations.returnCodes errorType = databaseManager.CheckDatabase(dbCheck, true, out maintDatabaseVersion);
                 if (errorType == ESECDbOperations.returnCodes.DatabaseDoesntExist)
                 {
                     //database doesn't exist -> create
@@ -226,7 +225,7 @@ namespace ConfigDatabase
                     backgroundWorkerChangeDatabase.ReportProgress(30 , new StatusNotification(Properties.Resources.ChangeDBCreatingDatabase , StatusType.Run , isBackup));
 
                     //create database procedures, views, tables
-                    errorType = plugin.CreateDatabase(dbCheck);
+                    errorType = databaseManager.CreateDatabase(dbCheck);
                     if (errorType == ESECDbOperations.returnCodes.Success)
                     {
                         backgroundWorkerChangeDatabase.ReportProgress(40 , new StatusNotification(Properties.Resources.ChangeDBDatabaseCreated , StatusType.Complete , isBackup));
@@ -245,24 +244,24 @@ namespace ConfigDatabase
 
                         // Version 4.2, written "4.2" or in the digit-only form "420" (as "300" is), is the
                         // only one accepted as current; any other version is reported as a previous version.
-                        if (maintDatabaseVersion == "4.2" || maintDatabaseVersion == "420")
+                        if (maintDatabaseVersion == ESECDbOperations.DatabaseSchema.CurrentVersion || maintDatabaseVersion == "420")
                         {
                             backgroundWorkerChangeDatabase.ReportProgress(40, new StatusNotification(Properties.Resources.ChangeDBDatabaseExistCorrect, StatusType.Complete, isBackup));
                             result = true;
                         }
                         else
                         {
-                            backgroundWorkerChangeDatabase.ReportProgress(20, new StatusNotification(string.Format(Properties.Resources.ChangeDBDatabasePrevVersion, GetFormateDatabaseVersion()), StatusType.Complete, isBackup));
+                            backgroundWorkerChangeDatabase.ReportProgress(20, new StatusNotification(string.Format(Properties.Resources.ChangeDBDatabasePrevVersion, GetFormattedDatabaseVersion()), StatusType.Complete, isBackup));
                       
                             // Only version "300" can be upgraded in place; any other older version
                             // falls through to the different-name prompt on the main pass or fails
                             // silently on the backup pass.
-                            if (maintDatabaseVersion == "300")
+                            if (maintDatabaseVersion == ESECDbOperations.DatabaseSchema.PreviousVersion)
                             {
                                 //Allow to update for Backup as well as Archive Manager
                                 if (promptUser || (isBackup))
                                 {
-                                    result = UpdateExisting(plugin, dbCheck, isBackup);
+                                    result = UpdateExisting(databaseManager, dbCheck, isBackup);
                                 }
                             }
                         }
@@ -272,7 +271,7 @@ namespace ConfigDatabase
                         if ((!result) && (promptUser))
                         {
                             //Prompt user
-                            result = CreateDifferentName(plugin, dbCheck, isBackup);
+                            result = CreateDifferentName(databaseManager, dbCheck, isBackup);
                         }
 
                     }
@@ -302,10 +301,10 @@ namespace ConfigDatabase
         /// <summary>
         /// Prompts the user with a different databasename, and tries to recreate that database.
         /// </summary>
-        /// <param name="plugin">Reference to the plugin used</param>
+        /// <param name="databaseManager">The database manager used</param>
         /// <param name="dbCheck">Reference to the MaintenanceDPBase object</param>
         /// <returns></returns>
-        private bool CreateDifferentName(ESECDbOperations.DatabaseManager plugin, MaintenanceDPBase dbCheck, bool isBackup)
+        private bool CreateDifferentName(ESECDbOperations.DatabaseManager databaseManager, MaintenanceDPBase dbCheck, bool isBackup)
         {
             bool result = false;
 
@@ -313,10 +312,10 @@ namespace ConfigDatabase
 
             GfiLogging.GFILog.LogEntry(GfiLogging.GFILogType.Debug, ">> CreateDifferentName");
 
-            //first, iterate to find available name (upto 1000 alternatives)
+            //first, iterate to find available name (up to 999 alternatives)
             string databaseName = dbCheck.DatabaseName;
             bool candidateFound = false;
-            // Tries suffixes 1 to 999 in order and takes the first name the plug-in reports as
+            // Tries suffixes 1 to 999 in order and takes the first name the manager reports as
             // absent; e.g. "Config" tries "Config1", "Config2"... If none is free, dbCheck keeps
             // the last candidate "Config999" and the user is told the change was cancelled.
             for (int i = 1; i < 1000; i++)
@@ -325,7 +324,7 @@ namespace ConfigDatabase
                 // object and is what the backup pass later extends with "Bkp".
                 dbCheck.DatabaseName = databaseName + i.ToString();
                 //check if this candidate already exists
-                errorType = plugin.CheckIfDatabaseExists(dbCheck);
+                errorType = databaseManager.CheckIfDatabaseExists(dbCheck);
                 if (errorType == ESECDbOperations.returnCodes.DatabaseDoesntExist)
                 {
                     //if not, select it.
@@ -366,7 +365,7 @@ namespace ConfigDatabase
                     backgroundWorkerChangeDatabase.ReportProgress(30 , new StatusNotification(Properties.Resources.ChangeDBCreatingDatabase , StatusType.Run , isBackup));
 
                     //create database
-                    errorType = plugin.CreateDatabase(dbCheck);
+                    errorType = databaseManager.CreateDatabase(dbCheck);
                     if (errorType == ESECDbOperations.returnCodes.Success)
                     {
                         backgroundWorkerChangeDatabase.ReportProgress(40, new StatusNotification(Properties.Resources.ChangeDBDatabaseCreated, StatusType.Complete, isBackup));
@@ -394,10 +393,10 @@ namespace ConfigDatabase
         /// <summary>
         /// Updates the existing database
         /// </summary>
-        /// <param name="plugin">Reference to the plugin used</param>
+        /// <param name="databaseManager">The database manager used</param>
         /// <param name="dbCheck">Reference to the MaintenanceDPBase object</param>
         /// <returns></returns>
-        private bool UpdateExisting(ESECDbOperations.DatabaseManager plugin, MaintenanceDPBase dbCheck, bool isBackup)
+        private bool UpdateExisting(ESECDbOperations.DatabaseManager databaseManager, MaintenanceDPBase dbCheck, bool isBackup)
         {
             bool result = false;
 
@@ -408,7 +407,7 @@ namespace ConfigDatabase
             backgroundWorkerChangeDatabase.ReportProgress(30, new StatusNotification(Properties.Resources.ChangeDBUpdatingDatabase, StatusType.Run, isBackup));
 
             //update database
-            errorType = plugin.UpdateDatabase(dbCheck);
+            errorType = databaseManager.UpdateDatabase(dbCheck);
             if (errorType == ESECDbOperations.returnCodes.Success)
             {
                 backgroundWorkerChangeDatabase.ReportProgress(40, new StatusNotification(Properties.Resources.ChangeDBDatabaseUpdated, StatusType.Complete, isBackup));
@@ -425,8 +424,8 @@ namespace ConfigDatabase
 
         private void backgroundWorkerChangeDatabase_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // DoWork always sets e.Result to a bool, but an exception escaping DoWork (e.g. from
-            // StopService reporting) would leave it null and make this cast throw.
+            // DoWork always sets e.Result to a bool, but after an exception escaping DoWork (e.g.
+            // from StopService) reading e.Result throws.
             Result = (bool)e.Result;
             //set progress to 100 %
             progressBar.Value = 100;
@@ -480,8 +479,8 @@ namespace ConfigDatabase
                 GfiLogging.GFILog.LogInfo((status.IsBackupDatabase ? "BackupDatabase: " : "MainDatabase: ") + status.Message);
 
                 //add status
-                TreeNodeCollection parentColection = GetParentNodes(status);
-                TreeNode treeNode = parentColection.Add(status.Message);
+                TreeNodeCollection parentNodes = GetParentNodes(status);
+                TreeNode treeNode = parentNodes.Add(status.Message);
 
                 //set image
                 treeNode.ImageIndex = GetImageIndex(status);

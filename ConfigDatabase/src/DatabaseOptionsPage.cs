@@ -79,10 +79,10 @@ namespace ConfigDatabase
         {
             // A fresh dialog is built on every call and given this page's Framework before it is
             // shown modally, owned by the page, and disposed once closed.
-            ChangeDBProperty pbProp = new ChangeDBProperty();
-            pbProp.Framework = this.Framework;
-            pbProp.ShowDialog(this);
-            pbProp.Dispose();
+            ChangeDBProperty changeDbProperty = new ChangeDBProperty();
+            changeDbProperty.Framework = this.Framework;
+            changeDbProperty.ShowDialog(this);
+            changeDbProperty.Dispose();
 
         }
 

@@ -36,8 +36,8 @@ namespace ConfigDatabase
         }
 
         /// <summary>
-        /// CheckedChanged fires for the button losing its check and for the one gaining it, so this
-        /// can run twice per switch; the result depends only on rbDontDelete.
+        /// CheckedChanged fires when rbDontDelete gains or loses its check; the result depends
+        /// only on rbDontDelete.
         /// </summary>
         private void rbDontDelete_CheckedChanged(object sender, EventArgs e)
         {
